@@ -1,0 +1,12 @@
+namespace Server.TerrainGeneration
+{
+    public enum ETreeType
+    {
+        Invalid,
+        None,
+        Temperate,
+        Taiga,
+        Savanna,
+        Jungle
+    }
+}
