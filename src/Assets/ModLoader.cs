@@ -6,7 +6,7 @@ using Welremex;
 using Welremex.Helpers;
 using System.Linq;
 
-public static class ModLoader
+public static partial class ModLoader
 {
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct, AllowMultiple = false)]
     public class ModManagerAttribute : System.Attribute
@@ -290,6 +290,38 @@ public static class ModLoader
         AfterModsLoaded = 2,
         OnItemTypeRegistered = 3,
         OnLateUpdate = 4,
+        AfterStartup = 5,
+        AfterSelectedWorld = 6,
+        AfterAddingBaseTypes = 7,
+        AddItemTypes = 8,
+        AfterItemTypesDefined = 9,
+        OnAddResearchables = 10,
+        AfterWorldLoad = 11,
+        AfterNetworkSetup = 12,
+        OnAutoSaveWorld = 13,
+        OnPlayerConnectedEarly = 14,
+        OnPlayerConnectedLate = 15,
+        OnPlayerDisconnected = 16,
+        OnLoadingPlayer = 17,
+        OnSavingPlayer = 18,
+        OnPlayerClicked = 19,
+        OnPlayerHit = 20,
+        OnPlayerDeath = 21,
+        OnPlayerRespawn = 22,
+        OnPlayerMoved = 23,
+        OnPlayerRecipeSettingChanged = 24,
+        OnTryChangeBlock = 25,
+        OnShouldKeepChunkLoaded = 26,
+        OnLoadedChunkFromRegion = 27,
+        OnSavedChunkToRegion = 28,
+        OnLoadedRegionFromDisk = 29,
+        OnSavedRegionToDisk = 30,
+        OnNPCRecruited = 31,
+        OnNPCDied = 32,
+        OnNPCLoaded = 33,
+        OnNPCSaved = 34,
+        OnNPCJobChanged = 35,
+        OnMonsterSpawned = 36,
 
         //These must match the usages in other files
         OnConnectionScreenDone = 101,
@@ -297,7 +329,12 @@ public static class ModLoader
         OnOriginShift = 103,
         OnUpdate = 104,
         OnPlayerPositionReceived = 105,
+        OnFixedUpdate = 106,
         OnUpdateStart = 107,
+        OnUpdateEnd = 108,
+        OnGUI = 109,
+        OnApplicationFocus = 110,
+        OnApplicationPause = 111,
         OnQuitEarly = 119,
         OnQuit = 120,
         OnQuitLate = 121,

@@ -128,7 +128,7 @@ namespace General.Settings
         public JSONNode ToJSON()
         {
             JSONNode node = new JSONNode(NodeType.Object);
-            MethodInfo setAs = ((Func<string, object, JSONNode>)node.SetAs<object>).Method;
+            MethodInfo setAs = ((Func<string, object, JSONNode>)node.SetAs<object>).Method.GetGenericMethodDefinition();
 
             bool strict = Attribute.GetCustomAttribute(GetType(), typeof(AutoVariable)) != null;
             object[] vals = new object[2];

@@ -538,11 +538,11 @@ namespace Welremex.JSON
                         string number = reader.GetString(index);
                         if (ReadInFloatingPart)
                         {
-                            return new JSONNode().SetAs(Helpers.Extensions.ChangeType<double>(number));
+                            return new JSONNode().SetAs(Extensions.ChangeType<double>(number));
                         }
                         else
                         {
-                            return new JSONNode().SetAs(Helpers.Extensions.ChangeType<long>(number));
+                            return new JSONNode().SetAs(Extensions.ChangeType<long>(number));
                         }
                 }
             }

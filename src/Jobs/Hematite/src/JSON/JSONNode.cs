@@ -224,7 +224,7 @@ namespace Welremex.JSON
                     if (type == typeof(string))
                     {
                         writer.Write('"');
-                        string str = Helpers.Extensions.ChangeType<string>(data);
+                        string str = Extensions.ChangeType<string>(data);
                         if (ShouldEscapeString(str))
                         {
                             WriteEscapedString(str, writer);
@@ -238,10 +238,10 @@ namespace Welremex.JSON
                     else if (type.IsEnum || type == typeof(DateTime))
                     {
                         writer.Write('"');
-                        writer.Write(Helpers.Extensions.ChangeType<string>(data));
+                        writer.Write(Extensions.ChangeType<string>(data));
                         writer.Write('"');
                     }
-                    else writer.Write(Helpers.Extensions.ChangeType<string>(data));
+                    else writer.Write(Extensions.ChangeType<string>(data));
                     break;
             }
         }
@@ -287,7 +287,7 @@ namespace Welremex.JSON
         {
             Type tType = typeof(T);
             if (tType == typeof(JSONNode)) return (T)((object)this);
-            if (type == NodeType.Value) return Helpers.Extensions.ChangeType<T>(data);
+            if (type == NodeType.Value) return Extensions.ChangeType<T>(data);
             Log.WriteError("Couldn't convert JSONNode of type {0} to type {1}", type, typeof(T));
             return default(T);
         }

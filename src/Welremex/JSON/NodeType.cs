@@ -1,0 +1,10 @@
+namespace Welremex.JSON
+{
+	public enum NodeType
+	{
+		Invalid,
+		Object,
+		Array,
+		Value
+	}
+}
