@@ -171,11 +171,6 @@ namespace Welremex
 			return (int)(value >> 1) ^ -(int)(value & 1);
 		}
 
-		public Vector3Int ReadVariableVector3Int()
-		{
-			return new Vector3Int(ReadVariableInt(), ReadVariableInt(), ReadVariableInt());
-		}
-
 		public Vector3Int ReadChunkPosition()
 		{
 			return new Vector3Int(ReadVariableInt() << 4, (int)ReadVariableUInt() << 4, ReadVariableInt() << 4);
