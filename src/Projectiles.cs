@@ -4,7 +4,7 @@ using Welremex;
 using General;
 using General.Networking;
 using NPC;
-using ModLoader;
+using static ModLoader;
 using Vector3Int = Welremex.Vector3Int;
 
 [ModManager]

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using Welremex.JSON;
 using General.Networking;

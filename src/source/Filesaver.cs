@@ -11,7 +11,7 @@ using Server.AI;
 using General;
 using Welremex.Helpers;
 using Welremex.Threading;
-using DebugStats;
+using static DebugStats;
 
 public class FileSaver
 {

@@ -3,7 +3,7 @@ using System.Threading;
 using Welremex;
 using Welremex.JSON;
 using Welremex.Threading;
-using Players;
+using static Players;
 using System;
 using General.Networking;
 

@@ -3,7 +3,7 @@ using System.Collections;
 using Welremex;
 using Welremex.JSON;
 using Welremex.Threading;
-using Players;
+using static Players;
 using System.Threading;
 using General.Networking;
 

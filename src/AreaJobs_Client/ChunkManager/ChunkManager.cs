@@ -1,7 +1,7 @@
 using Welremex;
 using System;
 using System.Threading;
-using ModLoader;
+using static ModLoader;
 using Welremex.Collections.Threadsafe;
 using Welremex.Collections;
 using Application = General.Application;

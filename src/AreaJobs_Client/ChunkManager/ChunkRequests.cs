@@ -3,7 +3,7 @@ using Welremex;
 using Welremex.Collections.Threadsafe;
 using System;
 using System.Threading;
-using ModLoader;
+using static ModLoader;
 using Welremex.Collections;
 using UnityEngine;
 using ColonySurvival.Client.Scenes;

@@ -2,7 +2,7 @@ using BlockTypes;
 using BlockTypes.Builtin;
 using Welremex;
 using Welremex.JSON;
-using Players;
+using static Players;
 
 public class Banner : TrackedBlock
 {

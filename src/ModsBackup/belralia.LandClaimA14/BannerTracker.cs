@@ -1,8 +1,8 @@
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using Welremex.Collections;
 using Welremex.Threading;
-using Players;
+using static Players;
 using System;
 
 [ModManager]

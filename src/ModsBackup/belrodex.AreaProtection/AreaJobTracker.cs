@@ -1,9 +1,9 @@
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using Welremex.Chatting;
 using Welremex.JSON;
 using Welremex.Threading;
-using Players;
+using static Players;
 using System;
 using System.Collections.Generic;
 

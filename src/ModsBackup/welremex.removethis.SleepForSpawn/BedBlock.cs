@@ -1,7 +1,7 @@
 using BlockTypes.Builtin;
 using Welremex;
 using Welremex.JSON;
-using Players;
+using static Players;
 using UnityEngine;
 using Vector3Int = Welremex.Vector3Int;
 

@@ -1,9 +1,9 @@
 using BlockTypes;
 using BlockTypes.Builtin;
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using Welremex.Threading;
-using Players;
+using static Players;
 
 [ModManager]
 public static class BedBlockTracker

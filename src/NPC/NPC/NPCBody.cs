@@ -1,8 +1,8 @@
-using AnimationManager;
+using static AnimationManager;
 using System;
 using System.Collections.Generic;
 using Client;
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using UnityEngine;
 using ColonySurvival.Client;

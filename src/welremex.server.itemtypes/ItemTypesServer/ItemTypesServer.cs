@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using ModLoader;
-using ModLoader.Helpers;
+using static ModLoader;
 using Welremex;
 using Welremex.Helpers;
 using Welremex.JSON;
@@ -239,11 +238,11 @@ public static class ItemTypesServer
                 }
                 else
                     fileName = IOHelper.SimplifyRelativeDirectory(fileName, settings.JSONFolder);
-                pathResult = ModLoader.ModLoader.RedirectFile(fileName);
+                pathResult = ModLoader.RedirectFile(fileName);
             }
             else
             {
-                pathResult = ModLoader.ModLoader.RedirectFile(defaultFile);
+                pathResult = ModLoader.RedirectFile(defaultFile);
             }
         }
     }
@@ -934,12 +933,12 @@ public static class ItemTypesServer
         if (type.Icon != null)
         {
             type.Icon = IOHelper.SimplifyRelativeDirectory(type.Icon, string.Empty);
-            type.Icon = ModLoader.ModLoader.RedirectFile(type.Icon);
+            type.Icon = ModLoader.RedirectFile(type.Icon);
             FileTable.Register(type.Icon, ECachedFileType.Icon);
         }
         if (type.Mesh != null)
         {
-            type.Mesh = ModLoader.ModLoader.RedirectFile(type.Mesh);
+            type.Mesh = ModLoader.RedirectFile(type.Mesh);
             type.Mesh = IOHelper.SimplifyRelativeDirectory(type.Mesh, string.Empty);
             FileTable.Register(type.Mesh, ECachedFileType.Mesh);
         }
@@ -1323,9 +1322,9 @@ public static class ItemTypesServer
     [ModCallback(EModCallbackType.AfterSelectedWorld, "welremex.server.registerwatertextures")]
     private static void RegisterWaterTextures()
     {
-        ItemTypesServer.Texture_Water_Albedo = ModLoader.ModLoader.RedirectFile(ItemTypesServer.Texture_Water_Albedo);
-        ItemTypesServer.Texture_Water_Normal = ModLoader.ModLoader.RedirectFile(ItemTypesServer.Texture_Water_Normal);
-        ItemTypesServer.Texture_Water_Special1 = ModLoader.ModLoader.RedirectFile(ItemTypesServer.Texture_Water_Special1);
+        ItemTypesServer.Texture_Water_Albedo = ModLoader.RedirectFile(ItemTypesServer.Texture_Water_Albedo);
+        ItemTypesServer.Texture_Water_Normal = ModLoader.RedirectFile(ItemTypesServer.Texture_Water_Normal);
+        ItemTypesServer.Texture_Water_Special1 = ModLoader.RedirectFile(ItemTypesServer.Texture_Water_Special1);
         FileTable.Register(Texture_Water_Albedo, ECachedFileType.BlockTextureLinear);
         FileTable.Register(Texture_Water_Normal, ECachedFileType.BlockTextureLinear);
         FileTable.Register(Texture_Water_Special1, ECachedFileType.BlockTextureLinear);
@@ -1334,9 +1333,9 @@ public static class ItemTypesServer
     [ModCallback(EModCallbackType.AfterSelectedWorld, "welremex.server.registernpctextures")]
     private static void RegisterNPCTextures()
     {
-        NPCTypeStandardSettings.AlbedoTexture = ModLoader.ModLoader.RedirectFile(NPCTypeStandardSettings.AlbedoTexture);
-        NPCTypeStandardSettings.NormalTexture = ModLoader.ModLoader.RedirectFile(NPCTypeStandardSettings.NormalTexture);
-        NPCTypeStandardSettings.SpecialTexture1 = ModLoader.ModLoader.RedirectFile(NPCTypeStandardSettings.SpecialTexture1);
+        NPCTypeStandardSettings.AlbedoTexture = ModLoader.RedirectFile(NPCTypeStandardSettings.AlbedoTexture);
+        NPCTypeStandardSettings.NormalTexture = ModLoader.RedirectFile(NPCTypeStandardSettings.NormalTexture);
+        NPCTypeStandardSettings.SpecialTexture1 = ModLoader.RedirectFile(NPCTypeStandardSettings.SpecialTexture1);
         FileTable.Register(NPCTypeStandardSettings.AlbedoTexture, ECachedFileType.NPCTextureGamma);
         FileTable.Register(NPCTypeStandardSettings.NormalTexture, ECachedFileType.NPCTextureLinear);
         FileTable.Register(NPCTypeStandardSettings.SpecialTexture1, ECachedFileType.NPCTextureGamma);
@@ -1361,7 +1360,7 @@ public static class ItemTypesServer
             foreach (JSONNode fileDefinition in category["fileList"].LoopArray())
             {
                 string filePath = fileDefinition.GetAs<string>("path");
-                filePath = ModLoader.ModLoader.RedirectFile(filePath);
+                filePath = ModLoader.RedirectFile(filePath);
                 fileDefinition.SetAs<string>("path", filePath);
                 FileTable.Register(filePath, ECachedFileType.Audio);
             }
@@ -1415,9 +1414,9 @@ public static class ItemTypesServer
                 }
             }
         }
-        ModLoader.ModLoader.TriggerCallbacks(EModCallbackType.AddItemTypes, rawByName);
+        ModLoader.TriggerCallbacks(EModCallbackType.AddItemTypes, rawByName);
         Log.Write("Mod: AddItemTypes");
-        ModLoader.ModLoader.TriggerCallbacks(EModCallbackType.AfterAddingBaseTypes, rawByName);
+        ModLoader.TriggerCallbacks(EModCallbackType.AfterAddingBaseTypes, rawByName);
         Log.Write("Mod: AfterAddingBaseTypes");
 
         for (ushort i = 0; i < (int)ItemTypes.IndexLookup.MaxRegistered; i++)

@@ -9,7 +9,7 @@ using General;
 using General.Networking;
 using Shared;
 using UnityEngine;
-using VoxelPhysics;
+using static VoxelPhysics;
 
 /// <summary>
 /// Manager for all block tools.

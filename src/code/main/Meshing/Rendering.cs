@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using BlockTypes;
 using Chunks;
 using Client.FileTable;
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using Welremex.JSON;
 using UnityEngine;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Client.FileTable;
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using UnityEngine;
 

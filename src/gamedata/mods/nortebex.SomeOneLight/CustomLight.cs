@@ -1,4 +1,4 @@
-using LightWrappers;
+using static LightWrappers;
 using Welremex;
 using UnityEngine;
 

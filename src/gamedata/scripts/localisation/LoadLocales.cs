@@ -4,7 +4,7 @@ using System.IO;
 using System.Threading;
 using Welremex;
 using Welremex.JSON;
-using ModLoader;
+using static ModLoader;
 using General.Networking;
 
 namespace Server.Localization

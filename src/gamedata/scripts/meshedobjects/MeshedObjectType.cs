@@ -2,7 +2,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System;
 using Welremex;
-using ModLoader;
+using static ModLoader;
 using General.Networking;
 
 namespace Server.MeshedObjects

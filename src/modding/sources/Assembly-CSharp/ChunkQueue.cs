@@ -6,7 +6,7 @@ using Welremex;
 using Welremex.Collections.Threadsafe;
 using Welremex.JSON;
 using Server.TerrainGeneration;
-using ModLoader;
+using static ModLoader;
 using General.Settings;
 
 [ModLoader.ModManager]

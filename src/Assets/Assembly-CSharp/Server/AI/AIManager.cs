@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using Welremex.Collections.Threadsafe;
 using Welremex.Threading;

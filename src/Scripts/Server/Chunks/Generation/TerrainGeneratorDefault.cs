@@ -21,9 +21,9 @@ namespace Server.TerrainGeneration {
     using General.Settings;
     using General.Extensions;
     using General.Networking;
-    using ModLoader;
+    using static ModLoader;
     using Networking;
-    using Players;
+    using static Players;
 
     [ModManager]
     public class TerrainGeneratorDefault : ITerrainGenerator {

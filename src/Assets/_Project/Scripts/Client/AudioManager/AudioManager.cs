@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.Audio;
 using Welremex.Collections;
 using System.Collections.Concurrent;
-using ModLoader;
+using static ModLoader;
 
 [ModLoader.ModManagerAttribute]
 public class AudioManager : MonoBehaviour

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using Welremex.Chatting;
 using Welremex.JSON;

@@ -6,7 +6,7 @@ using System.IO;
 
 using General.Networking;
 
-using ModLoader;
+using static ModLoader;
 
 using Welremex;
 using Welremex.Collections.Threadsafe;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using ModLoader;
+using static ModLoader;
 using Shared;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-using ModLoader;
+using static ModLoader;
 
 using Welremex;
 

@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 using Welremex;
-using ModLoader;
+using static ModLoader;
 using Shared;
 using Welremex.Collections;
 using System.Collections.Generic;

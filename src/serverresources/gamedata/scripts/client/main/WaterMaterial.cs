@@ -1,5 +1,5 @@
 using Client.FileTable;
-using ModLoader;
+using static ModLoader;
 using Welremex;
 using UnityEngine;
 

@@ -8,7 +8,7 @@ using UnityEngine.Rendering;
 using Welremex;
 using Welremex.Collections;
 using Welremex.Collections.Threadsafe;
-using ModLoader;
+using static ModLoader;
 using Client.Rendering;
 using Welremex.AI.Areas;
 using Vector3Int = Welremex.Vector3Int;

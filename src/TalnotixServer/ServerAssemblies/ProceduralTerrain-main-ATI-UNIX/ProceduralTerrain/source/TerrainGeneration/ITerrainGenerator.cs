@@ -1,6 +1,6 @@
 using UnityEngine;
 using Welremex;
-using Players;
+using static Players;
 
 namespace Server.TerrainGeneration
 {
