@@ -10,6 +10,7 @@ using NPC;
 using Server.NPCs;
 using Server.Science;
 using UnityEngine;
+using Chatting = Welremex.Chatting;
 
 /// <summary>
 /// Wraps our NetworkManager with additional mod compatibiltiy

@@ -13,6 +13,11 @@ public class DebugStats : MonoBehaviour
         ChunkManager,
         LightUpdater,
         ChunkRequests,
+        ChunkQueue,
+        FileSaver,
+        TerrainGeneratorBase,
+        TerrainGeneratorTrees,
+        AIGeneration,
     }
 
     public enum NumberType
@@ -32,6 +37,11 @@ public class DebugStats : MonoBehaviour
         TimeSinceHeartBeat,
         RTTLastMS,
         RTTMinMS,
+        ActiveChunks,
+        AIJobs,
+        MonsterCount,
+        NPCCount,
+        PlayerCount,
     }
 
     public static long frameTicks = TimeSpan.TicksPerMillisecond;

@@ -47,8 +47,33 @@ public struct InventoryItem
 		return new JSONNode(NodeType.Object).SetAs("type", ItemTypes.IndexLookup.GetName(Type)).SetAs("amount", Amount);
 	}
 
+	public static InventoryItem operator +(InventoryItem item, int amount)
+	{
+		return new InventoryItem(item.Type, item.Amount + amount);
+	}
+
 	public static InventoryItem operator -(InventoryItem item, int amount)
 	{
 		return new InventoryItem(item.Type, item.Amount - amount);
+	}
+
+	public static bool operator ==(InventoryItem a, InventoryItem b)
+	{
+		return a.Type == b.Type && a.Amount == b.Amount;
+	}
+
+	public static bool operator !=(InventoryItem a, InventoryItem b)
+	{
+		return !(a == b);
+	}
+
+	public override bool Equals(object obj)
+	{
+		return obj is InventoryItem && this == (InventoryItem)obj;
+	}
+
+	public override int GetHashCode()
+	{
+		return Type ^ (Amount << 16);
 	}
 }

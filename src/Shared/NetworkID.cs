@@ -21,6 +21,11 @@ public struct NetworkID : IEquatable<NetworkID>
 	public readonly IDType type;
 	public readonly CSteamID steamID;
 
+	public bool IsInvalid
+	{
+		get { return type == IDType.Invalid; }
+	}
+
 	NetworkID(IDType type)
 	{
 		this.type = type;

@@ -53,6 +53,11 @@ namespace Welremex
 			return new Vector3Int(x + dx, y + dy, z + dz);
 		}
 
+		public Vector3Int Scale(int sx, int sy, int sz)
+		{
+			return new Vector3Int(x * sx, y * sy, z * sz);
+		}
+
 		public Vector3Int ToChunk()
 		{
 			return new Vector3Int(x & ~15, y & ~15, z & ~15);

@@ -9,6 +9,7 @@ using Welremex.JSON;
 using Server.TerrainGeneration;
 using Server.AI;
 using General;
+using Settings = General.Settings;
 using Welremex.Helpers;
 using Welremex.Threading;
 using static DebugStats;

@@ -5,6 +5,13 @@ namespace UnityEngine
 	{
 		public GameObject gameObject { get; internal set; }
 
+		/// <summary>A component goes by its object's name.</summary>
+		public override string name
+		{
+			get { return gameObject != null ? gameObject.name : base.name; }
+			set { if (gameObject != null) gameObject.name = value; else base.name = value; }
+		}
+
 		public Transform transform
 		{
 			get { return gameObject.transform; }
@@ -20,9 +27,10 @@ namespace UnityEngine
 			return gameObject.GetComponentInChildren<T>(includeInactive);
 		}
 
-		internal object MemberwiseCloneComponent()
+		/// <summary>The copy Instantiate gives a clone: the same field values.</summary>
+		internal virtual Component CloneComponent()
 		{
-			return MemberwiseClone();
+			return (Component)MemberwiseClone();
 		}
 
 		internal virtual void OnEngineEvent(string method)

@@ -21,7 +21,10 @@ namespace UnityEngine
 			this.name = name;
 			transform = new Transform();
 			Attach(transform);
-			all.Add(this);
+			lock (all)
+			{
+				all.Add(this);
+			}
 		}
 
 		public Transform transform { get; private set; }
@@ -47,13 +50,30 @@ namespace UnityEngine
 
 		public static GameObject Find(string name)
 		{
-			return all.Find(go => go.name == name && go.activeInHierarchy);
+			lock (all)
+			{
+				return all.Find(go => go.name == name && go.activeInHierarchy);
+			}
 		}
 
 		public T AddComponent<T>() where T : Component, new()
 		{
-			T component = new T();
+			return (T)AddComponent(typeof(T));
+		}
+
+		/// <summary>
+		/// Adds a component; a script's null serialized fields of Unity object types first get blank objects (as the
+		/// scene would have given them), then it wakes (Awake, and OnEnable when active).
+		/// </summary>
+		internal Component AddComponent(Type type)
+		{
+			Component component = (Component)Activator.CreateInstance(type);
 			Attach(component);
+			MonoBehaviour script = component as MonoBehaviour;
+			if (script != null)
+			{
+				script.FillBlankFields();
+			}
 			component.OnEngineEvent("Awake");
 			if (activeInHierarchy)
 			{
@@ -75,6 +95,11 @@ namespace UnityEngine
 			return null;
 		}
 
+		public T GetComponentInChildren<T>() where T : class
+		{
+			return GetComponentInChildren<T>(false);
+		}
+
 		public T GetComponentInChildren<T>(bool includeInactive) where T : class
 		{
 			if (!includeInactive && !activeInHierarchy)
@@ -89,6 +114,33 @@ namespace UnityEngine
 			return found;
 		}
 
+		/// <summary>The live objects, in the order they were made.</summary>
+		internal static GameObject[] LiveObjects()
+		{
+			lock (all)
+			{
+				return all.ToArray();
+			}
+		}
+
+		/// <summary>The scripts of the live objects, in the order they were made.</summary>
+		internal static List<MonoBehaviour> LiveScripts()
+		{
+			List<MonoBehaviour> scripts = new List<MonoBehaviour>();
+			foreach (GameObject go in LiveObjects())
+			{
+				foreach (Component component in go.components.ToArray())
+				{
+					MonoBehaviour script = component as MonoBehaviour;
+					if (script != null)
+					{
+						scripts.Add(script);
+					}
+				}
+			}
+			return scripts;
+		}
+
 		void Attach(Component component)
 		{
 			component.gameObject = this;
@@ -97,6 +149,10 @@ namespace UnityEngine
 
 		internal void RemoveComponent(Component component)
 		{
+			if (activeInHierarchy)
+			{
+				component.OnEngineEvent("OnDisable");
+			}
 			component.OnEngineEvent("OnDestroy");
 			components.Remove(component);
 		}
@@ -117,9 +173,13 @@ namespace UnityEngine
 			{
 				if (!(component is Transform))
 				{
-					Component copy = (Component)component.MemberwiseCloneComponent();
+					Component copy = component.CloneComponent();
 					clone.Attach(copy);
 					copy.OnEngineEvent("Awake");
+					if (clone.active)
+					{
+						copy.OnEngineEvent("OnEnable");
+					}
 				}
 			}
 			for (int i = 0; i < transform.childCount; i++)
@@ -135,9 +195,16 @@ namespace UnityEngine
 			{
 				Destroy(transform.GetChild(i).gameObject);
 			}
+			if (activeInHierarchy)
+			{
+				Broadcast("OnDisable");
+			}
 			Broadcast("OnDestroy");
 			transform.SetParent(null);
-			all.Remove(this);
+			lock (all)
+			{
+				all.Remove(this);
+			}
 		}
 	}
 }

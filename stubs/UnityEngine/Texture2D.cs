@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Texture2D (the Unity engine is not available here): a texture keeps its raw pixels;
+// Stand-in for UnityEngine.Texture2D, Texture and Font (the Unity engine is not available here): a texture keeps its raw pixels;
 // nothing is drawn.
 namespace UnityEngine
 {
@@ -49,14 +49,6 @@ namespace UnityEngine
 		public static Font CreateDynamicFontFromOSFont(string fontname, int size)
 		{
 			return new Font { name = fontname };
-		}
-	}
-
-	[System.AttributeUsage(System.AttributeTargets.Class, AllowMultiple = true)]
-	public class RequireComponent : System.Attribute
-	{
-		public RequireComponent(System.Type type)
-		{
 		}
 	}
 }

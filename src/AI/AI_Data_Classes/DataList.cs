@@ -68,12 +68,12 @@ namespace Server.AI
 			TraversabilityBuffer.EFlags[] eFlagsArray1 = eFlagsArray;
 			int index = vector3Byte.Index;
 			int num = index;
-			eFlagsArray1[index] = (TraversabilityBuffer.EFlags)((byte)(eFlagsArray[num] | TraversabilityBuffer.EFlags.canBePathed));
+			eFlagsArray1[index] = (TraversabilityBuffer.EFlags)((byte)(eFlagsArray[num] | TraversabilityBuffer.EFlags.IsProcessed));
 			while (vector3ByteQueues.Count > 0)
 			{
 				Vector3Byte vector3Byte2 = vector3ByteQueues.Dequeue();
 				DataList.DataListNode dataListNode = new DataList.DataListNode(vector3Byte2);
-				bool flag = (buffer[vector3Byte2.x, vector3Byte2.y + 1, vector3Byte2.z] & TraversabilityBuffer.EFlags.blocksPathingUp) != TraversabilityBuffer.EFlags.none;
+				bool flag = (buffer[vector3Byte2.x, vector3Byte2.y + 1, vector3Byte2.z] & TraversabilityBuffer.EFlags.FitsPlayer) != TraversabilityBuffer.EFlags.None;
 				if (vector3Byte2.x > 0)
 				{
 					dataListNode.connections = dataListNode.connections | (EDataListNodeConnection)(((byte)DataList.TryAddDirections(buffer, flag, vector3Byte2, -1, 0, vector3ByteQueues)) << 0);
@@ -256,25 +256,25 @@ namespace Server.AI
 		private static EDataListNodeConnection TryAddDirections(TraversabilityBuffer buffer, bool canGoUp, Vector3Byte pos, int offsetX, int offsetZ, Queue<Vector3Byte> toProcess)
 		{
 			TraversabilityBuffer.EFlags eFlag = buffer.bufferMain[pos.Add(offsetX, 0, offsetZ).Index];
-			if ((eFlag & TraversabilityBuffer.EFlags.flatOnlyTraversable) != TraversabilityBuffer.EFlags.none)
+			if ((eFlag & TraversabilityBuffer.EFlags.IsTraversable) != TraversabilityBuffer.EFlags.None)
 			{
-				if ((eFlag & TraversabilityBuffer.EFlags.canBePathed) == TraversabilityBuffer.EFlags.none)
+				if ((eFlag & TraversabilityBuffer.EFlags.IsProcessed) == TraversabilityBuffer.EFlags.None)
 				{
 					Vector3Byte vector3Byte = pos.Add(offsetX, 0, offsetZ);
-					buffer.bufferMain[vector3Byte.Index] = eFlag | TraversabilityBuffer.EFlags.canBePathed;
+					buffer.bufferMain[vector3Byte.Index] = eFlag | TraversabilityBuffer.EFlags.IsProcessed;
 					toProcess.Enqueue(vector3Byte);
 				}
 				return EDataListNodeConnection.LeftForward;
 			}
-			if ((eFlag & TraversabilityBuffer.EFlags.hasGround) != TraversabilityBuffer.EFlags.none)
+			if ((eFlag & TraversabilityBuffer.EFlags.FitsPlayer) != TraversabilityBuffer.EFlags.None)
 			{
 				TraversabilityBuffer.EFlags eFlag1 = buffer[pos.x + offsetX, pos.y - 1, pos.z + offsetZ];
-				if ((eFlag1 & TraversabilityBuffer.EFlags.flatOnlyTraversable) != TraversabilityBuffer.EFlags.none)
+				if ((eFlag1 & TraversabilityBuffer.EFlags.IsTraversable) != TraversabilityBuffer.EFlags.None)
 				{
-					if ((eFlag1 & TraversabilityBuffer.EFlags.canBePathed) == TraversabilityBuffer.EFlags.none)
+					if ((eFlag1 & TraversabilityBuffer.EFlags.IsProcessed) == TraversabilityBuffer.EFlags.None)
 					{
 						Vector3Byte vector3Byte1 = pos.Add(offsetX, -1, offsetZ);
-						buffer.bufferMain[vector3Byte1.Index] = eFlag1 | TraversabilityBuffer.EFlags.canBePathed;
+						buffer.bufferMain[vector3Byte1.Index] = eFlag1 | TraversabilityBuffer.EFlags.IsProcessed;
 						toProcess.Enqueue(vector3Byte1);
 					}
 					return EDataListNodeConnection.LeftDown;
@@ -283,12 +283,12 @@ namespace Server.AI
 			if (canGoUp)
 			{
 				TraversabilityBuffer.EFlags eFlag2 = buffer[pos.x + offsetX, pos.y + 1, pos.z + offsetZ];
-				if ((eFlag2 & TraversabilityBuffer.EFlags.flatOnlyTraversable) != TraversabilityBuffer.EFlags.none)
+				if ((eFlag2 & TraversabilityBuffer.EFlags.IsTraversable) != TraversabilityBuffer.EFlags.None)
 				{
-					if ((eFlag2 & TraversabilityBuffer.EFlags.canBePathed) == TraversabilityBuffer.EFlags.none)
+					if ((eFlag2 & TraversabilityBuffer.EFlags.IsProcessed) == TraversabilityBuffer.EFlags.None)
 					{
 						Vector3Byte vector3Byte2 = pos.Add(offsetX, 1, offsetZ);
-						buffer.bufferMain[vector3Byte2.Index] = eFlag2 | TraversabilityBuffer.EFlags.canBePathed;
+						buffer.bufferMain[vector3Byte2.Index] = eFlag2 | TraversabilityBuffer.EFlags.IsProcessed;
 						toProcess.Enqueue(vector3Byte2);
 					}
 					return EDataListNodeConnection.LeftUp;

@@ -158,7 +158,7 @@ namespace Server.AI
 			}
 			Vector3Int vector3Int = this.pathPrecise[index];
 			chunk = World.GetChunk(vector3Int.ToChunk());
-			if (chunk == null || chunk.AIState < EAIState.Traversability)
+			if (chunk == null || chunk.AIState < Chunk.ChunkAIState.Traversability)
 			{
 				result = false;
 				return false;

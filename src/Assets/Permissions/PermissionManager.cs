@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Server.NPCs;
 using Welremex;
 using Welremex.JSON;
+using Chatting = Welremex.Chatting;
 
 namespace Permissions
 {

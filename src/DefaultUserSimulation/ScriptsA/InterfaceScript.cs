@@ -1,5 +1,4 @@
 using General.Networking;
-using Welremex.Events;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -40,6 +40,11 @@ namespace General.Networking
 		SetName = 36,
 		Translation = 37,
 		TryBlockChangeResult = 38,
+		HeartBeat = 39,
+		Chat = 40,
+		SetInventory = 41,
+		SetStockpile = 42,
+		SetStockpileGrabbing = 43,
 	}
 
 	public enum ServerMessageType : ushort

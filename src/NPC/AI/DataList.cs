@@ -52,7 +52,13 @@ namespace Server.AI
 		BackForward = 128,
 		BackUp = 192,
 
-		BackMask = 192
+		BackMask = 192,
+
+		// the names DefaultPathFinder uses
+		LeftNone = None, RightNone = None, ForwardNone = None, BackNone = None,
+		LeftConnectionMask = LeftMask, RightConnectionMask = RightMask, ForwardConnectionMask = ForwardMask, BackConnectionMask = BackMask,
+		LeftRightDirectMask = LeftMask | RightMask,
+		ForBacDirectMask = ForwardMask | BackMask
 	}
 
 	[Flags]

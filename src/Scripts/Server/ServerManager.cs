@@ -4,11 +4,9 @@ using System.IO;
 using BlockTypes.Builtin;
 using General.Networking;
 using General.Settings;
-using Jobs;
 using Welremex;
 using Welremex.Helpers;
 using Welremex.JSON;
-using Recipes;
 using Shared;
 using Steamworks;
 using UnityEngine;
@@ -68,7 +66,7 @@ public static class ServerManager
 		public override void ReloadSettings()
 		{
 			LoadedSuccesfully = JSON.Deserialize(file, out rootSettingsNode, false, true);
-			bool flag = LoadAutoVariables(this, serialize: false);
+			bool flag = LoadAutoVariables(this, false);
 			if (ServerName == null)
 			{
 				ServerName = $"Server from {Environment.MachineName}";

@@ -8,6 +8,7 @@ using System;
 using Welremex;
 using Welremex.Collections.Threadsafe;
 using BlockTypes;
+using Log = Welremex.Log;
 
 namespace Server.FileTable
 {

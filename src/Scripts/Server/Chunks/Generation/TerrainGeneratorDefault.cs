@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using System.IO;
+using Path = System.IO.Path;
 
 using BlockTypes.Builtin;
 
-using General.Math;
 
 using Welremex;
 using Welremex.Collections;
@@ -19,7 +19,6 @@ using UnityEngine;
 namespace Server.TerrainGeneration {
 
     using General.Settings;
-    using General.Extensions;
     using General.Networking;
     using static ModLoader;
     using Networking;

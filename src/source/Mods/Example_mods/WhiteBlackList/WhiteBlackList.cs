@@ -1,4 +1,3 @@
-using Chatting;
 using UnityEngine;
 using Welremex;
 using Welremex.Chatting;

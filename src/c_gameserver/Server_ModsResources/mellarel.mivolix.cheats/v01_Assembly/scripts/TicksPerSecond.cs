@@ -4,7 +4,6 @@ using Welremex;
 using Welremex.Chatting;
 using Welremex.JSON;
 using UnityEngine;
-using UnityEngineInternal;
 
 namespace ChatCommands.Implementations
 {
