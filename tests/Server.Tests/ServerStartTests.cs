@@ -1,0 +1,103 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Threading;
+using Welremex.JSON;
+using Xunit;
+
+// Starts the server program as the README does, through UnityWrapper, on this machine only.
+public class ServerStartTests
+{
+	[DllImport("libc", SetLastError = true)]
+	static extern int kill(int pid, int sig);
+
+	const int SIGINT = 2;
+
+	static string Output => Path.GetDirectoryName(typeof(UnityWrapper).Assembly.Location);
+
+	static int FreePort()
+	{
+		TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+		listener.Start();
+		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+		listener.Stop();
+		return port;
+	}
+
+	static Process Start(string args)
+	{
+		ProcessStartInfo info = new ProcessStartInfo("dotnet", Path.Combine(Output, "colonyserver.dll") + " " + args)
+		{
+			RedirectStandardOutput = true,
+			WorkingDirectory = Output,
+		};
+		return Process.Start(info);
+	}
+
+	static bool Listens(int port)
+	{
+		try
+		{
+			using (TcpClient client = new TcpClient())
+			{
+				client.Connect(IPAddress.Loopback, port);
+				return true;
+			}
+		}
+		catch (SocketException)
+		{
+			return false;
+		}
+	}
+
+	// Runs the server until it listens on the game port, then stops it with Ctrl-C; returns what it printed.
+	static string RunUntilListening(string args, int port)
+	{
+		using (Process server = Start(args))
+		{
+			System.Threading.Tasks.Task<string> output = server.StandardOutput.ReadToEndAsync();
+			Stopwatch waited = Stopwatch.StartNew();
+			while (!Listens(port))
+			{
+				Assert.False(server.HasExited, "the server stopped before listening:\n" + (server.HasExited ? output.Result : ""));
+				Assert.True(waited.Elapsed < TimeSpan.FromSeconds(90), "the server did not listen in time");
+				Thread.Sleep(200);
+			}
+			kill(server.Id, SIGINT);
+			Assert.True(server.WaitForExit(90000), "the server did not stop on Ctrl-C");
+			Assert.Equal(0, server.ExitCode);
+			return output.Result;
+		}
+	}
+
+	[Fact]
+	public void NewWorldIsGeneratedListensAndSavesThenLoadsAgain()
+	{
+		string world = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
+		string save = Path.Combine(Output, "gamedata", "savegames", world);
+		int port = FreePort();
+		string args = string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1}", world, port);
+		try
+		{
+			string first = RunUntilListening(args + " +server.seed 4242", port);
+			Assert.Contains("Listening for LAN players on 127.0.0.1:" + port, first);
+			Assert.Contains("Saved world", first);
+			Assert.Equal(4242, JSON.Deserialize(Path.Combine(save, "settings.json")).GetAs<int>("SeedA"));
+			Assert.NotEmpty(Directory.GetFiles(Path.Combine(save, "regions"), "*.csregion"));
+
+			string second = RunUntilListening(args, port);
+			Assert.Contains("Loaded 0 crate blocks", second);
+			Assert.Equal(4242, JSON.Deserialize(Path.Combine(save, "settings.json")).GetAs<int>("SeedA"));
+		}
+		finally
+		{
+			if (Directory.Exists(save))
+			{
+				Directory.Delete(save, true);
+			}
+		}
+	}
+}
