@@ -45,6 +45,7 @@ namespace General.Networking
 		SetInventory = 41,
 		SetStockpile = 42,
 		SetStockpileGrabbing = 43,
+		NPCUpdate = 44,
 	}
 
 	public enum ServerMessageType : ushort

@@ -562,7 +562,7 @@ namespace NPC
 			}
 			using (ByteBuilder builder = ByteBuilder.Get())
 			{
-				builder.Write(ClientMessageType.NPCPositionUpdate);
+				builder.Write(ClientMessageType.NPCUpdate);
 				builder.WriteVariable(type);
 				builder.WriteVariable(id);
 				builder.Write(position);
