@@ -53,8 +53,8 @@ public class ServerStartTests
 		}
 	}
 
-	// Runs the server until it listens on the game port, then stops it with Ctrl-C; returns what it printed.
-	static string RunUntilListening(string args, int port)
+	// Runs the server until it listens on the game port, does what is asked, then stops it with Ctrl-C; returns what it printed.
+	static string RunUntilListening(string args, int port, Action whileListening = null)
 	{
 		using (Process server = Start(args))
 		{
@@ -66,10 +66,57 @@ public class ServerStartTests
 				Assert.True(waited.Elapsed < TimeSpan.FromSeconds(90), "the server did not listen in time");
 				Thread.Sleep(200);
 			}
+			whileListening?.Invoke();
 			kill(server.Id, SIGINT);
 			Assert.True(server.WaitForExit(90000), "the server did not stop on Ctrl-C");
 			Assert.Equal(0, server.ExitCode);
 			return output.Result;
+		}
+	}
+
+	static void DeleteWorld(string world)
+	{
+		string save = Path.Combine(Output, "gamedata", "savegames", world);
+		if (Directory.Exists(save))
+		{
+			Directory.Delete(save, true);
+		}
+	}
+
+	// A LAN player's message goes through NetworkLocal's frames and NetworkWrapper to its handler, and the answer comes back.
+	[Fact]
+	public void LanPlayerHeartBeatIsAnswered()
+	{
+		string world = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
+		int port = FreePort();
+		try
+		{
+			RunUntilListening(string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1}", world, port), port, () =>
+			{
+				using (TcpClient client = new TcpClient())
+				{
+					client.Connect(IPAddress.Loopback, port);
+					client.ReceiveTimeout = 30000;
+					BinaryWriter writer = new BinaryWriter(client.GetStream());
+					BinaryReader reader = new BinaryReader(client.GetStream());
+					writer.Write(10);
+					writer.Write((ushort)General.Networking.ServerMessageType.ReceiveHeartBeat);
+					writer.Write(1234.5);
+					while (true)
+					{
+						byte[] message = reader.ReadBytes(reader.ReadInt32());
+						if (BitConverter.ToUInt16(message, 0) == (ushort)General.Networking.ClientMessageType.HeartBeat)
+						{
+							Assert.Equal(1234.5, BitConverter.ToDouble(message, 2));
+							return;
+						}
+					}
+				}
+			});
+		}
+		finally
+		{
+			DeleteWorld(world);
 		}
 	}
 
@@ -94,10 +141,7 @@ public class ServerStartTests
 		}
 		finally
 		{
-			if (Directory.Exists(save))
-			{
-				Directory.Delete(save, true);
-			}
+			DeleteWorld(world);
 		}
 	}
 }
