@@ -66,9 +66,15 @@ public class ServerStartTests
 				Assert.True(waited.Elapsed < TimeSpan.FromSeconds(90), "the server did not listen in time");
 				Thread.Sleep(200);
 			}
-			whileListening?.Invoke();
-			kill(server.Id, SIGINT);
-			Assert.True(server.WaitForExit(90000), "the server did not stop on Ctrl-C");
+			try
+			{
+				whileListening?.Invoke();
+			}
+			finally
+			{
+				kill(server.Id, SIGINT);
+				Assert.True(server.WaitForExit(90000), "the server did not stop on Ctrl-C");
+			}
 			Assert.Equal(0, server.ExitCode);
 			return output.Result;
 		}
@@ -83,9 +89,10 @@ public class ServerStartTests
 		}
 	}
 
-	// A LAN player's message goes through NetworkLocal's frames and NetworkWrapper to its handler, and the answer comes back.
+	// A LAN player's messages go through NetworkLocal's frames and NetworkWrapper to their handlers (a heartbeat, and
+	// a chat line that CommandManager hands to its command), and the answers come back.
 	[Fact]
-	public void LanPlayerHeartBeatIsAnswered()
+	public void LanPlayerMessagesAreAnswered()
 	{
 		string world = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
 		int port = FreePort();
@@ -99,18 +106,33 @@ public class ServerStartTests
 					client.ReceiveTimeout = 30000;
 					BinaryWriter writer = new BinaryWriter(client.GetStream());
 					BinaryReader reader = new BinaryReader(client.GetStream());
+					Func<General.Networking.ClientMessageType, byte[]> readUntil = type =>
+					{
+						while (true)
+						{
+							byte[] message = reader.ReadBytes(reader.ReadInt32());
+							if (BitConverter.ToUInt16(message, 0) == (ushort)type)
+							{
+								return message;
+							}
+						}
+					};
+
 					writer.Write(10);
 					writer.Write((ushort)General.Networking.ServerMessageType.ReceiveHeartBeat);
 					writer.Write(1234.5);
-					while (true)
+					Assert.Equal(1234.5, BitConverter.ToDouble(readUntil(General.Networking.ClientMessageType.HeartBeat), 2));
+
+					writer.Write(7);
+					writer.Write((ushort)General.Networking.ServerMessageType.Chat);
+					writer.Write("/tps");
+					string text;
+					do
 					{
-						byte[] message = reader.ReadBytes(reader.ReadInt32());
-						if (BitConverter.ToUInt16(message, 0) == (ushort)General.Networking.ClientMessageType.HeartBeat)
-						{
-							Assert.Equal(1234.5, BitConverter.ToDouble(message, 2));
-							return;
-						}
+						byte[] chat = readUntil(General.Networking.ClientMessageType.Chat);
+						text = System.Text.Encoding.UTF8.GetString(chat, 4, chat[3]);
 					}
+					while (!text.StartsWith("Ticks per second"));
 				}
 			});
 		}
