@@ -33,6 +33,35 @@ public class WireAndDiskFormTests
 		}
 	}
 
+	// Players are saved under their id's text and sent by its bytes.
+	[Fact]
+	public void NetworkIDsReadBackFromBytesAndText()
+	{
+		NetworkID[] ids = { NetworkID.Server, NetworkID.LocalHost, new NetworkID(new Steamworks.CSteamID(76561198000000001UL)) };
+		byte[] data;
+		using (ByteBuilder builder = ByteBuilder.Get())
+		{
+			foreach (NetworkID id in ids)
+			{
+				id.GetBytes(builder);
+			}
+			data = builder.ToArray();
+		}
+		using (ByteReader reader = ByteReader.Get(data, 0))
+		{
+			foreach (NetworkID id in ids)
+			{
+				NetworkID parsed;
+				Assert.Equal(id, new NetworkID(reader));
+				Assert.True(NetworkID.TryParse(id.ToString(), out parsed));
+				Assert.Equal(id, parsed);
+			}
+		}
+		NetworkID none;
+		Assert.False(NetworkID.TryParse("Invalid", out none));
+		Assert.False(NetworkID.TryParse("player", out none));
+	}
+
 	[Fact]
 	public void ChunkBlocksSurviveTheRegionFileForm()
 	{
