@@ -90,7 +90,7 @@ public class ServerStartTests
 	}
 
 	// A LAN player's messages go through NetworkLocal's frames and NetworkWrapper to their handlers (a heartbeat, and
-	// a chat line that CommandManager hands to its command), and the answers come back.
+	// a chat line that CommandManager hands to its command, the stockpile's requests), and the answers come back.
 	[Fact]
 	public void LanPlayerMessagesAreAnswered()
 	{
@@ -133,6 +133,29 @@ public class ServerStartTests
 						text = System.Text.Encoding.UTF8.GetString(chat, 4, chat[3]);
 					}
 					while (!text.StartsWith("Ticks per second"));
+
+					// the stockpile starts with the initial settings' 100 bread; a grab takes at most what is there
+					writer.Write(2);
+					writer.Write((ushort)General.Networking.ServerMessageType.RequestSettlersStockpile);
+					ushort bread;
+					using (Welremex.ByteReader pile = Welremex.ByteReader.Get(readUntil(General.Networking.ClientMessageType.SetStockpile), 2))
+					{
+						Assert.Equal(1u, pile.ReadVariableUInt());
+						bread = pile.ReadVariableUShort();
+						Assert.Equal(100u, pile.ReadVariableUInt());
+					}
+					writer.Write(8);
+					writer.Write((ushort)General.Networking.ServerMessageType.RemoveStockpileForMe);
+					writer.Write(bread);
+					writer.Write(150);
+					using (Welremex.ByteReader grabbed = Welremex.ByteReader.Get(readUntil(General.Networking.ClientMessageType.SetStockpileGrabbing), 2))
+					{
+						Assert.Equal(bread, grabbed.ReadVariableUShort());
+						Assert.Equal(100u, grabbed.ReadVariableUInt());
+					}
+					writer.Write(2);
+					writer.Write((ushort)General.Networking.ServerMessageType.RequestSettlersStockpile);
+					Assert.Equal(0, readUntil(General.Networking.ClientMessageType.SetStockpile)[2]);
 				}
 			});
 		}
