@@ -4,9 +4,10 @@ using System.Diagnostics;
 namespace Welremex
 {
 	/// <summary>
-	/// Time since the program started. The "ThisFrame" values hold still during a frame: ThreadManager.ExecuteMainThread
-	/// moves them on, as each program calls it every frame.
+	/// Time since the program started. The "ThisFrame" values hold still during a frame: they move on at the start of
+	/// each frame (OnUpdateStart, which each program triggers once a frame).
 	/// </summary>
+	[ModLoader.ModManager]
 	public static class Time
 	{
 		private static readonly Stopwatch watch = Stopwatch.StartNew();
@@ -53,7 +54,8 @@ namespace Welremex
 			return DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
 		}
 
-		internal static void UpdateFrame()
+		[ModLoader.ModCallback(ModLoader.EModCallbackType.OnUpdateStart, "welremex.time.updateframe")]
+		static void UpdateFrame()
 		{
 			ticksThisFrame = TicksSinceStart;
 		}

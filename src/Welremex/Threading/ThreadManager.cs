@@ -22,8 +22,7 @@ namespace Welremex.Threading
 		}
 
 		/// <summary>
-		/// Called every frame by the main thread: moves Time's frame on, then runs the delayed actions that are due and the
-		/// actions queued before this call.
+		/// Called every frame by the main thread: runs the delayed actions that are due and the actions queued before this call.
 		/// </summary>
 		public static void ExecuteMainThread()
 		{
@@ -31,7 +30,6 @@ namespace Welremex.Threading
 			{
 				throw new InvalidOperationException("ExecuteMainThread called outside the main thread");
 			}
-			Time.UpdateFrame();
 			double now = Time.SecondsSinceStartDoubleThisFrame;
 			double due;
 			Action action;
