@@ -123,6 +123,9 @@ public static class NetworkWrapper
             case General.Networking.ServerMessageType.SelectionMade:
                 ProcessSelection(data, sender);
                 break;
+            case General.Networking.ServerMessageType.PasswordClient:
+                ConnectionChecks.ReceivePassword(sender, data);
+                break;
             case General.Networking.ServerMessageType.ClientDisconnect:
                 ServerManager.Disconnect(sender);
                 break;

@@ -4,11 +4,14 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using Welremex.JSON;
 using Xunit;
 
-// Starts the server program as the README does, through UnityWrapper, on this machine only.
+// Starts the server program as the README does, through UnityWrapper, on this machine only. The server tests run one
+// after another: they share the test output's gamedata/savegames (server.json, the black- and whitelist).
+[Collection("server")]
 public class ServerStartTests
 {
 	[DllImport("libc", SetLastError = true)]
@@ -16,9 +19,9 @@ public class ServerStartTests
 
 	const int SIGINT = 2;
 
-	static string Output => Path.GetDirectoryName(typeof(UnityWrapper).Assembly.Location);
+	internal static string Output => Path.GetDirectoryName(typeof(UnityWrapper).Assembly.Location);
 
-	static int FreePort()
+	internal static int FreePort()
 	{
 		TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 		listener.Start();
@@ -27,7 +30,7 @@ public class ServerStartTests
 		return port;
 	}
 
-	static Process Start(string args)
+	internal static Process Start(string args)
 	{
 		ProcessStartInfo info = new ProcessStartInfo("dotnet", Path.Combine(Output, "colonyserver.dll") + " " + args)
 		{
@@ -37,35 +40,23 @@ public class ServerStartTests
 		return Process.Start(info);
 	}
 
-	static bool Listens(int port)
-	{
-		try
-		{
-			using (TcpClient client = new TcpClient())
-			{
-				client.Connect(IPAddress.Loopback, port);
-				return true;
-			}
-		}
-		catch (SocketException)
-		{
-			return false;
-		}
-	}
-
-	// Runs the server until it listens on the game port, does what is asked, then stops it with Ctrl-C; returns what it printed.
-	static string RunUntilListening(string args, int port, Action whileListening = null)
+	// Runs the server until it says it listens, does what is asked, then stops it with Ctrl-C; returns what it printed.
+	internal static string RunUntilListening(string args, Action whileListening = null)
 	{
 		using (Process server = Start(args))
 		{
-			System.Threading.Tasks.Task<string> output = server.StandardOutput.ReadToEndAsync();
-			Stopwatch waited = Stopwatch.StartNew();
-			while (!Listens(port))
+			StringBuilder output = new StringBuilder();
+			string line;
+			do
 			{
-				Assert.False(server.HasExited, "the server stopped before listening:\n" + (server.HasExited ? output.Result : ""));
-				Assert.True(waited.Elapsed < TimeSpan.FromSeconds(90), "the server did not listen in time");
-				Thread.Sleep(200);
+				System.Threading.Tasks.Task<string> read = server.StandardOutput.ReadLineAsync();
+				Assert.True(read.Wait(TimeSpan.FromSeconds(90)), "the server did not listen in time");
+				line = read.Result;
+				Assert.True(line != null, "the server stopped before listening:\n" + output);
+				output.AppendLine(line);
 			}
+			while (!line.Contains("Listening for LAN players"));
+			System.Threading.Tasks.Task<string> rest = server.StandardOutput.ReadToEndAsync();
 			try
 			{
 				whileListening?.Invoke();
@@ -76,11 +67,11 @@ public class ServerStartTests
 				Assert.True(server.WaitForExit(90000), "the server did not stop on Ctrl-C");
 			}
 			Assert.Equal(0, server.ExitCode);
-			return output.Result;
+			return output + rest.Result;
 		}
 	}
 
-	static void DeleteWorld(string world)
+	internal static void DeleteWorld(string world)
 	{
 		string save = Path.Combine(Output, "gamedata", "savegames", world);
 		if (Directory.Exists(save))
@@ -98,7 +89,7 @@ public class ServerStartTests
 		int port = FreePort();
 		try
 		{
-			RunUntilListening(string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1}", world, port), port, () =>
+			RunUntilListening(string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1}", world, port), () =>
 			{
 				using (TcpClient client = new TcpClient())
 				{
@@ -174,13 +165,13 @@ public class ServerStartTests
 		string args = string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1}", world, port);
 		try
 		{
-			string first = RunUntilListening(args + " +server.seed 4242", port);
+			string first = RunUntilListening(args + " +server.seed 4242");
 			Assert.Contains("Listening for LAN players on 127.0.0.1:" + port, first);
 			Assert.Contains("Saved world", first);
 			Assert.Equal(4242, JSON.Deserialize(Path.Combine(save, "settings.json")).GetAs<int>("SeedA"));
 			Assert.NotEmpty(Directory.GetFiles(Path.Combine(save, "regions"), "*.csregion"));
 
-			string second = RunUntilListening(args, port);
+			string second = RunUntilListening(args);
 			Assert.Contains("Loaded 0 crate blocks", second);
 			Assert.Equal(4242, JSON.Deserialize(Path.Combine(save, "settings.json")).GetAs<int>("SeedA"));
 		}

@@ -46,6 +46,21 @@ namespace General.Networking
 		SetStockpile = 42,
 		SetStockpileGrabbing = 43,
 		NPCUpdate = 44,
+		ConnectionRefused = 45, // a ConnectionRefusalReason (u16); the connection is closed after it (ConnectionScreenManager.OnRefused)
+		RequestPassword = 46, // the server has a password: the client answers with ServerMessageType.PasswordClient
+		Authorized = 47, // the password was right: the connection is accepted (ConnectionScreenManager.OnConnectionAccepted)
+	}
+
+	public enum ConnectionRefusalReason : ushort
+	{
+		MaxPlayerCount = 1,
+		BlackListed = 2,
+		NotOnWhiteList = 3,
+		VersionMismatchFromClient = 4,
+		Incompatible = 5,
+		VersionMismatchFromServer = 6,
+		InvalidTicket = 7,
+		InvalidPassword = 8,
 	}
 
 	public enum ServerMessageType : ushort

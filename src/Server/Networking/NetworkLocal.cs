@@ -12,10 +12,11 @@ using Welremex;
 using Welremex.Collections.Threadsafe;
 
 /// <summary>
-/// LAN: listens over TCP on ServerIP:ServerGamePort of the server settings. Each connection is a player of its own: its
-/// NetworkID is a Steam-type id holding the connection's number, 1 and up in the order they come (NetworkID carries no
-/// other number; it is never a valid Steam account id, and saves as players/NUMBER.json). Each message goes as a frame:
-/// its length (int), then its bytes.
+/// LAN: listens over TCP on ServerIP:ServerGamePort of the server settings. A connection from this machine is the player
+/// NetworkID.LocalHost (saved as players/Player.json), unless LocalHost is connected already. Every other connection is a
+/// player of its own: its NetworkID is a Steam-type id holding the connection's number, 1 and up in the order they come
+/// (NetworkID carries no other number; it is never a valid Steam account id, and saves as players/NUMBER.json). Each
+/// message goes as a frame: its length (int), then its bytes.
 /// </summary>
 public class NetworkLocal : INetwork, IDisposable
 {
@@ -111,7 +112,13 @@ public class NetworkLocal : INetwork, IDisposable
 			while (true)
 			{
 				TcpClient client = listener.AcceptTcpClient();
-				NetworkID id = new NetworkID(new CSteamID((ulong)Interlocked.Increment(ref connectionCount)));
+				IPAddress remote = ((IPEndPoint)client.Client.RemoteEndPoint).Address;
+				bool fromThisMachine = IPAddress.IsLoopback(remote) || remote.Equals(((IPEndPoint)client.Client.LocalEndPoint).Address);
+				NetworkID id;
+				lock (connections)
+				{
+					id = fromThisMachine && !connections.ContainsKey(NetworkID.LocalHost) ? NetworkID.LocalHost : new NetworkID(new CSteamID((ulong)Interlocked.Increment(ref connectionCount)));
+				}
 				Log.Write("LAN connection {0} from {1}", id, client.Client.RemoteEndPoint);
 				queueIn.Enqueue(new Message(new byte[0], id, NetworkMessageReliability.Reliable));
 				AddConnection(client, id);
@@ -152,14 +159,18 @@ public class NetworkLocal : INetwork, IDisposable
 		{
 			// closed by either side
 		}
-		TcpClient removed;
-		if (TryRemove(id, out removed))
+		TcpClient current;
+		lock (connections)
 		{
-			client.Close();
-			using (ByteBuilder builder = ByteBuilder.Get())
+			// it keeps its id until the server takes the player off (Disconnect), so that no new connection takes it before
+			if (connections.TryGetValue(id, out current) && current == client)
 			{
-				builder.Write(ServerMessageType.ClientDisconnect);
-				queueIn.Enqueue(new Message(builder.ToArray(), id, NetworkMessageReliability.Reliable));
+				client.Close();
+				using (ByteBuilder builder = ByteBuilder.Get())
+				{
+					builder.Write(ServerMessageType.ClientDisconnect);
+					queueIn.Enqueue(new Message(builder.ToArray(), id, NetworkMessageReliability.Reliable));
+				}
 			}
 		}
 	}

@@ -9,7 +9,8 @@ namespace Server.Networking
 	/// <summary>
 	/// Runs one INetwork: its own thread hands the queued messages out to the network in order, and the main thread
 	/// takes the received ones. A network announces a new connection with an empty message (every real message starts
-	/// with its type) and a lost one with a ClientDisconnect message from it.
+	/// with its type) and a lost one with a ClientDisconnect message from it, keeping its id until Disconnect. ConnectionChecks takes a new connection in
+	/// or refuses it; until it is taken, its messages do not go on.
 	/// </summary>
 	public class NetworkManager<T> : INetworkManager where T : INetwork, new()
 	{
@@ -46,13 +47,13 @@ namespace Server.Networking
 		{
 			while (queueIn.TryDequeue(out message))
 			{
-				if (message.Packet.Length > 0)
+				if (message.Packet.Length == 0)
+				{
+					ConnectionChecks.OnNewConnection(message.EndPoint);
+				}
+				else if (Players.GetPlayer(message.EndPoint).IsConnected || ConnectionChecks.TakesMessage(message.EndPoint, (ServerMessageType)BitConverter.ToUInt16(message.Packet, 0)))
 				{
 					return true;
-				}
-				if (!Players.GetPlayer(message.EndPoint).IsConnected)
-				{
-					Players.Connect(message.EndPoint);
 				}
 			}
 			return false;

@@ -133,7 +133,7 @@ public static class World
 
 	/// <summary>
 	/// The client is ready for the world (ServerMessageType.RequestWorld, with its draw distance): keeps the
-	/// draw distance, within the server's maximum, and tells the client where its player is.
+	/// draw distance, within the server's maximum, and tells the client where its player is and its health.
 	/// </summary>
 	public static void SendData(Players.Player player, ByteReader data)
 	{
@@ -144,6 +144,7 @@ public static class World
 			builder.Write(player.Position);
 			NetworkWrapper.Send(builder.ToArray(), player, NetworkMessageReliability.ReliableWithBuffering);
 		}
+		player.SendHealthPacket();
 	}
 
 	[ModLoader.ModCallback(ModLoader.EModCallbackType.AfterWorldLoad, "welremex.server.world.loadspawn")]
