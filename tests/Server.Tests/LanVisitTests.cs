@@ -26,7 +26,7 @@ public class LanVisitTests
 			Directory.CreateDirectory(SaveGames);
 			File.WriteAllText(Path.Combine(SaveGames, "blacklist.txt"), "1\n");
 			string args = string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1} +server.password secret +server.maxplayers 1", world, port);
-			ServerStartTests.RunUntilListening(args, () =>
+			ServerStartTests.RunUntilListening(args, server =>
 			{
 				using (LanClient wrong = new LanClient(port))
 				{
@@ -82,7 +82,7 @@ public class LanVisitTests
 		ushort dropped = 0;
 		try
 		{
-			ServerStartTests.RunUntilListening(args, () =>
+			ServerStartTests.RunUntilListening(args, server =>
 			{
 				using (LanClient host = new LanClient(port))
 				using (LanClient other = new LanClient(port))
@@ -137,7 +137,7 @@ public class LanVisitTests
 			});
 			Assert.True(File.Exists(Path.Combine(SaveGames, world, "players", "Player.json")));
 
-			ServerStartTests.RunUntilListening(args, () =>
+			ServerStartTests.RunUntilListening(args, server =>
 			{
 				using (LanClient host = new LanClient(port))
 				{

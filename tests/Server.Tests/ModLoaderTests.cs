@@ -1,6 +1,7 @@
 using Server.FileTable;
 using Xunit;
 
+[Collection("server")] // it starts ModLoader in this process, as the server window test does
 public class ModLoaderTests
 {
 	// ItemTypesServer's texture mapping patches are applied by one AfterSelectedWorld callback, which names the

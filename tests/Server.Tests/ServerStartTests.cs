@@ -35,13 +35,14 @@ public class ServerStartTests
 		ProcessStartInfo info = new ProcessStartInfo("dotnet", Path.Combine(Output, "colonyserver.dll") + " " + args)
 		{
 			RedirectStandardOutput = true,
+			RedirectStandardInput = true,
 			WorkingDirectory = Output,
 		};
 		return Process.Start(info);
 	}
 
 	// Runs the server until it says it listens, does what is asked, then stops it with Ctrl-C; returns what it printed.
-	internal static string RunUntilListening(string args, Action whileListening = null)
+	internal static string RunUntilListening(string args, Action<Process> whileListening = null)
 	{
 		using (Process server = Start(args))
 		{
@@ -59,7 +60,7 @@ public class ServerStartTests
 			System.Threading.Tasks.Task<string> rest = server.StandardOutput.ReadToEndAsync();
 			try
 			{
-				whileListening?.Invoke();
+				whileListening?.Invoke(server);
 			}
 			finally
 			{
@@ -89,7 +90,7 @@ public class ServerStartTests
 		int port = FreePort();
 		try
 		{
-			RunUntilListening(string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1}", world, port), () =>
+			RunUntilListening(string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1}", world, port), server =>
 			{
 				using (TcpClient client = new TcpClient())
 				{
