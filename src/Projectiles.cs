@@ -6,6 +6,7 @@ using General.Networking;
 using NPC;
 using static ModLoader;
 using Vector3Int = Welremex.Vector3Int;
+using Time = UnityEngine.Time;
 
 [ModManager]
 public class Projectile : MonoBehaviour

@@ -10,6 +10,7 @@ using UnityEngine;
 
 namespace Welremex.UI.Localization
 {
+	using JSON = Welremex.JSON.JSON;
 	/// <summary>
 	/// Loads and holds the translation tables used by the UI.
 	/// Missing values fall back to the secondary and third locales.

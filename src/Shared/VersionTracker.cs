@@ -71,6 +71,14 @@ public static class VersionTracker
 			return IsNewerThan(other.major, other.minor, other.build) || (IsSubVersionOf(other) && sub > other.sub);
 		}
 
+		/// <summary>
+		/// Orders versions from old to new (the server list sorts by it).
+		/// </summary>
+		public int CompareTo(Version other)
+		{
+			return IsNewerThan(other) ? 1 : other.IsNewerThan(this) ? -1 : 0;
+		}
+
 		public override string ToString()
 		{
 			return sub < 0 ? string.Format("{0}.{1}.{2}", major, minor, build) : string.Format("{0}.{1}.{2}.{3}", major, minor, build, sub);

@@ -1,4 +1,6 @@
-// Stand-in for Unity's script attributes (UnityEngine.SerializeField, RequireComponent): markers the engine reads.
+// Stand-in for Unity's script attributes (UnityEngine.SerializeField, RequireComponent, ExecuteInEditMode,
+// UnityEngine.Scripting.Preserve, UnityEngine.Serialization.FormerlySerializedAs): markers the engine reads; here there
+// is no editor, no code stripping and no saved scene, so they change nothing.
 using System;
 
 namespace UnityEngine
@@ -13,6 +15,33 @@ namespace UnityEngine
 	public class RequireComponent : Attribute
 	{
 		public RequireComponent(Type type)
+		{
+		}
+	}
+
+	/// <summary>Runs the script in the editor too (there is no editor here).</summary>
+	[AttributeUsage(AttributeTargets.Class)]
+	public sealed class ExecuteInEditMode : Attribute
+	{
+	}
+}
+
+namespace UnityEngine.Scripting
+{
+	/// <summary>Keeps a member from being stripped from the build.</summary>
+	[AttributeUsage(AttributeTargets.All)]
+	public class PreserveAttribute : Attribute
+	{
+	}
+}
+
+namespace UnityEngine.Serialization
+{
+	/// <summary>The name a serialized field had before.</summary>
+	[AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
+	public class FormerlySerializedAsAttribute : Attribute
+	{
+		public FormerlySerializedAsAttribute(string oldName)
 		{
 		}
 	}

@@ -13,6 +13,12 @@ namespace UnityEngine
 			this.a = a;
 		}
 
+		/// <summary>An opaque color.</summary>
+		public Color(float r, float g, float b) : this(r, g, b, 1f)
+		{
+		}
+
+		public static Color black { get { return new Color(0f, 0f, 0f, 1f); } }
 		public static Color white { get { return new Color(1f, 1f, 1f, 1f); } }
 		public static Color red { get { return new Color(1f, 0f, 0f, 1f); } }
 		public static Color green { get { return new Color(0f, 1f, 0f, 1f); } }
@@ -22,6 +28,22 @@ namespace UnityEngine
 		public Color linear
 		{
 			get { return new Color(ToLinear(r), ToLinear(g), ToLinear(b), a); }
+		}
+
+		/// <summary>The color with its linear channels converted to gamma (sRGB) space; alpha stays.</summary>
+		public Color gamma
+		{
+			get { return new Color(ToGamma(r), ToGamma(g), ToGamma(b), a); }
+		}
+
+		public static Color operator *(Color c, float f)
+		{
+			return new Color(c.r * f, c.g * f, c.b * f, c.a * f);
+		}
+
+		static float ToGamma(float c)
+		{
+			return c <= 0.0031308f ? c * 12.92f : 1.055f * (float)System.Math.Pow(c, 1.0 / 2.4) - 0.055f;
 		}
 
 		static float ToLinear(float c)

@@ -3,6 +3,9 @@ namespace UnityEngine
 {
 	public class Component : Object
 	{
+		/// <summary>Whether it got Awake (its object was active in the hierarchy once since it was added).</summary>
+		internal bool awoken;
+
 		public GameObject gameObject { get; internal set; }
 
 		/// <summary>A component goes by its object's name.</summary>
@@ -22,9 +25,19 @@ namespace UnityEngine
 			return gameObject.GetComponent<T>();
 		}
 
+		public T GetComponentInChildren<T>() where T : class
+		{
+			return gameObject.GetComponentInChildren<T>(false);
+		}
+
 		public T GetComponentInChildren<T>(bool includeInactive) where T : class
 		{
 			return gameObject.GetComponentInChildren<T>(includeInactive);
+		}
+
+		public T[] GetComponentsInChildren<T>(bool includeInactive) where T : class
+		{
+			return gameObject.GetComponentsInChildren<T>(includeInactive);
 		}
 
 		/// <summary>The copy Instantiate gives a clone: the same field values.</summary>

@@ -8,6 +8,11 @@ namespace UnityEngine
 			System.Console.WriteLine(message);
 		}
 
+		public static void LogWarning(object message)
+		{
+			System.Console.WriteLine(message);
+		}
+
 		public static void LogFormat(string format, params object[] args)
 		{
 			System.Console.WriteLine(format, args);

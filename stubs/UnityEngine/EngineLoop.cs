@@ -37,9 +37,13 @@ namespace UnityEngine
 			Close();
 		}
 
-		/// <summary>One frame: Start on each script not started yet, then FixedUpdate, Update and LateUpdate.</summary>
+		/// <summary>
+		/// One frame: the frame clock moves on (Time), Start on each script not started yet, then FixedUpdate, Update,
+		/// the coroutines and LateUpdate; at its end the keys pressed are no longer "down" (Input).
+		/// </summary>
 		public static void RunFrame()
 		{
+			Time.BeginFrame();
 			foreach (MonoBehaviour script in GameObject.LiveScripts())
 			{
 				if (!script.started && script.Runs)
@@ -50,7 +54,12 @@ namespace UnityEngine
 			}
 			Send("FixedUpdate");
 			Send("Update");
+			foreach (MonoBehaviour script in GameObject.LiveScripts())
+			{
+				script.StepCoroutines();
+			}
 			Send("LateUpdate");
+			Input.EndFrame();
 		}
 
 		/// <summary>

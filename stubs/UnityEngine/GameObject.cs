@@ -1,7 +1,11 @@
 // Stand-in for UnityEngine.GameObject (the Unity engine is not available here): a named object holding components,
-// placed in the tree of transforms; active unless set otherwise.
+// placed in the tree of transforms; active unless set otherwise. It belongs to the scene active when it was made (or
+// to its parent's); an asset (a prefab from Resources) belongs to no scene and is not live until instantiated.
+// As in the engine, a script wakes (Awake) once its object is active in the hierarchy, OnEnable and OnDisable follow
+// SetActive down the tree and the script's enabled flag, and OnDestroy comes only to scripts that woke.
 using System;
 using System.Collections.Generic;
+using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
@@ -16,18 +20,50 @@ namespace UnityEngine
 		{
 		}
 
-		public GameObject(string name)
+		public GameObject(string name) : this(name, false)
+		{
+		}
+
+		/// <summary>A new object holding the given components.</summary>
+		public GameObject(string name, params Type[] components) : this(name)
+		{
+			foreach (Type type in components)
+			{
+				AddComponent(type);
+			}
+		}
+
+		/// <summary>A live object in the active scene, or an asset, which is in no scene and not live.</summary>
+		internal GameObject(string name, bool asset)
 		{
 			this.name = name;
 			transform = new Transform();
 			Attach(transform);
-			lock (all)
+			if (!asset)
 			{
-				all.Add(this);
+				scene = SceneManager.GetActiveScene();
+				lock (all)
+				{
+					all.Add(this);
+				}
 			}
 		}
 
 		public Transform transform { get; private set; }
+
+		public Scene scene { get; internal set; }
+
+		public int layer;
+
+		/// <summary>An object with the components of the primitive (its mesh is blank: the engine's models are not here).</summary>
+		public static GameObject CreatePrimitive(PrimitiveType type)
+		{
+			GameObject go = new GameObject(type.ToString());
+			go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
+			go.AddComponent<MeshRenderer>();
+			go.AddComponent<BoxCollider>();
+			return go;
+		}
 
 		public bool activeSelf
 		{
@@ -39,12 +75,77 @@ namespace UnityEngine
 			get { return active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); }
 		}
 
+		/// <summary>
+		/// Activates or deactivates it; when that changes whether it is active in the hierarchy, its scripts and those of
+		/// its active children wake (Awake, the first time) and get OnEnable, or get OnDisable.
+		/// </summary>
 		public void SetActive(bool value)
 		{
-			if (active != value)
+			if (active == value)
 			{
-				active = value;
-				Broadcast(value ? "OnEnable" : "OnDisable");
+				return;
+			}
+			bool before = activeInHierarchy;
+			active = value;
+			if (before != activeInHierarchy)
+			{
+				Propagate(value);
+			}
+		}
+
+		void Propagate(bool enable)
+		{
+			foreach (Component component in components.ToArray())
+			{
+				if (enable)
+				{
+					Wake(component);
+				}
+				else
+				{
+					Sleep(component);
+				}
+			}
+			foreach (Transform child in ChildrenSnapshot())
+			{
+				if (child.gameObject.active)
+				{
+					child.gameObject.Propagate(enable);
+				}
+			}
+		}
+
+		Transform[] ChildrenSnapshot()
+		{
+			Transform[] children = new Transform[transform.childCount];
+			for (int i = 0; i < children.Length; i++)
+			{
+				children[i] = transform.GetChild(i);
+			}
+			return children;
+		}
+
+		/// <summary>Awake the first time, then OnEnable when it is an enabled script (an object active in the hierarchy).</summary>
+		static void Wake(Component component)
+		{
+			if (!component.awoken)
+			{
+				component.awoken = true;
+				component.OnEngineEvent("Awake");
+			}
+			Behaviour behaviour = component as Behaviour;
+			if (behaviour == null || behaviour.enabled)
+			{
+				component.OnEngineEvent("OnEnable");
+			}
+		}
+
+		static void Sleep(Component component)
+		{
+			Behaviour behaviour = component as Behaviour;
+			if (component.awoken && (behaviour == null || behaviour.enabled))
+			{
+				component.OnEngineEvent("OnDisable");
 			}
 		}
 
@@ -63,21 +164,29 @@ namespace UnityEngine
 
 		/// <summary>
 		/// Adds a component; a script's null serialized fields of Unity object types first get blank objects (as the
-		/// scene would have given them), then it wakes (Awake, and OnEnable when active).
+		/// scene would have given them), then it wakes (Awake, and OnEnable) if the object is active in the hierarchy.
 		/// </summary>
 		internal Component AddComponent(Type type)
+		{
+			return AddComponent(type, true);
+		}
+
+		/// <summary>
+		/// Adds a component; without wake it waits for WakeTree, and without fill its blank fields wait for FillBlankFields
+		/// (a scene being loaded makes all its objects, then fills them, then wakes them).
+		/// </summary>
+		internal Component AddComponent(Type type, bool wake, bool fill = true)
 		{
 			Component component = (Component)Activator.CreateInstance(type);
 			Attach(component);
 			MonoBehaviour script = component as MonoBehaviour;
-			if (script != null)
+			if (script != null && fill)
 			{
 				script.FillBlankFields();
 			}
-			component.OnEngineEvent("Awake");
-			if (activeInHierarchy)
+			if (wake && activeInHierarchy)
 			{
-				component.OnEngineEvent("OnEnable");
+				Wake(component);
 			}
 			return component;
 		}
@@ -112,6 +221,34 @@ namespace UnityEngine
 				found = transform.GetChild(i).gameObject.GetComponentInChildren<T>(includeInactive);
 			}
 			return found;
+		}
+
+		/// <summary>Its components of type T and those of its children, depth first.</summary>
+		public T[] GetComponentsInChildren<T>(bool includeInactive) where T : class
+		{
+			List<T> found = new List<T>();
+			CollectInChildren(found, includeInactive);
+			return found.ToArray();
+		}
+
+		void CollectInChildren<T>(List<T> found, bool includeInactive) where T : class
+		{
+			if (!includeInactive && !activeInHierarchy)
+			{
+				return;
+			}
+			foreach (Component component in components)
+			{
+				T one = component as T;
+				if (one != null)
+				{
+					found.Add(one);
+				}
+			}
+			for (int i = 0; i < transform.childCount; i++)
+			{
+				transform.GetChild(i).gameObject.CollectInChildren(found, includeInactive);
+			}
 		}
 
 		/// <summary>The live objects, in the order they were made.</summary>
@@ -151,42 +288,75 @@ namespace UnityEngine
 		{
 			if (activeInHierarchy)
 			{
-				component.OnEngineEvent("OnDisable");
+				Sleep(component);
 			}
-			component.OnEngineEvent("OnDestroy");
+			if (component.awoken)
+			{
+				component.OnEngineEvent("OnDestroy");
+			}
 			components.Remove(component);
 		}
 
-		void Broadcast(string method)
-		{
-			foreach (Component component in components.ToArray())
-			{
-				component.OnEngineEvent(method);
-			}
-		}
-
-		internal GameObject Clone()
+		/// <summary>
+		/// A copy of it and its children, not woken yet: the same names (the copy's root gets " (Clone)"), places, layers
+		/// and component values. map gets each original object and component with its copy.
+		/// </summary>
+		internal GameObject CloneTree(Dictionary<Object, Object> map)
 		{
 			GameObject clone = new GameObject(name);
+			map[this] = clone;
+			map[transform] = clone.transform;
 			clone.active = active;
+			clone.layer = layer;
+			clone.transform.CopyPlace(transform);
 			foreach (Component component in components)
 			{
 				if (!(component is Transform))
 				{
 					Component copy = component.CloneComponent();
+					copy.awoken = false;
 					clone.Attach(copy);
-					copy.OnEngineEvent("Awake");
-					if (clone.active)
-					{
-						copy.OnEngineEvent("OnEnable");
-					}
+					map[component] = copy;
 				}
 			}
 			for (int i = 0; i < transform.childCount; i++)
 			{
-				transform.GetChild(i).gameObject.Clone().transform.SetParent(clone.transform);
+				transform.GetChild(i).gameObject.CloneTree(map).transform.SetParent(clone.transform, false);
 			}
 			return clone;
+		}
+
+		/// <summary>After CloneTree: the copies' references into the original tree point at the copies, as in the engine.</summary>
+		internal static void Remap(Dictionary<Object, Object> map)
+		{
+			foreach (Object copy in map.Values)
+			{
+				MonoBehaviour script = copy as MonoBehaviour;
+				if (script != null)
+				{
+					script.RemapFields(map);
+				}
+			}
+		}
+
+		/// <summary>Wakes a new tree: each script not woken yet of an object active in the hierarchy gets Awake and OnEnable.</summary>
+		internal void WakeTree()
+		{
+			if (!activeInHierarchy)
+			{
+				return;
+			}
+			foreach (Component component in components.ToArray())
+			{
+				if (!component.awoken)
+				{
+					Wake(component);
+				}
+			}
+			foreach (Transform child in ChildrenSnapshot())
+			{
+				child.gameObject.WakeTree();
+			}
 		}
 
 		internal void DestroyAll()
@@ -195,16 +365,29 @@ namespace UnityEngine
 			{
 				Destroy(transform.GetChild(i).gameObject);
 			}
-			if (activeInHierarchy)
+			bool wasActive = activeInHierarchy;
+			foreach (Component component in components.ToArray())
 			{
-				Broadcast("OnDisable");
+				if (wasActive)
+				{
+					Sleep(component);
+				}
+				if (component.awoken)
+				{
+					component.OnEngineEvent("OnDestroy");
+				}
+				component.destroyed = true;
 			}
-			Broadcast("OnDestroy");
 			transform.SetParent(null);
 			lock (all)
 			{
 				all.Remove(this);
 			}
 		}
+	}
+
+	public enum PrimitiveType
+	{
+		Cube = 3
 	}
 }

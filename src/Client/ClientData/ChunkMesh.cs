@@ -272,7 +272,7 @@ public class ChunkMesh
 			neighbour.LockRead ();
 
 			try {
-				if (neighbour.chunkType >= Chunk.ChunkType.MeshOnCPU) {
+				if (neighbour.chunkType >= ChunkType.MeshOnCPU) {
 					neighbour.FillMeshBufferSide (index, buffer);
 					return true;
 				}

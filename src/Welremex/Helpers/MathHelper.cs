@@ -11,5 +11,13 @@ namespace Welremex.Helpers
 		{
 			return new Vector3(Math.Abs(vector.x), Math.Abs(vector.y), Math.Abs(vector.z));
 		}
+
+		/// <summary>
+		/// The largest of the parts, made positive.
+		/// </summary>
+		public static float MaxMagnitudeAbs(Vector3 vector)
+		{
+			return Math.Max(Math.Abs(vector.x), Math.Max(Math.Abs(vector.y), Math.Abs(vector.z)));
+		}
 	}
 }

@@ -1,15 +1,26 @@
 // Stand-in for UnityEngine.UI (the Unity UI plug-in is not available here): widgets hold their values; nothing is drawn.
+// Setting a value changes it as Unity's widgets do (a slider clamps it, a dropdown keeps it within its options) and,
+// when it changed, fires the widget's onValueChanged with the new value; a button's onClick fires on a left click
+// (OnPointerClick, as the event system sends it). A widget's events start without listeners: scenes are not written,
+// so what a scene wires to them is called by the tests.
+using System.Collections.Generic;
+using UnityEngine.EventSystems;
 using UnityEngine.Events;
 
 namespace UnityEngine.UI
 {
-	public class Graphic : MonoBehaviour
+	public class Graphic : UIBehaviour
 	{
 		public Color color = Color.white;
 		public bool raycastTarget = true;
+		public Material material;
 	}
 
-	public class Text : Graphic
+	public class MaskableGraphic : Graphic
+	{
+	}
+
+	public class Text : MaskableGraphic
 	{
 		public string text;
 		public Font font;
@@ -18,17 +29,23 @@ namespace UnityEngine.UI
 		public HorizontalWrapMode horizontalOverflow;
 	}
 
-	public class RawImage : Graphic
+	public class RawImage : MaskableGraphic
 	{
 		public Texture texture;
 	}
 
-	public class InputField : MonoBehaviour
+	public class Image : MaskableGraphic
 	{
-		public string text = "";
+		public Sprite sprite;
 	}
 
-	public class Button : MonoBehaviour
+	/// <summary>A widget the user can work (unless not interactable).</summary>
+	public class Selectable : UIBehaviour
+	{
+		public bool interactable = true;
+	}
+
+	public class Button : Selectable, IPointerClickHandler
 	{
 		public class ButtonClickedEvent : UnityEvent
 		{
@@ -36,18 +53,221 @@ namespace UnityEngine.UI
 
 		public ButtonClickedEvent onClick = new ButtonClickedEvent();
 
-		/// <summary>A clone starts without the listeners added at run time, as in the engine.</summary>
-		internal override Component CloneComponent()
+		/// <summary>A left click fires onClick when the button is active, enabled and interactable.</summary>
+		public void OnPointerClick(PointerEventData eventData)
 		{
-			Button copy = (Button)base.CloneComponent();
-			copy.onClick = new ButtonClickedEvent();
-			return copy;
+			if (eventData.button == PointerEventData.InputButton.Left && isActiveAndEnabled && interactable)
+			{
+				onClick.Invoke();
+			}
+		}
+	}
+
+	public class Toggle : Selectable
+	{
+		public class ToggleEvent : UnityEvent<bool>
+		{
+		}
+
+		public ToggleEvent onValueChanged = new ToggleEvent();
+
+		bool on = true;
+
+		public bool isOn
+		{
+			get { return on; }
+			set
+			{
+				if (on == value)
+				{
+					return;
+				}
+				on = value;
+				onValueChanged.Invoke(on);
+			}
+		}
+	}
+
+	public class Slider : Selectable
+	{
+		public class SliderEvent : UnityEvent<float>
+		{
+		}
+
+		public SliderEvent onValueChanged = new SliderEvent();
+
+		float current;
+		float max = 1f;
+
+		public float maxValue
+		{
+			get { return max; }
+			set
+			{
+				max = value;
+				this.value = current;
+			}
+		}
+
+		/// <summary>The value, clamped to 0..maxValue.</summary>
+		public float value
+		{
+			get { return current; }
+			set
+			{
+				float v = Mathf.Clamp(value, 0f, max);
+				if (current == v)
+				{
+					return;
+				}
+				current = v;
+				onValueChanged.Invoke(v);
+			}
+		}
+	}
+
+	public class Scrollbar : Selectable
+	{
+		public class ScrollEvent : UnityEvent<float>
+		{
+		}
+
+		public ScrollEvent onValueChanged = new ScrollEvent();
+
+		float current;
+
+		/// <summary>The scroll position, clamped to 0..1.</summary>
+		public float value
+		{
+			get { return current; }
+			set
+			{
+				float v = Mathf.Clamp01(value);
+				if (current == v)
+				{
+					return;
+				}
+				current = v;
+				onValueChanged.Invoke(v);
+			}
+		}
+	}
+
+	public class Dropdown : Selectable
+	{
+		public class OptionData
+		{
+			public OptionData(string text)
+			{
+				this.text = text;
+			}
+
+			public string text;
+		}
+
+		public class DropdownEvent : UnityEvent<int>
+		{
+		}
+
+		public DropdownEvent onValueChanged = new DropdownEvent();
+
+		List<OptionData> optionList = new List<OptionData>();
+		int current;
+
+		public List<OptionData> options
+		{
+			get { return optionList; }
+			set { optionList = value; }
+		}
+
+		public void ClearOptions()
+		{
+			optionList.Clear();
+			current = 0;
+		}
+
+		/// <summary>Adds an option for each text.</summary>
+		public void AddOptions(List<string> texts)
+		{
+			foreach (string text in texts)
+			{
+				optionList.Add(new OptionData(text));
+			}
+		}
+
+		/// <summary>The chosen option's index, kept within the options; with no options it does not change.</summary>
+		public int value
+		{
+			get { return current; }
+			set
+			{
+				if (value == current || optionList.Count == 0)
+				{
+					return;
+				}
+				current = Mathf.Clamp(value, 0, optionList.Count - 1);
+				onValueChanged.Invoke(current);
+			}
+		}
+	}
+
+	public class InputField : Selectable
+	{
+		public class OnChangeEvent : UnityEvent<string>
+		{
+		}
+
+		public class SubmitEvent : UnityEvent<string>
+		{
+		}
+
+		public OnChangeEvent onValueChanged = new OnChangeEvent();
+		public SubmitEvent onEndEdit = new SubmitEvent();
+
+		string current = "";
+
+		/// <summary>Whether it has the keyboard focus (the user is typing in it).</summary>
+		public bool isFocused { get; private set; }
+
+		public void ActivateInputField()
+		{
+			isFocused = true;
+		}
+
+		/// <summary>Ends the editing: onEndEdit fires with the text, as when the user leaves the field.</summary>
+		public void DeactivateInputField()
+		{
+			if (isFocused)
+			{
+				isFocused = false;
+				onEndEdit.Invoke(current);
+			}
+		}
+
+		public string text
+		{
+			get { return current; }
+			set
+			{
+				string v = value ?? "";
+				if (current == v)
+				{
+					return;
+				}
+				current = v;
+				onValueChanged.Invoke(v);
+			}
 		}
 	}
 }
 
 namespace UnityEngine
 {
+	/// <summary>The canvas a UI is drawn on; nothing is drawn.</summary>
+	public class Canvas : Behaviour
+	{
+	}
+
 	public enum VerticalWrapMode
 	{
 		Truncate,

@@ -9,9 +9,7 @@ using UnityEngine;
 using Welremex;
 using General;
 using ColonySurvival.Client;
-using ColonySurvival.Client.NPCs;
-using ColonySurvival.Client.Audio;
-using ColonySurvival.Client.Inputs;
+using Client.NPCs;
 using Welremex.UI.SettingsMenu;
 using ColonySurvival.Client.Scenes;
 using Welremex.Helpers;
@@ -41,7 +39,7 @@ public class GameManager : MonoBehaviour
 	public Material BannerRenderingMaterial;
 	public Material AreaHighlightMaterial;
 
-	public ColonySurvival.Client.Science.ScienceManager ScienceManager;
+	public Client.Science.ScienceManager ScienceManager;
 	public Material UIDefault;
 	public Material UIGrayScale;
 
@@ -292,9 +290,9 @@ public class GameManager : MonoBehaviour
 		SceneManagerWrapper.LoadMainMenu();
 	}
 
-	public static void StartNetworking(ColonySurvival.Client.Scenes.ConnectionScreen.EConnectionType type)
+	public static void StartNetworking(Scenes.ConnectionScreen.EConnectionType type)
 	{
-		ColonySurvival.Client.Scenes.ConnectionScreen.ConnectionScreenManager.SetConnection(type);
+		Scenes.ConnectionScreen.ConnectionScreenManager.SetConnection(type);
 		SceneManagerWrapper.ClearScenes();
 		SceneManagerWrapper.LoadConnectingScreen();
 	}
@@ -432,7 +430,7 @@ public class GameManager : MonoBehaviour
 	{
 		ItemTypesClient.Clear();
 
-		ColonySurvival.Client.CustomLightRenderer.Clear();
+		CustomLightRenderer.Clear();
 		NPCType.Reset();
 		GameAction.Reset();
 		NetworkBody.Clear();

@@ -1,13 +1,13 @@
 using ColonySurvival.Client.Scenes;
 using ColonySurvival.Client.Scenes.Ingame.FirstPerson;
 using ColonySurvival.Client.UI.Ingame;
-using General.Scenes;
 using Welremex;
 using Welremex.JSON;
 using Welremex.UI.SettingsMenu;
 using UnityEngine;
 using UnityEngine.PostProcessing;
 using Logger = Welremex.Log;
+using Time = UnityEngine.Time;
 
 public class PlayerController : MonoBehaviour
 {

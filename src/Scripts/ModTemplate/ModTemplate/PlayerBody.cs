@@ -337,7 +337,7 @@ public class PlayerBody : UnityEngine.MonoBehaviour
 		if (physicsEnabled)
 		{
 			Chunk currentChunk = Data.World.GetChunk(new Welremex.Vector3Int(position).ToChunk());
-			if (currentChunk != null && currentChunk.chunkType >= Chunk.ChunkType.Physics) //physics is attached to a chunk when there is a 3x3x3 area around said body. If there isn't, then don't update it.
+			if (currentChunk != null && currentChunk.chunkType >= ChunkType.Physics) //physics is attached to a chunk when there is a 3x3x3 area around said body. If there isn't, then don't update it.
 			{
 				AddGravity();
 				AddDrag();

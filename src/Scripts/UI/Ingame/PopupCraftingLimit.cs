@@ -4,6 +4,7 @@ using Welremex;
 using UnityEngine;
 using UnityEngine.UI;
 using Welremex.Networking;
+using Welremex.UI.Localization;
 
 namespace ColonySurvival.Client.UI.Ingame
 {
@@ -185,7 +186,7 @@ namespace ColonySurvival.Client.UI.Ingame
                 {
                     bytes.Write(General.Networking.ServerMessageType.TryGetLimits);
                     bytes.Write(DesiredType);
-                    ClientWrapper.Send(bytes.ToArray(), Welremex.NetworkMessageReliability.ReliableWithBuffering);
+                    ClientWrapper.Send(bytes.ToArray(), NetworkMessageReliability.ReliableWithBuffering);
                 }
                 State = EState.WaitingForServer;
             }

@@ -121,7 +121,7 @@ namespace ColonySurvival.Client.UI.Ingame
                 bytes.Write(limit.name);
                 bytes.Write(limit.limit);
                 bytes.Write(limit.priority);
-                ClientWrapper.Send(bytes.ToArray(), Welremex.NetworkMessageReliability.ReliableWithBuffering);
+                ClientWrapper.Send(bytes.ToArray(), NetworkMessageReliability.ReliableWithBuffering);
             }
         }
 

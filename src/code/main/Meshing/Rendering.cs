@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using BlockTypes;
-using Chunks;
 using Client.FileTable;
 using static ModLoader;
 using Welremex;

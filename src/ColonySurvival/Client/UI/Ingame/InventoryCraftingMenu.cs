@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using ColonySurvival.Client.UI.Popups;
+using ColonySurvival.Client.UI.Ingame;
 using Welremex;
 using Welremex.UI;
 using Welremex.UI.Localization;

@@ -17,7 +17,7 @@ namespace ColonySurvival.Client.UI.Ingame
         Crafting.GetRequirementsString(recipe.Requirements, (item) => Inventory.Contains(item.Type) >= item.Amount), Locale.GetTypeUse(recipe.Output.Type));
     }
 
-    public static void Set(ColonySurvival.Client.UI.Popups.PopupCraftingLimit.Limit limit)
+    public static void Set(ColonySurvival.Client.UI.Ingame.PopupCraftingLimit.Limit limit)
     {
       Set(limit.GetResultsText(), Crafting.GetRequirementsString(limit.Requirements, (item) => Stockpile.GetAmount(item.Type) >= item.Amount), limit.GetUsageText());
     }
@@ -31,7 +31,7 @@ namespace ColonySurvival.Client.UI.Ingame
       Set(Locale.GetTypeTranslation(type), Locale.GetTypeUse(type), food);
     }
 
-    public static void Set(string a, string b, string c)
+    public static void Set(string a, string b, string c = null)
     {
       if (Instance == null)
       {

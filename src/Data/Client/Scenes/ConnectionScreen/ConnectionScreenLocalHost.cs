@@ -1,9 +1,7 @@
 using General.Networking;
 using General.NetworkMessageHandlers;
-using General.Scenes;
 using Welremex;
 using Welremex.JSON;
-using Welremex.Mods.APIProvider.Terrain;
 using Welremex.Threading;
 using Steamworks;
 using UnityEngine;

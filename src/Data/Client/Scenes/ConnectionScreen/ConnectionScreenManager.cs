@@ -3,8 +3,6 @@ using System.Diagnostics;
 using Client.FileTable;
 using General.Networking;
 using General.NetworkMessageHandlers;
-using General.Scenes;
-using ModLoaderInterfaces;
 using Welremex;
 using Welremex.AI.Areas;
 using Welremex.Threading;

@@ -1,4 +1,3 @@
-using General.Scenes;
 using Welremex.Threading;
 using UnityEngine;
 

@@ -167,7 +167,7 @@ public class LoadingMenu : MonoBehaviour
 		{
 			WorldGenerationSettings.Name = currentSelectedWorld;
 			WorldGenerationSettings.IsNewWorld = false;
-			GameManager.StartNetworking(ConnectionScreen.EConnectionType.Singleplayer);
+			GameManager.StartNetworking(Scenes.ConnectionScreen.EConnectionType.Singleplayer);
 		}
 	}
 

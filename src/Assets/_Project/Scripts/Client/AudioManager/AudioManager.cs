@@ -167,7 +167,7 @@ public class AudioManager : MonoBehaviour
                 }
                 else
                 {
-                    currentVolume = Math.Lerp(currentVolume, desiredVolume, 0.5f * Time.deltaTime);
+                    currentVolume = Math.Lerp(currentVolume, desiredVolume, 0.5f * UnityEngine.Time.deltaTime);
                     audioSource.volume = currentVolume * clipWrapper.Volume;
                 }
 

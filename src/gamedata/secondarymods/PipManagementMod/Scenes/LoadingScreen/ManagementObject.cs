@@ -1,5 +1,4 @@
 using General;
-using ModLoaderInterfaces;
 using Welremex;
 using Welremex.Helpers;
 using Welremex.Threading;

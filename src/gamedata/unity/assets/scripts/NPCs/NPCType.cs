@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using General.Networking;
 using Welremex;
-using Shared.Core;
 using UnityEngine;
 using UnityEngine.Rendering;
 

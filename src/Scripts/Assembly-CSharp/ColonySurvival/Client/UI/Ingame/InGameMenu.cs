@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
-using ColonySurvival.Client.UI.Popups;
+using ColonySurvival.Client.UI.Ingame;
 using Welremex.UI.SettingsMenu;
 using Shared;
 using UnityEngine;
@@ -57,7 +57,7 @@ namespace ColonySurvival.Client.UI.Ingame
 
     void Update()
     {
-      float progress = Client.ToolActionManager.Implementations.OnHit.DestructionProgress;
+      float progress = global::ToolActionManager.Implementations.OnHit.DestructionProgress;
       if (progress > 0.0f)
         destructionProgress.value = progress;
       if (destructionProgress.gameObject.activeSelf != progress > 0.0f)

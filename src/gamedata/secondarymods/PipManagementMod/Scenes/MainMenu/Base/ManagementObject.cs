@@ -1,4 +1,3 @@
-using ColonySurvival.Client.Scenes.MainMenu.Info.Button;
 using Welremex;
 using Welremex.Helpers;
 using System;
