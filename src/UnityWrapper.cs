@@ -291,6 +291,7 @@ public class UnityWrapper : MonoBehaviour
 			JobTracker.Update();
 			NPCTracker.Update();
 			MonsterTracker.Update();
+			Server.GuidedProjectiles.GuidedProjectileTracker.Update();
 
 			Stockpile.SendDirtyStockpiles();
 

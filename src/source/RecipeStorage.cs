@@ -568,7 +568,7 @@ public static class RecipeStorage
     [ModLoader.ModCallback(ModLoader.EModCallbackType.OnSavingPlayer, "welremex.server.saveplayerlimits")]
     private static void SavePlayer(JSONNode n, Player player)
     {
-        if (perPlayerStorage.TryGetValue(player, out PlayerRecipeStorage playerStorage) && playerStorage.Count > 0)
+        if (perPlayerStorage.TryGetValue(player, out PlayerRecipeStorage playerStorage))
         {
             n.SetAs("recipeLimits", playerStorage.GetJSON());
         }

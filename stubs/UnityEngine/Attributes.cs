@@ -1,6 +1,7 @@
 // Stand-in for Unity's script attributes (UnityEngine.SerializeField, RequireComponent, ExecuteInEditMode,
 // UnityEngine.Scripting.Preserve, UnityEngine.Serialization.FormerlySerializedAs): markers the engine reads; here there
-// is no editor, no code stripping and no saved scene, so they change nothing.
+// is no editor, no code stripping and no saved scene, so they change nothing, but for RequireComponent: as in the
+// engine, adding a script adds the component it requires first (GameObject.AddComponent).
 using System;
 
 namespace UnityEngine
@@ -16,7 +17,10 @@ namespace UnityEngine
 	{
 		public RequireComponent(Type type)
 		{
+			m_Type0 = type;
 		}
+
+		public Type m_Type0;
 	}
 
 	/// <summary>Runs the script in the editor too (there is no editor here).</summary>

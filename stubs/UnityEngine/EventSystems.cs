@@ -81,6 +81,8 @@ namespace UnityEngine.EventSystems
 		}
 	}
 
+	/// <summary>An input module: as in the engine, its object holds the event system it works for.</summary>
+	[RequireComponent(typeof(EventSystem))]
 	public abstract class BaseInputModule : UIBehaviour
 	{
 	}

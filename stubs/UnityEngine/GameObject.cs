@@ -173,10 +173,27 @@ namespace UnityEngine
 
 		/// <summary>
 		/// Adds a component; without wake it waits for WakeTree, and without fill its blank fields wait for FillBlankFields
-		/// (a scene being loaded makes all its objects, then fills them, then wakes them).
+		/// (a scene being loaded makes all its objects, then fills them, then wakes them). A component the type requires
+		/// (RequireComponent) and the object lacks is added first; a RectTransform replaces a new object's Transform.
 		/// </summary>
 		internal Component AddComponent(Type type, bool wake, bool fill = true)
 		{
+			foreach (RequireComponent required in type.GetCustomAttributes(typeof(RequireComponent), true))
+			{
+				if (required.m_Type0 != null && !components.Exists(c => required.m_Type0.IsInstanceOfType(c)))
+				{
+					AddComponent(required.m_Type0, wake, fill);
+				}
+			}
+			if (type == typeof(RectTransform) && transform.GetType() == typeof(Transform) && transform.parent == null && transform.childCount == 0)
+			{
+				// as in the engine, a RectTransform takes the place of the object's Transform
+				components.Remove(transform);
+				transform = new RectTransform();
+				transform.gameObject = this;
+				components.Insert(0, transform);
+				return transform;
+			}
 			Component component = (Component)Activator.CreateInstance(type);
 			Attach(component);
 			MonoBehaviour script = component as MonoBehaviour;
@@ -324,6 +341,34 @@ namespace UnityEngine
 				transform.GetChild(i).gameObject.CloneTree(map).transform.SetParent(clone.transform, false);
 			}
 			return clone;
+		}
+
+		/// <summary>
+		/// After CloneTree: the blank objects a scene made for the fields of a copied script (MonoBehaviour.FillBlankFields)
+		/// are copied too, under the script's copy, as in the engine a scene's script holds its widgets in its own tree.
+		/// </summary>
+		internal static void CloneParts(Dictionary<Object, Object> map)
+		{
+			for (bool more = true; more; )
+			{
+				more = false;
+				foreach (KeyValuePair<Object, Object> pair in new List<KeyValuePair<Object, Object>>(map))
+				{
+					MonoBehaviour script = pair.Key as MonoBehaviour;
+					if (script == null || script.parts == null)
+					{
+						continue;
+					}
+					foreach (GameObject part in script.parts)
+					{
+						if (part && !map.ContainsKey(part))
+						{
+							part.CloneTree(map).transform.SetParent(((Component)pair.Value).transform, false);
+							more = true;
+						}
+					}
+				}
+			}
 		}
 
 		/// <summary>After CloneTree: the copies' references into the original tree point at the copies, as in the engine.</summary>

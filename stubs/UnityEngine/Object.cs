@@ -79,6 +79,7 @@ namespace UnityEngine
 			}
 			Dictionary<Object, Object> map = new Dictionary<Object, Object>();
 			GameObject clone = go.CloneTree(map);
+			GameObject.CloneParts(map);
 			clone.name = go.name + "(Clone)";
 			if (parent != null)
 			{

@@ -45,6 +45,7 @@ public class ChatAndCommandTests
 				using (LanClient bob = new LanClient(port))
 				{
 					bob.Send(ServerMessageType.SetName, b => b.Write("Bob"));
+					TimeOfDayTicks(bob); // Bob is connected
 					host.Send(ServerMessageType.Chat, b => b.Write("hello"));
 					ReadChatUntil(bob, "[LocalHost]: hello");
 

@@ -168,7 +168,9 @@ public class ServerStartTests
 		{
 			string first = RunUntilListening(args + " +server.seed 4242");
 			Assert.Contains("Listening for LAN players on 127.0.0.1:" + port, first);
-			Assert.Contains("Saved world", first);
+			// the quit hooks by priority: players off, the world saved, and the lock let go last
+			int disconnected = first.IndexOf("Quitting: Disconnecting all players"), saved = first.IndexOf("Saved world");
+			Assert.True(0 <= disconnected && disconnected < saved && saved < first.IndexOf("Quitting: Exiting server lock"), first);
 			Assert.Equal(4242, JSON.Deserialize(Path.Combine(save, "settings.json")).GetAs<int>("SeedA"));
 			Assert.NotEmpty(Directory.GetFiles(Path.Combine(save, "regions"), "*.csregion"));
 

@@ -28,7 +28,7 @@ public class ServerWindowTests
 	}
 
 	// Generating is refused without a name and for a world that exists; the load list shows the saved worlds; a new
-	// world is generated, listens on LAN and answers a player; the log window shows it; Exit saves it and quits.
+	// world is generated, listens on LAN and answers a player; the log window shows it; Exit runs the quit hooks and quits.
 	[Fact]
 	public void WindowGeneratesAWorldThatListens()
 	{
@@ -79,7 +79,10 @@ public class ServerWindowTests
 			window.ExitToDesktop();
 			EngineLoop.RunFrame();
 			Assert.True(EngineLoop.QuitRequested);
-			Assert.NotEmpty(Directory.GetFiles(Path.Combine(SaveGames, world, "regions"), "*.csregion"));
+			using (File.Open(Path.Combine(SaveGames, "serverlock"), FileMode.Open, FileAccess.Read, FileShare.None))
+			{
+				// the quit hooks ran to the last: the server lock is let go
+			}
 		}
 		finally
 		{

@@ -44,7 +44,7 @@ namespace ColonySurvival.Client.UI.Ingame
 		{
 			get
 			{
-				return UnityEngine.Time.frameCount - closedFrame <= 1;
+				return UnityEngine.Time.frameCount <= closedFrame + 1;
 			}
 		}
 

@@ -12,7 +12,9 @@ namespace ColonySurvival.Client.UI.Ingame
 	public class InventoryBar : Popup
 	{
 		[SerializeField]
-		List<RectTransform> itemSlots;
+		List<RawImage> itemSlots;
+		[SerializeField]
+		List<Text> itemAmounts;
 		[SerializeField]
 		RectTransform commandToolSlot, bannerToolSlot;
 		[SerializeField]
@@ -25,7 +27,7 @@ namespace ColonySurvival.Client.UI.Ingame
 
 		public void SetIndex(int index)
 		{
-			RectTransform slot = GetSlot(index);
+			Transform slot = GetSlot(index);
 			if (slot != null)
 			{
 				selectionMarker.position = slot.position;
@@ -51,14 +53,16 @@ namespace ColonySurvival.Client.UI.Ingame
 			for (int i = 0; i < itemSlots.Count && i < Inventory.SIZE; i++)
 			{
 				InventoryItem item = Inventory.GetAt(i);
-				GameObject slot = itemSlots[i].gameObject;
-				slot.GetComponent<RawImage>().texture = item.Type == 0 ? null : ItemTypesClient.GetIconByType(item.Type);
-				slot.GetComponentInChildren<Text>(true).text = item.Type != 0 && item.Amount > 1 ? item.Amount.ToString() : null;
+				itemSlots[i].texture = item.Type == 0 ? null : ItemTypesClient.GetIconByType(item.Type);
+				if (i < itemAmounts.Count)
+				{
+					itemAmounts[i].text = item.Type != 0 && item.Amount > 1 ? item.Amount.ToString() : null;
+				}
 			}
 			SetIndex(Inventory.GetSelectionIndex());
 		}
 
-		RectTransform GetSlot(int index)
+		Transform GetSlot(int index)
 		{
 			if (index == -2)
 			{
@@ -70,7 +74,7 @@ namespace ColonySurvival.Client.UI.Ingame
 			}
 			if (index >= 0 && index < itemSlots.Count)
 			{
-				return itemSlots[index];
+				return itemSlots[index].transform;
 			}
 			return null;
 		}

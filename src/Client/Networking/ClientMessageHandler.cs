@@ -83,6 +83,8 @@ namespace General.NetworkMessageHandlers
 				case ClientMessageType.AddRigidbodyForce:
 				case ClientMessageType.ForceFlightState:
 				case ClientMessageType.SetStockpile:
+				case ClientMessageType.AudioFiles: // AudioManager hangs the ambient sound on the player's body
+				case ClientMessageType.SetHealth: // the player's body keeps its health (sent as the player connects)
 					return true;
 				default:
 					return false;

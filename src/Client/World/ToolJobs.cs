@@ -71,6 +71,10 @@ namespace Welremex.Tools
 
 		public static void OnRightClick(Vector3Int buildPos, Vector3Int hitPos, ref PlayerClickedData data)
 		{
+			if (data.isHolding)
+			{
+				return; // one corner a click, however long the button is held
+			}
 			if (!hasAreaType)
 			{
 				ManagementObject.ActivatePopup("ToolJob");

@@ -8,6 +8,7 @@ namespace Server.Loading
 	/// selected: the texture mapping and item types (ItemTypesServer), the player's and the NPCs' recipes
 	/// (RecipePlayer, RecipeStorage) and the locales (Localization). Each NPC recipe file is named after the
 	/// block whose limits it holds: gamedata/recipes/npc/workbench.json holds the workbench's recipes.
+	/// The researchables of gamedata/science/ are registered when ScienceManager asks for them (OnAddResearchables).
 	/// </summary>
 	[ModLoader.ModManager]
 	public static class GameDataLoader
@@ -27,6 +28,18 @@ namespace Server.Loading
 			foreach (string file in Directory.GetFiles("gamedata/localization/", "*.json"))
 			{
 				Server.Localization.Localization.QueueLocalePatchFile(file, 0);
+			}
+		}
+
+		[ModLoader.ModCallback(ModLoader.EModCallbackType.OnAddResearchables, "welremex.server.addresearchables")]
+		private static void AddResearchables()
+		{
+			foreach (string file in Directory.GetFiles("gamedata/science/", "*.json"))
+			{
+				foreach (Server.Science.Researchable researchable in Server.Science.Researchable.LoadFile(file))
+				{
+					Server.Science.ScienceManager.RegisterResearchable(researchable);
+				}
 			}
 		}
 	}

@@ -240,7 +240,8 @@ namespace NPC
 		}
 
 		/// <summary>
-		/// The npc dies: it leaves its colony, bed and job (which opens again). Its next Update asks NPCTracker to remove it.
+		/// The npc dies: it leaves its colony, bed and job (which opens again), and falls for the players nearby (its
+		/// health at 0). Its next Update asks NPCTracker to remove it.
 		/// </summary>
 		public void OnDeath()
 		{
@@ -249,6 +250,7 @@ namespace NPC
 				return;
 			}
 			isValid = false;
+			Server.Indicator.SendHealthToAllNear(id, IndicatorSeconds, 0f, Position);
 			ModLoader.TriggerCallbacks(ModLoader.EModCallbackType.OnNPCDied, this);
 			if (bed != null)
 			{

@@ -117,18 +117,23 @@ namespace Server.Monsters.NPC
 				return;
 			}
 			health -= damage;
-			Indicator.SendHealthToAllNear(id, IndicatorSeconds, Welremex.Math.Max(0f, health / settings.initialHealth), new Vector3Int(position));
 			if (health <= 0f)
 			{
 				OnRagdoll();
+				return;
 			}
+			Indicator.SendHealthToAllNear(id, IndicatorSeconds, health / settings.initialHealth, new Vector3Int(position));
 		}
 
 		/// <summary>
-		/// The zombie dies; MonsterTracker removes it at its next Update.
+		/// The zombie dies and falls for the players nearby (its health at 0); MonsterTracker removes it at its next Update.
 		/// </summary>
 		public void OnRagdoll()
 		{
+			if (isValid)
+			{
+				Indicator.SendHealthToAllNear(id, IndicatorSeconds, 0f, new Vector3Int(position));
+			}
 			OnDiscard();
 		}
 

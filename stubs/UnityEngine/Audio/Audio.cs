@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.AudioSource, AudioClip and UnityEngine.Audio's AudioMixer and AudioMixerGroup (Unity's
 // audio is not available here): sources, clips and mixers keep their settings; nothing is heard. A source marked
-// playing by Play stays so until Stop. A clip loaded from an Ogg Vorbis file knows its length from the file.
+// playing by Play stays so until Stop; a one-shot plays for its clip's length. A clip loaded from an Ogg Vorbis file
+// knows its length from the file.
 using System.Collections.Generic;
 using UnityEngine.Audio;
 
@@ -82,25 +83,38 @@ namespace UnityEngine
 		public float minDistance = 1f;
 		public float maxDistance = 500f;
 
-		public bool isPlaying { get; private set; }
+		bool playing;
+		float oneShotsEnd;
+
+		/// <summary>Whether its clip plays (from Play until Stop), or a one-shot does (for the one-shot clip's length).</summary>
+		public bool isPlaying
+		{
+			get { return playing || Time.time < oneShotsEnd; }
+		}
 
 		public void Play()
 		{
-			isPlaying = clip != null;
+			playing = clip != null;
 		}
 
 		public void Stop()
 		{
-			isPlaying = false;
+			playing = false;
+			oneShotsEnd = 0f;
 		}
 
-		/// <summary>Nothing is heard; the source's own clip plays on as it did.</summary>
+		/// <summary>Nothing is heard; the source plays the clip once, beside its own clip, which plays on as it did.</summary>
 		public void PlayOneShot(AudioClip clip)
 		{
+			PlayOneShot(clip, 1f);
 		}
 
 		public void PlayOneShot(AudioClip clip, float volumeScale)
 		{
+			if (clip != null)
+			{
+				oneShotsEnd = Mathf.Max(oneShotsEnd, Time.time + clip.length);
+			}
 		}
 	}
 }

@@ -35,6 +35,48 @@ namespace UnityEngine.SceneManagement
 		/// <summary>Scene name -> the MonoBehaviour types at its root, as the program gives them.</summary>
 		public static readonly Dictionary<string, Type[]> SceneTable = new Dictionary<string, Type[]>();
 
+		/// <summary>
+		/// Script type -> the other components its object holds in a scene, as the program gives them; they come with each
+		/// object a scene makes for that script (a root of the table, or an object for a script's field).
+		/// </summary>
+		public static readonly Dictionary<Type, Type[]> Components = new Dictionary<Type, Type[]>();
+
+		/// <summary>Script type -> the scripts of its object's children in a scene, one child object each, as the program gives them.</summary>
+		public static readonly Dictionary<Type, Type[]> Children = new Dictionary<Type, Type[]>();
+
+		/// <summary>
+		/// (Script type, name of its GameObject field) -> the script whose object the scene puts in that field (a panel
+		/// holding a script), as the program gives them.
+		/// </summary>
+		public static readonly Dictionary<(Type, string), Type> FieldObjects = new Dictionary<(Type, string), Type>();
+
+		/// <summary>
+		/// (Script type, name of its GameObject field) -> the prefab the scene puts in that field, by its path in
+		/// Resources.Prefabs, as the program gives them.
+		/// </summary>
+		public static readonly Dictionary<(Type, string), string> FieldPrefabs = new Dictionary<(Type, string), string>();
+
+		/// <summary>
+		/// (Script type, name of its GameObject field) -> the script of a new object of the scene that the program puts in
+		/// that field (a prototype the script copies), made as for a blank field (its parts, its fields).
+		/// </summary>
+		public static readonly Dictionary<(Type, string), Type> Prototypes = new Dictionary<(Type, string), Type>();
+
+		/// <summary>
+		/// (Script type, name of its field in Prototypes, name of a serialized field of the prototype's script) -> the value
+		/// the scene gives that field, as the program gives them.
+		/// </summary>
+		public static readonly Dictionary<(Type, string, string), object> FieldValues = new Dictionary<(Type, string, string), object>();
+
+		/// <summary>
+		/// (Script type, name of its list field) -> the scripts whose objects the scene lists in that field, one each (the
+		/// object's component of the list's type: for a Transform, its transform), as the program gives them.
+		/// </summary>
+		public static readonly Dictionary<(Type, string), Type[]> ListObjects = new Dictionary<(Type, string), Type[]>();
+
+		/// <summary>The scripts whose objects the scene holds inactive (a window saved closed), as the program gives them.</summary>
+		public static readonly HashSet<Type> Inactive = new HashSet<Type>();
+
 		static readonly Dictionary<int, string> names = new Dictionary<int, string>();
 		static readonly List<int> loaded = new List<int>();
 		static int lastHandle;
@@ -78,6 +120,7 @@ namespace UnityEngine.SceneManagement
 				GameObject go = new GameObject(type.Name);
 				go.scene = scene;
 				scripts.Add(go.AddComponent(type, false, false) as MonoBehaviour);
+				AddParts(go, type, scripts);
 				roots.Add(go);
 			}
 			foreach (MonoBehaviour script in scripts)
@@ -93,6 +136,37 @@ namespace UnityEngine.SceneManagement
 				{
 					go.WakeTree();
 				}
+			}
+		}
+
+		/// <summary>
+		/// Gives a scene's object made for the script the parts the program lists for it, not woken nor filled yet (each child
+		/// gets its own parts before it is placed under the object), and leaves it inactive if the program says so.
+		/// </summary>
+		internal static void AddParts(GameObject go, Type script, List<MonoBehaviour> added)
+		{
+			Type[] parts;
+			if (Components.TryGetValue(script, out parts))
+			{
+				foreach (Type part in parts)
+				{
+					added.Add(go.AddComponent(part, false, false) as MonoBehaviour);
+				}
+			}
+			if (Children.TryGetValue(script, out parts))
+			{
+				foreach (Type part in parts)
+				{
+					GameObject child = new GameObject(part.Name);
+					child.scene = go.scene;
+					added.Add(child.AddComponent(part, false, false) as MonoBehaviour);
+					AddParts(child, part, added);
+					child.transform.SetParent(go.transform);
+				}
+			}
+			if (Inactive.Contains(script))
+			{
+				go.SetActive(false);
 			}
 		}
 

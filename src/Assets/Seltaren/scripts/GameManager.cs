@@ -333,7 +333,7 @@ public class GameManager : MonoBehaviour
 		FileStream fs = null;
 		try {
 			IOHelper.CreateDirectoryFromFile ("gamedata/savegames/serverlock");
-			fs = File.Open ("gamedata/savegames/serverLock", FileMode.OpenOrCreate, FileAccess.Read, FileShare.None);
+			fs = File.Open ("gamedata/savegames/serverlock", FileMode.OpenOrCreate, FileAccess.Read, FileShare.None);
 		} catch (IOException) {
 			return false;
 		} finally {
@@ -423,6 +423,13 @@ public class GameManager : MonoBehaviour
 	private static void RefreshLocale ()
 	{
 		Welremex.UI.Localization.Locale.RefreshLocaleFromDisk ();
+	}
+
+	[ModLoader.ModCallback (ModLoader.EModCallbackType.OnConnectionScreenDone, "welremex.client.loadfirstperson")]
+	private static void OnConnectionScreenDone ()
+	{
+		SceneManagerWrapper.ClearScenes ();
+		SceneManagerWrapper.LoadFirstPersonMenu ();
 	}
 
 	[ModLoader.ModCallback (ModLoader.EModCallbackType.OnMainMenuLoaded, "welremex.client.gamemanagerclear")]

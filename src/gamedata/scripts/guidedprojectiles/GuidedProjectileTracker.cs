@@ -40,6 +40,7 @@ namespace Server.GuidedProjectiles
           {
             projectiles.RemoveAt(i);
             projectilesByID.Remove(projectile.ID);
+            i--;
           }
         }
       }

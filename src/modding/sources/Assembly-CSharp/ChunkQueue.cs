@@ -45,7 +45,10 @@ public static class ChunkQueue
     {
         threadEvent.Set();
         System.Threading.Thread.Sleep(10);
-        thread.Abort();
+        if (thread.IsAlive)
+        {
+            thread.IsBackground = true; // Thread.Abort does not run on .NET: the thread, maybe waiting on the file saver, no longer keeps the program open
+        }
     }
 
     public static void QueueLoadBanner(Vector3Int positionForBanner)

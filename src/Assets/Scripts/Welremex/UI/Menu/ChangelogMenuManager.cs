@@ -7,7 +7,7 @@ public class ChangelogMenuManager : MonoBehaviour
 {
   [SerializeField]
   Text changelogText;
-  int index;
+  int index = -1;
   JSONNode versionIndex;
 
   public static string QueuedLog = null;

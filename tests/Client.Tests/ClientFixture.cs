@@ -1,0 +1,71 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using ColonySurvival.Client.Scenes;
+using UnityEngine;
+using Xunit;
+
+// The client running in this test process as client/Program.cs starts it (its scenes from Program's table), up to its
+// main menu; the tests run its frames (nothing is drawn) and call the handlers a scene's buttons would call. One client
+// for all the tests of the "client" collection: each leaves it at the main menu.
+public sealed class ClientFixture : IDisposable
+{
+	public static string Output => Path.GetDirectoryName(typeof(GameManager).Assembly.Location);
+
+	readonly System.Text.StringBuilder log = new System.Text.StringBuilder();
+
+	/// <summary>What the client logged so far.</summary>
+	public string Log
+	{
+		get
+		{
+			lock (log)
+			{
+				return log.ToString();
+			}
+		}
+	}
+
+	public ClientFixture()
+	{
+		Welremex.Log.AddExternalLog(message =>
+		{
+			lock (log)
+			{
+				log.AppendLine(message.payload);
+			}
+		});
+		Program.LoadFirstScene();
+		RunUntil(() => SceneManagerWrapper.GetStateGeneral() == SceneManagerWrapper.SceneStateGeneral.MainMenu);
+	}
+
+	// Runs frames (about 100 a second) until done answers true; fails after the seconds given.
+	public void RunUntil(Func<bool> done, double seconds = 60)
+	{
+		Stopwatch waited = Stopwatch.StartNew();
+		while (!done())
+		{
+			Assert.True(waited.Elapsed.TotalSeconds < seconds, "the client did not get there in time");
+			EngineLoop.RunFrame();
+			Thread.Sleep(10);
+		}
+	}
+
+	public void RunFor(double seconds)
+	{
+		Stopwatch waited = Stopwatch.StartNew();
+		RunUntil(() => waited.Elapsed.TotalSeconds >= seconds, seconds + 1);
+	}
+
+	public void Dispose()
+	{
+		Application.Quit();
+		EngineLoop.Close();
+	}
+}
+
+[CollectionDefinition("client")]
+public class ClientCollection : ICollectionFixture<ClientFixture>
+{
+}
