@@ -105,11 +105,11 @@ public static class Program
 		SceneManager.Children[typeof(Settings.SettingsLanguage)] = new[] { typeof(Welremex.UI.Localization.LocalizedText), typeof(Welremex.UI.Localization.LocalizedDropdown) };
 		SceneManager.FieldObjects[(typeof(InfoMenuManager), "CreditsMenu")] = typeof(CreditsMenuManager);
 		SceneManager.FieldObjects[(typeof(InfoMenuManager), "ChangelogMenu")] = typeof(ChangelogMenuManager);
-		// the prefabs' parts that the code looks up: the bodies of npcs and players (a mesh and its material), the name over a
-		// player's body, the model whose animations AnimationManager bakes (its mesh, its animator on the hips and the
-		// bones) and the ragdoll (the hips first, the bones, its mesh)
+		// the prefabs' parts that the code looks up: the bodies of npcs and players (a mesh and its material, the collider that
+		// projectiles hit), the name over a player's body, the model whose animations AnimationManager bakes (its mesh, its
+		// animator on the hips and the bones) and the ragdoll (the hips first, the bones, its mesh)
 		(string, Type[])[] bones = { ("Hips/Middle/Torso/Head", Type.EmptyTypes), ("Hips/Middle/Torso/UpperArmL/LowerArmL/HandL", Type.EmptyTypes), ("Hips/Middle/Torso/UpperArmR/LowerArmR/HandR", Type.EmptyTypes), ("Hips/UpperLegL/LowerLegL/FootL", Type.EmptyTypes), ("Hips/UpperLegR/LowerLegR/FootR", Type.EmptyTypes) };
-		Resources.Prefabs["GenericBodyCollider"] = [("", [typeof(MeshFilter), typeof(MeshRenderer)])];
+		Resources.Prefabs["GenericBodyCollider"] = [("", [typeof(MeshFilter), typeof(MeshRenderer), typeof(BoxCollider)])];
 		Resources.Prefabs["NetworkBodyNamePrefab"] = [("", [typeof(NetworkBodyName)]), ("Name", [typeof(Widgets.Text)])];
 		Resources.Prefabs["Harry"] = [("Hips", [typeof(Animator)]), ("Body", [typeof(SkinnedMeshRenderer)]), .. bones];
 		Resources.Prefabs["HarryRagdoll"] = [("Hips", Type.EmptyTypes), ("Body", [typeof(SkinnedMeshRenderer)]), .. bones];

@@ -38,7 +38,7 @@ namespace UnityEngine
 		}
 
 		/// <summary>
-		/// One frame: the frame clock moves on (Time), Start on each script not started yet, then FixedUpdate, Update,
+		/// One frame: the frame clock moves on (Time), Start on each script not started yet, then FixedUpdate and a physics step, Update,
 		/// the coroutines and LateUpdate; at its end the keys pressed are no longer "down" (Input).
 		/// </summary>
 		public static void RunFrame()
@@ -53,6 +53,7 @@ namespace UnityEngine
 				}
 			}
 			Send("FixedUpdate");
+			Physics.Simulate(Time.deltaTime);
 			Send("Update");
 			foreach (MonoBehaviour script in GameObject.LiveScripts())
 			{

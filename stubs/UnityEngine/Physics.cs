@@ -1,7 +1,8 @@
 // Stand-in for Unity's physics (UnityEngine.Physics, Rigidbody, Collider, BoxCollider, Collision, LayerMask; the
 // physics engine is not available here): bodies and colliders keep their settings and nothing is simulated, so bodies
 // do not move by themselves and no collision happens. Physics.Raycast is computed for real against the box colliders
-// of the live active objects on the layers of the mask.
+// of the live active objects on the layers of the mask. A physics step (Simulate) moves the rigidbodies by their
+// velocity under gravity; one whose way meets another object's box collider stops there, and both get OnCollisionEnter.
 // The project's layer names are not part of this repo: Unity's built-in layers keep their numbers; of the game's own
 // layers, StaticClose is 13 (the code puts close chunk meshes on 13), and the others the code names get free layers.
 using System;
@@ -92,7 +93,7 @@ namespace UnityEngine
 		}
 	}
 
-	/// <summary>What OnCollisionEnter gets; nothing collides here.</summary>
+	/// <summary>What OnCollisionEnter gets (Physics.Simulate).</summary>
 	public class Collision
 	{
 		public GameObject gameObject { get; internal set; }
@@ -145,6 +146,67 @@ namespace UnityEngine
 
 	public static class Physics
 	{
+		/// <summary>The engine's default gravity.</summary>
+		public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
+
+		/// <summary>
+		/// One physics step of deltaTime seconds (after FixedUpdate): each live rigidbody falls and moves by its velocity;
+		/// if the way meets another object's collider, the body stops where it enters it and the scripts of both objects
+		/// get OnCollisionEnter (no rotation, no bounce).
+		/// </summary>
+		internal static void Simulate(float deltaTime)
+		{
+			foreach (GameObject go in GameObject.LiveObjects())
+			{
+				Rigidbody body = go ? go.GetComponent<Rigidbody>() : null;
+				if (body == null || !go.activeInHierarchy)
+				{
+					continue;
+				}
+				body.velocity += gravity * deltaTime;
+				Vector3 from = go.transform.position, step = body.velocity * deltaTime;
+				float length = step.magnitude, nearest = length, distance;
+				Collider hit = null;
+				foreach (GameObject other in GameObject.LiveObjects())
+				{
+					Collider collider = other && other != go && other.activeInHierarchy ? other.GetComponent<Collider>() : null;
+					if (length > 0f && collider != null && collider.enabled && collider.Raycast(from, step * (1f / length), nearest, out distance))
+					{
+						nearest = distance;
+						hit = collider;
+					}
+				}
+				go.transform.position = from + (length > 0f ? step * (nearest / length) : Vector3.zero);
+				if (hit != null)
+				{
+					Vector3 velocity = body.velocity;
+					body.velocity = Vector3.zero;
+					Collide(go, new Collision { gameObject = hit.gameObject, relativeVelocity = velocity });
+					Collide(hit.gameObject, new Collision { gameObject = go, relativeVelocity = -velocity });
+				}
+			}
+		}
+
+		static void Collide(GameObject go, Collision collision)
+		{
+			foreach (MonoBehaviour script in GameObject.LiveScripts())
+			{
+				System.Reflection.MethodInfo info = script.gameObject == go && script.Runs ? script.GetType().GetMethod("OnCollisionEnter",
+					System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(Collision) }, null) : null;
+				if (info != null)
+				{
+					try
+					{
+						info.Invoke(script, new object[] { collision });
+					}
+					catch (System.Reflection.TargetInvocationException e)
+					{
+						Console.WriteLine(e.InnerException);
+					}
+				}
+			}
+		}
+
 		/// <summary>The nearest collider the ray enters within maxDistance, among those on the layers of layerMask.</summary>
 		public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
 		{

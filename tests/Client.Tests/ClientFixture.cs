@@ -13,6 +13,15 @@ public sealed class ClientFixture : IDisposable
 {
 	public static string Output => Path.GetDirectoryName(typeof(GameManager).Assembly.Location);
 
+	public static int FreePort()
+	{
+		System.Net.Sockets.TcpListener listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+		listener.Start();
+		int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+		listener.Stop();
+		return port;
+	}
+
 	readonly System.Text.StringBuilder log = new System.Text.StringBuilder();
 
 	/// <summary>What the client logged so far.</summary>

@@ -28,15 +28,6 @@ public class InGameInterfaceTests
 		this.client = client;
 	}
 
-	static int FreePort()
-	{
-		TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-		listener.Start();
-		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-		listener.Stop();
-		return port;
-	}
-
 	// The README's server on a new world of its own: stopped, and its world deleted, when disposed (the client back at its
 	// main menu first).
 	sealed class Server : IDisposable
@@ -44,7 +35,7 @@ public class InGameInterfaceTests
 		readonly ClientFixture client;
 		readonly string world = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
 		readonly Process process;
-		public readonly int Port = FreePort();
+		public readonly int Port = ClientFixture.FreePort();
 		public readonly StringBuilder Log = new StringBuilder();
 
 		public Server(ClientFixture client)
@@ -74,11 +65,7 @@ public class InGameInterfaceTests
 	// The Multiplayer page's local-server button, as JoinTests joins: up to the first person scene.
 	void JoinLocalServer()
 	{
-		File.WriteAllText(Path.Combine(ClientFixture.Output, "gamedata", "savegames", "donotshowquickstart"), ""); // ticked once before
-		ManagementObject.LoadMainMenuSub(SceneStateMainMenu.Multiplayer);
-		client.RunFor(0.1);
-		UnityEngine.Object.FindObjectOfType<MultiplayerMenu>().ConnectLocalServer();
-		client.RunUntil(() => SceneManagerWrapper.GetStateGeneral() == SceneManagerWrapper.SceneStateGeneral.Ingame && PlayerBody.Exists);
+		JoinTests.JoinLocalServer(client);
 		client.RunFor(0.2);
 	}
 

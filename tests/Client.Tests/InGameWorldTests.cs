@@ -19,23 +19,11 @@ using Xunit;
 [Collection("client")]
 public class InGameWorldTests
 {
-	[DllImport("libc", SetLastError = true)]
-	static extern int kill(int pid, int sig);
-
 	readonly ClientFixture client;
 
 	public InGameWorldTests(ClientFixture client)
 	{
 		this.client = client;
-	}
-
-	static int FreePort()
-	{
-		TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-		listener.Start();
-		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-		listener.Stop();
-		return port;
 	}
 
 	// A new world on the README's server, from the client's folder; the client joins it through the Multiplayer page's
@@ -44,39 +32,19 @@ public class InGameWorldTests
 	void InWorld(Action<int> test)
 	{
 		string world = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
-		int port = FreePort();
-		ProcessStartInfo info = new ProcessStartInfo("dotnet", string.Format("{0} +server.world {1} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {2}", Path.Combine(ClientFixture.Output, "colonyserver.dll"), world, port))
-		{
-			RedirectStandardOutput = true,
-			WorkingDirectory = ClientFixture.Output,
-		};
-		StringBuilder log = new StringBuilder();
-		Process server = Process.Start(info);
+		int port = ClientFixture.FreePort();
+		Process server = JoinTests.StartServer(string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1}", world, port), new StringBuilder());
 		try
 		{
-			server.OutputDataReceived += (sender, e) => { lock (log) log.AppendLine(e.Data); };
-			server.BeginOutputReadLine();
-			Stopwatch waited = Stopwatch.StartNew();
-			while (!log.ToString().Contains("Listening for LAN players"))
-			{
-				Assert.False(server.HasExited, "the server stopped:\n" + log);
-				Assert.True(waited.Elapsed.TotalSeconds < 60, "the server did not listen in time:\n" + log);
-				Thread.Sleep(50);
-			}
-			File.WriteAllText(Path.Combine(ClientFixture.Output, "gamedata", "savegames", "donotshowquickstart"), ""); // ticked once before
-			ManagementObject.LoadMainMenuSub(SceneStateMainMenu.Multiplayer);
-			client.RunFor(0.1);
-			UnityEngine.Object.FindObjectOfType<MultiplayerMenu>().ConnectLocalServer();
-			client.RunUntil(() => SceneManagerWrapper.GetStateGeneral() == SceneManagerWrapper.SceneStateGeneral.Ingame && PlayerBody.IsLoaded);
+			JoinTests.JoinLocalServer(client);
+			client.RunUntil(() => PlayerBody.IsLoaded);
 			test(port);
 		}
 		finally
 		{
 			GameManager.ReloadToMainMenu();
 			client.RunFor(0.5);
-			kill(server.Id, 2);
-			Assert.True(server.WaitForExit(60000), "the server did not stop");
-			server.Dispose();
+			JoinTests.StopServer(server);
 			Directory.Delete(Path.Combine(ClientFixture.Output, "gamedata", "savegames", world), true);
 		}
 	}

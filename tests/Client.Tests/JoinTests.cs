@@ -26,15 +26,6 @@ public class JoinTests
 		this.client = client;
 	}
 
-	static int FreePort()
-	{
-		TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-		listener.Start();
-		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-		listener.Stop();
-		return port;
-	}
-
 	// The README's server, from the client's folder, until it listens; its output is gathered in log.
 	internal static Process StartServer(string args, StringBuilder log)
 	{
@@ -73,7 +64,7 @@ public class JoinTests
 
 	// The Multiplayer page's local-server button, as the main menu shows it: the connection screen joins, the world comes,
 	// then the first person scene; returns the spawn.
-	Welremex.Vector3Int JoinLocalServer()
+	internal static Welremex.Vector3Int JoinLocalServer(ClientFixture client)
 	{
 		File.WriteAllText(Path.Combine(ClientFixture.Output, "gamedata", "savegames", "donotshowquickstart"), ""); // ticked once before
 		ManagementObject.LoadMainMenuSub(SceneStateMainMenu.Multiplayer);
@@ -81,6 +72,23 @@ public class JoinTests
 		UnityEngine.Object.FindObjectOfType<MultiplayerMenu>().ConnectLocalServer();
 		client.RunUntil(() => SceneManagerWrapper.GetStateGeneral() == SceneManagerWrapper.SceneStateGeneral.Ingame && PlayerBody.Exists);
 		return new Welremex.Vector3Int(PlayerBody.PositionRealCamera).ToChunk();
+	}
+
+	// Looking down at the ground a few steps ahead (the mouse moves down), the left button removes the block looked at.
+	internal static Welremex.Vector3Int RemoveBlockAhead(ClientFixture client, out ushort original)
+	{
+		Input.SetAxis("Mouse Y", -1f);
+		client.RunUntil(() => PlayerBody.Forward.y < -0.5f);
+		Input.SetAxis("Mouse Y", 0f);
+		client.RunFor(0.2);
+		Shared.VoxelRayCastHit hit;
+		Assert.True(PlayerBody.TryRaycast(VoxelPhysics.RayCastType.Complete, out hit));
+		Welremex.Vector3Int ground = hit.voxelHit;
+		original = TypeAt(ground);
+		Input.SetKey(KeyCode.Mouse0, true);
+		client.RunUntil(() => TypeAt(ground) == 0, 20);
+		Input.SetKey(KeyCode.Mouse0, false);
+		return ground;
 	}
 
 	// The inventory slot of a removed block's drop (the initial inventory holds only the banner), or -1.
@@ -96,7 +104,7 @@ public class JoinTests
 		return -1;
 	}
 
-	static ushort TypeAt(Welremex.Vector3Int position)
+	internal static ushort TypeAt(Welremex.Vector3Int position)
 	{
 		ushort type;
 		Assert.True(Data.World.TryGetTypeAt(position, out type));
@@ -110,29 +118,21 @@ public class JoinTests
 	public void LocalServerButtonJoinsMeshesAndBuilds()
 	{
 		string world = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
-		string args = string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1}", world, FreePort());
+		string args = string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1}", world, ClientFixture.FreePort());
 		StringBuilder log = new StringBuilder();
 		Process server = StartServer(args, log);
 		Welremex.Vector3Int ground;
 		ushort placed;
 		try
 		{
-			Welremex.Vector3Int spawn = JoinLocalServer();
+			Welremex.Vector3Int spawn = JoinLocalServer(client);
 			client.RunUntil(() => Data.World.GetChunk(spawn) != null && Data.World.GetChunk(spawn).chunkType >= ChunkType.Full
 				&& Data.World.GetChunk(spawn.Add(0, -16, 0)).chunkType >= ChunkType.Full);
 			Assert.Contains("Requesting world to load...", client.Log);
 
-			Input.SetAxis("Mouse Y", -1f); // the mouse moves down until the player looks at the ground a few steps ahead
-			client.RunUntil(() => PlayerBody.Forward.y < -0.5f);
-			Input.SetAxis("Mouse Y", 0f);
-			client.RunFor(0.2);
-			Shared.VoxelRayCastHit hit;
-			Assert.True(PlayerBody.TryRaycast(VoxelPhysics.RayCastType.Complete, out hit));
-			ground = hit.voxelHit;
-			ushort original = TypeAt(ground);
-			Input.SetKey(KeyCode.Mouse0, true);
-			client.RunUntil(() => TypeAt(ground) == 0 && DroppedSlot() >= 0, 20);
-			Input.SetKey(KeyCode.Mouse0, false);
+			ushort original;
+			ground = RemoveBlockAhead(client, out original);
+			client.RunUntil(() => DroppedSlot() >= 0, 20);
 			int slot = DroppedSlot();
 			placed = Inventory.GetTypeAt(slot);
 			Assert.NotEqual(original, placed);
@@ -151,7 +151,7 @@ public class JoinTests
 		server = StartServer(args, new StringBuilder());
 		try
 		{
-			JoinLocalServer();
+			JoinLocalServer(client);
 			client.RunUntil(() => Data.World.GetChunk(ground.ToChunk()) != null && Data.World.GetChunk(ground.ToChunk()).chunkType >= ChunkType.Full);
 			Assert.Equal(placed, TypeAt(ground));
 		}
@@ -170,10 +170,10 @@ public class JoinTests
 	public void LeavingReturnsToTheMainMenu()
 	{
 		string world = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
-		Process server = StartServer(string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1}", world, FreePort()), new StringBuilder());
+		Process server = StartServer(string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1}", world, ClientFixture.FreePort()), new StringBuilder());
 		try
 		{
-			JoinLocalServer();
+			JoinLocalServer(client);
 			SceneManagerWrapper.LoadEscapeMenu();
 			client.RunFor(0.1);
 			UnityEngine.Object.FindObjectOfType<ColonySurvival.Client.Scenes.Ingame.EscapeMenu.ManagementObject>().OnButtonReturnToMainMenu();
@@ -182,7 +182,7 @@ public class JoinTests
 			client.RunUntil(() => File.Exists(saved), 10);
 			Assert.False(server.HasExited);
 
-			JoinLocalServer();
+			JoinLocalServer(client);
 			StopServer(server);
 			server = null;
 			client.RunUntil(() => SceneManagerWrapper.GetStateGeneral() == SceneManagerWrapper.SceneStateGeneral.MainMenu, 20);
@@ -205,7 +205,7 @@ public class JoinTests
 	public void WrongPasswordIsRefusedWithItsReason()
 	{
 		string world = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
-		Process server = StartServer(string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1} +server.password secret", world, FreePort()), new StringBuilder());
+		Process server = StartServer(string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1} +server.password secret", world, ClientFixture.FreePort()), new StringBuilder());
 		try
 		{
 			ManagementObject.LoadMainMenuSub(SceneStateMainMenu.Multiplayer);

@@ -46,6 +46,7 @@ public class MainMenuPagesTests
 		{
 			try
 			{
+				File.WriteAllText(Path.Combine(SaveGames, "donotshowquickstart"), ""); // ticked once before
 				SingleplayerMenu page = OpenPage<SingleplayerMenu>(SceneStateMainMenu.Singleplayer);
 				page.SetColonyName(world);
 				page.SetZombiesEnabled(false);
@@ -60,6 +61,10 @@ public class MainMenuPagesTests
 					Assert.Contains(arg, args);
 				}
 				Assert.Single(SingleplayerServers());
+				client.RunUntil(() => PlayerBody.IsLoaded);
+				ushort original;
+				Welremex.Vector3Int removed = JoinTests.RemoveBlockAhead(client, out original); // played: a block removed
+				client.RunFor(0.5);
 
 				GameManager.ReloadToMainMenu(); // the escape menu's quit
 				client.RunUntil(() => SingleplayerServers().Length == 0, 60);
@@ -79,6 +84,8 @@ public class MainMenuPagesTests
 				Assert.Contains("+server.world \"" + world + "\"", args);
 				Assert.DoesNotContain("+server.seed", args);
 				Assert.Equal(SceneManagerWrapper.SceneStateGeneral.Ingame, SceneManagerWrapper.GetStateGeneral());
+				client.RunUntil(() => Data.World != null && Data.World.GetChunk(removed.ToChunk()) != null && Data.World.GetChunk(removed.ToChunk()).chunkType >= ChunkType.Full);
+				Assert.Equal(0, JoinTests.TypeAt(removed)); // with its changes
 
 				GameManager.ReloadToMainMenu();
 				client.RunUntil(() => SingleplayerServers().Length == 0, 60);
