@@ -67,6 +67,22 @@ public sealed class ClientFixture : IDisposable
 		RunUntil(() => waited.Elapsed.TotalSeconds >= seconds, seconds + 1);
 	}
 
+	// The user's key for an action, pressed for a frame.
+	public void Press(InputManager.KeyEntries action)
+	{
+		KeyCode key = InputManager.GetKeyMapped(action);
+		Input.SetKey(key, true);
+		RunFor(0.05);
+		Input.SetKey(key, false);
+		RunFor(0.05);
+	}
+
+	// A click on a widget, as the event system sends it.
+	public static void Click(UnityEngine.EventSystems.IPointerClickHandler target, UnityEngine.EventSystems.PointerEventData.InputButton button = UnityEngine.EventSystems.PointerEventData.InputButton.Left)
+	{
+		target.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = button });
+	}
+
 	public void Dispose()
 	{
 		Application.Quit();

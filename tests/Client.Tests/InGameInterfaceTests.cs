@@ -78,19 +78,9 @@ public class InGameInterfaceTests
 		client.RunUntil(() => SceneManagerWrapper.GetStateGeneral() == SceneManagerWrapper.SceneStateGeneral.MainMenu && server.Count("Disconnected player: LocalHost") > left, 20);
 	}
 
-	// The user's key for an action, pressed for a frame.
-	void Press(InputManager.KeyEntries action)
-	{
-		KeyCode key = InputManager.GetKeyMapped(action);
-		Input.SetKey(key, true);
-		client.RunFor(0.05);
-		Input.SetKey(key, false);
-		client.RunFor(0.05);
-	}
-
 	static void Click(IPointerClickHandler target, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
 	{
-		target.OnPointerClick(new PointerEventData(EventSystem.current) { button = button });
+		ClientFixture.Click(target, button);
 	}
 
 	// The object the scene made for a script's field (named after the field).
@@ -108,7 +98,7 @@ public class InGameInterfaceTests
 	// A line typed in the chat (its key opens the text line; Enter ends the editing).
 	void Say(string line)
 	{
-		Press(InputManager.KeyEntries.ToggleChat);
+		client.Press(InputManager.KeyEntries.ToggleChat);
 		Assert.True(ChatBox.IsTyping);
 		InputField field = Field("inputField").GetComponent<InputField>();
 		field.text = line;
@@ -189,12 +179,12 @@ public class InGameInterfaceTests
 		ushort index = ItemTypes.IndexLookup.GetIndex(type);
 		Say("/loot " + type);
 		WaitForChat("Added " + type + " to stockpile.");
-		Press(InputManager.KeyEntries.ToggleInventory);
+		client.Press(InputManager.KeyEntries.ToggleInventory);
 		Click(StockpileRow(index, 1));
 		client.RunUntil(() => Stockpile.DraggedItems.Type == index, 10);
 		Click(Field("inventorySlots" + slot).GetComponent<StockpileItem>());
-		Press(InputManager.KeyEntries.ToggleInventory);
-		Press(InputManager.KeyEntries.Inventory3 + slot);
+		client.Press(InputManager.KeyEntries.ToggleInventory);
+		client.Press(InputManager.KeyEntries.Inventory3 + slot);
 		Assert.Equal(index, Inventory.GetSelectedType());
 	}
 
@@ -214,7 +204,7 @@ public class InGameInterfaceTests
 		using (Server server = new Server(client))
 		{
 			JoinLocalServer();
-			Press(InputManager.KeyEntries.ToggleInventory);
+			client.Press(InputManager.KeyEntries.ToggleInventory);
 			Assert.True(InGameMenu.Instance.IsActivePopup("Inventory"));
 			ushort bread = ItemTypes.IndexLookup.GetIndex("bread");
 			int stack = Math.Min(100, (int)ItemTypes.GetType(bread).MaxStackSize);
@@ -236,14 +226,14 @@ public class InGameInterfaceTests
 			int kept = stack - (stack + 1) / 2;
 			StockpileRow(bread, 100 - kept);
 			Assert.Equal(new InventoryItem(bread, kept), Inventory.GetAt(1));
-			Press(InputManager.KeyEntries.ToggleInventory);
+			client.Press(InputManager.KeyEntries.ToggleInventory);
 			Assert.False(InGameMenu.Instance.IsActivePopup("Inventory"));
 
 			Leave(server);
 			JoinLocalServer();
 			client.RunUntil(() => Inventory.GetAt(1).Type == bread, 10);
 			Assert.Equal(kept, Inventory.GetAt(1).Amount);
-			Press(InputManager.KeyEntries.ToggleInventory);
+			client.Press(InputManager.KeyEntries.ToggleInventory);
 			StockpileRow(bread, 100 - kept);
 		}
 	}
@@ -258,7 +248,7 @@ public class InGameInterfaceTests
 		{
 			JoinLocalServer();
 			ushort bread = ItemTypes.IndexLookup.GetIndex("bread");
-			Press(InputManager.KeyEntries.ToggleInventory);
+			client.Press(InputManager.KeyEntries.ToggleInventory);
 			StockpileItem banner = Field("inventorySlots0").GetComponent<StockpileItem>();
 			StockpileItem slot = Field("inventorySlots1").GetComponent<StockpileItem>();
 			Click(StockpileRow(bread, 100), PointerEventData.InputButton.Right); // one
@@ -280,8 +270,8 @@ public class InGameInterfaceTests
 			Click(slot, PointerEventData.InputButton.Middle);
 			Assert.Equal(new InventoryItem(BuiltinBlocks.Banner, 1), Inventory.GetAt(1));
 
-			Press(InputManager.KeyEntries.ToggleInventory); // the two breads go back
-			Press(InputManager.KeyEntries.ToggleInventory);
+			client.Press(InputManager.KeyEntries.ToggleInventory); // the two breads go back
+			client.Press(InputManager.KeyEntries.ToggleInventory);
 			StockpileRow(bread, 100 - (dragged + 1) + 2);
 			Click(banner, PointerEventData.InputButton.Right);
 			Assert.Equal((dragged - 1) / 2, Inventory.GetAmountAt(0));
@@ -298,17 +288,17 @@ public class InGameInterfaceTests
 		using (new Server(client))
 		{
 			JoinLocalServer();
-			Press(InputManager.KeyEntries.ToggleInventory);
+			client.Press(InputManager.KeyEntries.ToggleInventory);
 			string planks = string.Format("{0} ({1})", Welremex.UI.Localization.Locale.GetTypeTranslation(ItemTypes.IndexLookup.GetIndex("planks")), 4);
 			string[] others = new[] { "crate", "workbench", "sciencelab" }.Select(type => Welremex.UI.Localization.Locale.GetTypeTranslation(ItemTypes.IndexLookup.GetIndex(type))).ToArray();
 			client.RunUntil(() => Recipes("inactiveCraftParent").Length == 4, 10);
 			Assert.Equal(new[] { planks }.Concat(others), Recipes("inactiveCraftParent"));
 			Assert.Empty(Recipes("activeCraftParent"));
 
-			Press(InputManager.KeyEntries.ToggleInventory);
+			client.Press(InputManager.KeyEntries.ToggleInventory);
 			Say("/loot log 1");
 			WaitForChat("Added 1 x log to stockpile.");
-			Press(InputManager.KeyEntries.ToggleInventory);
+			client.Press(InputManager.KeyEntries.ToggleInventory);
 			ushort log = ItemTypes.IndexLookup.GetIndex("log");
 			Click(StockpileRow(log, 1));
 			client.RunUntil(() => Stockpile.DraggedItems.Type == log, 10);
@@ -339,7 +329,7 @@ public class InGameInterfaceTests
 			Assert.Equal(BuiltinBlocks.Banner, Inventory.GetTypeAt(0));
 
 			LookDown();
-			Press(InputManager.KeyEntries.Inventory3);
+			client.Press(InputManager.KeyEntries.Inventory3);
 			Assert.Equal(0, Inventory.GetSelectionIndex());
 			Assert.Equal(Welremex.UI.Localization.Locale.GetTypeTranslation(BuiltinBlocks.Banner), Shown("descriptionText"));
 			Click(InputManager.KeyEntries.SecondaryAction);
@@ -348,11 +338,11 @@ public class InGameInterfaceTests
 			Input.SetAxis("Mouse X", 1f); // turning until the player looks at the ground beside the banner
 			client.RunUntil(() => LookedAt() != BuiltinBlocks.Banner);
 			Input.SetAxis("Mouse X", 0f);
-			Press(InputManager.KeyEntries.Inventory4);
+			client.Press(InputManager.KeyEntries.Inventory4);
 			Click(InputManager.KeyEntries.SecondaryAction);
 			client.RunUntil(() => Shown("bedCountDynamic") == "1", 20);
 
-			Press(InputManager.KeyEntries.Inventory2);
+			client.Press(InputManager.KeyEntries.Inventory2);
 			Click(InputManager.KeyEntries.SecondaryAction);
 			Assert.True(InGameMenu.Instance.IsActivePopup("Banner"));
 			InGameMenu.Instance.GetPopup<PopupBanner>().RecruitColonist();
@@ -379,7 +369,7 @@ public class InGameInterfaceTests
 			Say("/sethealth 0");
 			client.RunUntil(() => InGameMenu.Instance.IsActivePopup("Death"), 20);
 			Assert.Equal("0 / 100", Shown("percentageText"));
-			Press(InputManager.KeyEntries.Escape);
+			client.Press(InputManager.KeyEntries.Escape);
 			Assert.True(InGameMenu.Instance.IsActivePopup("Death"));
 			Assert.Equal(ColonySurvival.Client.Scenes.Ingame.FirstPerson.SceneStateIngame.FirstPerson, FirstPerson.GetState());
 
@@ -404,7 +394,7 @@ public class InGameInterfaceTests
 		using (new Server(client))
 		{
 			JoinLocalServer();
-			Press(InputManager.KeyEntries.Escape);
+			client.Press(InputManager.KeyEntries.Escape);
 			ColonySurvival.Client.Scenes.Ingame.EscapeMenu.ManagementObject menu = UnityEngine.Object.FindObjectOfType<ColonySurvival.Client.Scenes.Ingame.EscapeMenu.ManagementObject>();
 			Assert.NotNull(menu);
 			Assert.True(FirstPerson.IsMenu);
@@ -414,13 +404,13 @@ public class InGameInterfaceTests
 			client.RunFor(0.1);
 			Assert.NotNull(UnityEngine.Object.FindObjectOfType<Welremex.UI.SettingsMenu.SettingsMenu>());
 			Assert.False(buttons.activeSelf);
-			Press(InputManager.KeyEntries.Escape);
+			client.Press(InputManager.KeyEntries.Escape);
 			Assert.Null(UnityEngine.Object.FindObjectOfType<Welremex.UI.SettingsMenu.SettingsMenu>());
 			Assert.True(buttons.activeSelf);
 			menu.OnButtonInfo();
 			client.RunFor(0.1);
 			Assert.NotNull(UnityEngine.Object.FindObjectOfType<InfoMenuManager>());
-			Press(InputManager.KeyEntries.Escape);
+			client.Press(InputManager.KeyEntries.Escape);
 			Assert.Null(UnityEngine.Object.FindObjectOfType<InfoMenuManager>());
 
 			menu.OnButtonReturnToGame();
@@ -428,9 +418,9 @@ public class InGameInterfaceTests
 			Assert.Null(UnityEngine.Object.FindObjectOfType<ColonySurvival.Client.Scenes.Ingame.EscapeMenu.ManagementObject>());
 			Assert.False(FirstPerson.IsMenu);
 			Assert.True(CursorWrapper.IsLocked);
-			Press(InputManager.KeyEntries.Escape);
+			client.Press(InputManager.KeyEntries.Escape);
 			Assert.NotNull(UnityEngine.Object.FindObjectOfType<ColonySurvival.Client.Scenes.Ingame.EscapeMenu.ManagementObject>());
-			Press(InputManager.KeyEntries.Escape);
+			client.Press(InputManager.KeyEntries.Escape);
 			Assert.Null(UnityEngine.Object.FindObjectOfType<ColonySurvival.Client.Scenes.Ingame.EscapeMenu.ManagementObject>());
 			Assert.Equal(SceneManagerWrapper.SceneStateGeneral.Ingame, SceneManagerWrapper.GetStateGeneral());
 		}
@@ -445,7 +435,7 @@ public class InGameInterfaceTests
 		using (new Server(client))
 		{
 			JoinLocalServer();
-			Press(InputManager.KeyEntries.TakeScreenshot);
+			client.Press(InputManager.KeyEntries.TakeScreenshot);
 			string[] made = Directory.GetFiles(folder).Except(before).ToArray();
 			try
 			{
@@ -501,7 +491,7 @@ public class InGameInterfaceTests
 		using (new Server(client))
 		{
 			JoinLocalServer();
-			Press(InputManager.KeyEntries.ToggleInventory);
+			client.Press(InputManager.KeyEntries.ToggleInventory);
 			InGameMenu.Instance.GetPopup<InventoryMenu>().SetTabIndex(1);
 			Client.Science.ScienceManager science = GameManager.Instance.ScienceManager;
 			client.RunUntil(() => science.DataVersion > 0 && Rows<Button>("itemParent").Length > 0, 20);
@@ -527,7 +517,7 @@ public class InGameInterfaceTests
 		using (new Server(client))
 		{
 			JoinLocalServer();
-			Press(InputManager.KeyEntries.Inventory1);
+			client.Press(InputManager.KeyEntries.Inventory1);
 			Assert.Equal(BuiltinBlocks.CommandTool, Inventory.GetSelectedType());
 			LookDown();
 			Click(InputManager.KeyEntries.PrimaryAction);
@@ -586,18 +576,18 @@ public class InGameInterfaceTests
 			Assert.False(tick.isOn);
 			window.Next();
 			window.Previous();
-			Press(InputManager.KeyEntries.Escape);
+			client.Press(InputManager.KeyEntries.Escape);
 			Assert.True(InGameMenu.Instance.IsActivePopup("QuickStart"));
 			window.DoNotShow(true);
 			Assert.True(File.Exists(ticked));
-			Press(InputManager.KeyEntries.ToggleQuickStartPopup);
+			client.Press(InputManager.KeyEntries.ToggleQuickStartPopup);
 			Assert.False(InGameMenu.Instance.IsActivePopup("QuickStart"));
 			Assert.True(CursorWrapper.IsLocked);
 
-			Press(InputManager.KeyEntries.ToggleQuickStartPopup);
+			client.Press(InputManager.KeyEntries.ToggleQuickStartPopup);
 			Assert.True(InGameMenu.Instance.IsActivePopup("QuickStart"));
 			Assert.True(tick.isOn);
-			Press(InputManager.KeyEntries.ToggleQuickStartPopup);
+			client.Press(InputManager.KeyEntries.ToggleQuickStartPopup);
 			Assert.False(InGameMenu.Instance.IsActivePopup("QuickStart"));
 		}
 		Assert.True(File.Exists(ticked)); // as the other tests found it

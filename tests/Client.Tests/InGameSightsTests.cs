@@ -26,32 +26,11 @@ public class InGameSightsTests
 	// end the client is back at its main menu, the server stopped and the world deleted.
 	void InWorld(Action test)
 	{
-		string world = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
-		Process server = JoinTests.StartServer(string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1}", world, ClientFixture.FreePort()), new StringBuilder());
-		try
+		InGameWorldTests.InWorld(client, port =>
 		{
-			JoinTests.JoinLocalServer(client);
-			client.RunUntil(() => PlayerBody.IsLoaded);
 			client.RunFor(0.2);
 			test();
-		}
-		finally
-		{
-			GameManager.ReloadToMainMenu();
-			client.RunFor(0.5);
-			JoinTests.StopServer(server);
-			Directory.Delete(Path.Combine(ClientFixture.Output, "gamedata", "savegames", world), true);
-		}
-	}
-
-	// The user's key for an action, pressed for a frame.
-	void Press(InputManager.KeyEntries action)
-	{
-		KeyCode key = InputManager.GetKeyMapped(action);
-		Input.SetKey(key, true);
-		client.RunFor(0.05);
-		Input.SetKey(key, false);
-		client.RunFor(0.05);
+		});
 	}
 
 	// The mouse button of an action, held for a few frames.
@@ -64,15 +43,15 @@ public class InGameSightsTests
 		client.RunFor(0.1);
 	}
 
-	static void Click(IPointerClickHandler target)
+	static void Click(IPointerClickHandler target, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
 	{
-		target.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+		ClientFixture.Click(target, button);
 	}
 
 	// A line typed in the chat (its key opens the text line; Enter ends the editing).
 	void Say(string line)
 	{
-		Press(InputManager.KeyEntries.ToggleChat);
+		client.Press(InputManager.KeyEntries.ToggleChat);
 		InputField field = GameObject.Find("inputField").GetComponent<InputField>();
 		field.text = line;
 		field.DeactivateInputField();
@@ -84,14 +63,14 @@ public class InGameSightsTests
 	{
 		ushort index = ItemTypes.IndexLookup.GetIndex(type);
 		Say("/loot " + type + " " + amount);
-		Press(InputManager.KeyEntries.ToggleInventory);
+		client.Press(InputManager.KeyEntries.ToggleInventory);
 		StockpileItem row = null;
 		client.RunUntil(() => (row = GameObject.Find("stockpileContentParent").GetComponentsInChildren<StockpileItem>(false).FirstOrDefault(r => r.GetItemType() == index)) != null, 20);
 		Click(row);
 		client.RunUntil(() => Stockpile.DraggedItems.Type == index, 10);
 		Click(GameObject.Find("inventorySlots" + slot).GetComponent<StockpileItem>());
-		Press(InputManager.KeyEntries.ToggleInventory);
-		Press(InputManager.KeyEntries.Inventory3 + slot);
+		client.Press(InputManager.KeyEntries.ToggleInventory);
+		client.Press(InputManager.KeyEntries.Inventory3 + slot);
 		Assert.Equal(index, Inventory.GetSelectedType());
 	}
 
@@ -175,13 +154,13 @@ public class InGameSightsTests
 		{
 			Hold("bed", 1, 1);
 			LookDown();
-			Press(InputManager.KeyEntries.Inventory3);
+			client.Press(InputManager.KeyEntries.Inventory3);
 			Click(InputManager.KeyEntries.SecondaryAction);
 			client.RunUntil(() => Client.Rendering.BannerRenderer.HasBanner, 20);
 			Input.SetAxis("Mouse X", 1f); // turning until the player looks at the ground beside the banner
 			client.RunUntil(() => LookedAtType() != BlockTypes.Builtin.BuiltinBlocks.Banner);
 			Input.SetAxis("Mouse X", 0f);
-			Press(InputManager.KeyEntries.Inventory4);
+			client.Press(InputManager.KeyEntries.Inventory4);
 			Click(InputManager.KeyEntries.SecondaryAction);
 			client.RunFor(0.5);
 			InGameMenu.Instance.GetPopup<PopupBanner>().RecruitColonist();

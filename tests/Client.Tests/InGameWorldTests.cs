@@ -29,7 +29,7 @@ public class InGameWorldTests
 	// A new world on the README's server, from the client's folder; the client joins it through the Multiplayer page's
 	// local-server button, then the test runs with the server's port; at the end the client is back at its main menu,
 	// the server stopped and the world deleted.
-	void InWorld(Action<int> test)
+	internal static void InWorld(ClientFixture client, Action<int> test)
 	{
 		string world = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
 		int port = ClientFixture.FreePort();
@@ -73,7 +73,7 @@ public class InGameWorldTests
 	[Fact]
 	public void AnotherPlayersBodyMovesWithItsName()
 	{
-		InWorld(port =>
+		InWorld(client, port =>
 		{
 			using (Visitor bob = new Visitor(port))
 			{
@@ -128,7 +128,7 @@ public class InGameWorldTests
 	[Fact]
 	public void ThePlayerWalksIsHeardAndSeen()
 	{
-		InWorld(port =>
+		InWorld(client, port =>
 		{
 			using (Visitor bob = new Visitor(port))
 			{
@@ -165,7 +165,7 @@ public class InGameWorldTests
 	[Fact]
 	public void TheHeartbeatsTimeOfDayReachesTheSky()
 	{
-		InWorld(port =>
+		InWorld(client, port =>
 		{
 			using (Visitor bob = new Visitor(port))
 			{
@@ -186,7 +186,7 @@ public class InGameWorldTests
 	[Fact]
 	public void ThePlayerFliesFallsIsHurtAndDies()
 	{
-		InWorld(port =>
+		InWorld(client, port =>
 		{
 			ColonySurvival.Client.UI.Ingame.ChatBox.Send("/setflight true");
 			client.RunUntil(() => PlayerController.AllowsFlight, 10);

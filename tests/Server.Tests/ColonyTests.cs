@@ -291,32 +291,13 @@ struct NPCUpdate
 
 // A LAN player's connection that reads every message the server sends: it waits for the one a test looks for, keeps
 // the chat, and knows the item types' numbers the server gave.
-sealed class ColonyClient : IDisposable
+sealed class ColonyClient : LanClient
 {
-	readonly TcpClient client;
-	readonly BinaryReader reader;
-	readonly BinaryWriter writer;
 	readonly Dictionary<string, ushort> types = new Dictionary<string, ushort>();
 	readonly List<string> chat = new List<string>();
 
-	public ColonyClient(int port)
+	public ColonyClient(int port) : base(port)
 	{
-		client = new TcpClient(IPAddress.Loopback.ToString(), port);
-		client.ReceiveTimeout = 30000;
-		reader = new BinaryReader(client.GetStream());
-		writer = new BinaryWriter(client.GetStream());
-	}
-
-	public void Send(ServerMessageType type, Action<ByteBuilder> write = null)
-	{
-		using (ByteBuilder builder = ByteBuilder.Get())
-		{
-			builder.Write(type);
-			write?.Invoke(builder);
-			byte[] message = builder.ToArray();
-			writer.Write(message.Length);
-			writer.Write(message);
-		}
 	}
 
 	public void Say(string line)
@@ -336,7 +317,7 @@ sealed class ColonyClient : IDisposable
 		while (true)
 		{
 			Assert.True(watch.Elapsed.TotalSeconds < seconds, "no fitting " + string.Join(", ", types) + " in time; chat: " + string.Join(" | ", chat));
-			byte[] message = reader.ReadBytes(reader.ReadInt32());
+			byte[] message = ReadFrame();
 			ClientMessageType got = (ClientMessageType)BitConverter.ToUInt16(message, 0);
 			if (got == ClientMessageType.Chat)
 			{
@@ -387,7 +368,7 @@ sealed class ColonyClient : IDisposable
 		return found;
 	}
 
-	public float ReadHealth()
+	public new float ReadHealth()
 	{
 		float health = 0f;
 		WaitFor(ClientMessageType.SetHealth, r => { health = r.ReadF32(); return true; });
@@ -483,7 +464,7 @@ sealed class ColonyClient : IDisposable
 	}
 
 	// Asks for the chunk of the position as the client does before it shows (and builds in) it; waits till it comes.
-	public void RequestChunk(Vector3Int position)
+	public new void RequestChunk(Vector3Int position)
 	{
 		Vector3Int chunk = position.ToChunk();
 		Send(ServerMessageType.RequestChunks, b =>
@@ -506,7 +487,7 @@ sealed class ColonyClient : IDisposable
 		WaitFor(new[] { ClientMessageType.ReceiveChunkAir, ClientMessageType.ReceiveChunkUniform, ClientMessageType.ReceiveChunkCompressed }, (type, r) => type == ClientMessageType.ReceiveChunkCompressed ? isCompressed(r) : isChunk(r));
 	}
 
-	public void ChangeBlock(Vector3Int position, ushort type)
+	public new void ChangeBlock(Vector3Int position, ushort type)
 	{
 		Send(ServerMessageType.ChangeBlock, b =>
 		{
@@ -539,10 +520,5 @@ sealed class ColonyClient : IDisposable
 		beforeRecruiting?.Invoke();
 		Send(ServerMessageType.RequestNewColonist);
 		return ReadNPCUpdate(u => u.ID > 0);
-	}
-
-	public void Dispose()
-	{
-		client.Close();
 	}
 }

@@ -279,35 +279,16 @@ public class EconomyTests
 
 // A LAN player's connection that reads every message the server sends, keeping the item types it named, its stockpile
 // and the chat.
-sealed class EconomyClient : IDisposable
+sealed class EconomyClient : LanClient
 {
-	readonly TcpClient client;
-	readonly BinaryReader reader;
-	readonly BinaryWriter writer;
 	readonly Dictionary<string, ushort> types = new Dictionary<string, ushort>();
 	readonly Dictionary<ushort, int> stockpile = new Dictionary<ushort, int>();
 	public readonly List<string> Chat = new List<string>();
 	// The researchables the server sent with the world: key, then iterations and dependencies as "2:dependency,...".
 	public readonly Dictionary<string, string> Researchables = new Dictionary<string, string>();
 
-	public EconomyClient(int port)
+	public EconomyClient(int port) : base(port)
 	{
-		client = new TcpClient(IPAddress.Loopback.ToString(), port);
-		client.ReceiveTimeout = 30000;
-		reader = new BinaryReader(client.GetStream());
-		writer = new BinaryWriter(client.GetStream());
-	}
-
-	public void Send(ServerMessageType type, Action<ByteBuilder> write = null)
-	{
-		using (ByteBuilder builder = ByteBuilder.Get())
-		{
-			builder.Write(type);
-			write?.Invoke(builder);
-			byte[] message = builder.ToArray();
-			writer.Write(message.Length);
-			writer.Write(message);
-		}
 	}
 
 	// Reads messages until one is accepted (true) or the time is up (false); keeps the chat and the stockpile.
@@ -316,12 +297,12 @@ sealed class EconomyClient : IDisposable
 		Stopwatch watch = Stopwatch.StartNew();
 		while (watch.Elapsed.TotalSeconds < seconds)
 		{
-			if (client.Available == 0)
+			if (!HasData)
 			{
 				System.Threading.Thread.Sleep(5);
 				continue;
 			}
-			byte[] message = reader.ReadBytes(reader.ReadInt32());
+			byte[] message = ReadFrame();
 			ClientMessageType got = (ClientMessageType)BitConverter.ToUInt16(message, 0);
 			using (ByteReader data = ByteReader.Get(message, 2))
 			{
@@ -600,10 +581,5 @@ sealed class EconomyClient : IDisposable
 			return true;
 		}), "no chunk " + chunk);
 		return block;
-	}
-
-	public void Dispose()
-	{
-		client.Close();
 	}
 }

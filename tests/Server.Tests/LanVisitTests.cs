@@ -221,7 +221,7 @@ public class LanVisitTests
 }
 
 // A player's connection as the client frames it over LAN: each message its length (int), then its bytes.
-sealed class LanClient : IDisposable
+class LanClient : IDisposable
 {
 	readonly TcpClient client;
 	readonly BinaryReader reader;
@@ -257,11 +257,23 @@ sealed class LanClient : IDisposable
 		return ByteReader.Get(ReadMessage(type), 2);
 	}
 
+	// The next message the server sent, whole.
+	protected byte[] ReadFrame()
+	{
+		return reader.ReadBytes(reader.ReadInt32());
+	}
+
+	// Whether a message has arrived that is not read yet.
+	protected bool HasData
+	{
+		get { return client.Available > 0; }
+	}
+
 	byte[] ReadMessage(params ClientMessageType[] types)
 	{
 		while (true)
 		{
-			byte[] message = reader.ReadBytes(reader.ReadInt32());
+			byte[] message = ReadFrame();
 			if (Array.IndexOf(types, (ClientMessageType)BitConverter.ToUInt16(message, 0)) >= 0)
 			{
 				return message;
