@@ -114,6 +114,9 @@ public static class NetworkWrapper
             case General.Networking.ServerMessageType.AddLaborer:
                 Colony.Get(sender).TryAddLaborer();
                 break;
+            case General.Networking.ServerMessageType.Respawn:
+                Colony.Get(sender).Reset();
+                break;
             case General.Networking.ServerMessageType.RequestStockpile:
                 Stockpile.GetStockPile(sender).SendUpdate();
                 break;

@@ -313,6 +313,26 @@ public class Colony
     }
     
     /// <summary>
+    /// Starts the colony over (the banner window's reset): its colonists die, its banner is taken from the world, the
+    /// stockpile and inventory are a new player's again, and the player respawns.
+    /// </summary>
+    public void Reset()
+    {
+        for (int i = followers.Count - 1; i >= 0; i--)
+        {
+            followers[i].OnDeath();
+        }
+        Banner banner = BannerTracker.Get(owner);
+        if (banner != null)
+        {
+            ServerManager.TryChangeBlock(banner.KeyLocation, BlockTypes.Builtin.BuiltinBlocks.Air, owner);
+        }
+        Stockpile.Reset(owner);
+        Inventory.Reset(owner);
+        ModLoader.TriggerCallbacks(ModLoader.EModCallbackType.OnPlayerRespawn, owner);
+    }
+
+    /// <summary>
     /// Gets the first laborer found.
     /// </summary>
     /// <returns>The first NPC found that is a laborer.</returns>

@@ -318,7 +318,7 @@ public class InGameInterfaceTests
 	// The banner: the inventory bar's items, selected by their keys, are what a right click places: the banner a new
 	// player holds, then a bed looted through the chat and taken from the stockpile; the banner tool's right click then
 	// opens the banner window, whose recruit button gets a colonist that the server counts; the interface shows the beds,
-	// colonists, laborers, the food stored and used.
+	// colonists, laborers, the food stored and used; its reset starts the colony over as a new player's.
 	[Fact]
 	public void PlacedBannerOpensItsWindowWhichRecruitsAColonist()
 	{
@@ -352,6 +352,10 @@ public class InGameInterfaceTests
 			client.RunUntil(() => Stockpile.GetAmount(bread) < 100 && ColonyStatusMessages.FoodUse > 0f, 20); // the colonist's price, its food
 			Assert.Equal((Stockpile.GetAmount(bread) * ItemTypes.GetType(bread).NutritionalValue).ToString("N1"), Shown("foodCountDynamic"));
 			Assert.Equal(ColonyStatusMessages.FoodUse.ToString("N1"), Shown("foodUsageDynamic"));
+
+			InGameMenu.Instance.GetPopup<PopupBanner>().ResetColony();
+			client.RunUntil(() => !Client.Rendering.BannerRenderer.HasBanner && Shown("colonistCountDynamic") == "0", 20);
+			client.RunUntil(() => Stockpile.GetAmount(bread) == 100 && Inventory.GetTypeAt(0) == BuiltinBlocks.Banner, 20);
 			InGameMenu.Instance.GetPopup<PopupBanner>().ClosePopup();
 			Assert.False(InGameMenu.Instance.IsActivePopup("Banner"));
 		}

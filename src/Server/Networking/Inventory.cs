@@ -87,6 +87,15 @@ public class Inventory
 		return inventory;
 	}
 
+	/// <summary>
+	/// The player's inventory is a new one again (a colony reset).
+	/// </summary>
+	public static void Reset(Players.Player player)
+	{
+		inventories.Remove(player.ID);
+		GetInventory(player).SendUpdate();
+	}
+
 	public static bool TryGetInventory(Players.Player player, out Inventory inventory)
 	{
 		return inventories.TryGetValue(player.ID, out inventory);

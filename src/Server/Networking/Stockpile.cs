@@ -198,6 +198,15 @@ public class Stockpile
 		return pile;
 	}
 
+	/// <summary>
+	/// The player's stockpile is a new one again (a colony reset).
+	/// </summary>
+	public static void Reset(Players.Player player)
+	{
+		stockpiles.Remove(player.ID);
+		GetStockPile(player).SetDirty();
+	}
+
 	public static bool TryGetStockpile(Players.Player player, out Stockpile pile)
 	{
 		return stockpiles.TryGetValue(player.ID, out pile);
