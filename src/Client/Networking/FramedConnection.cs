@@ -4,7 +4,6 @@ using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using General.Networking;
-using General.Networking.Statistics;
 using Welremex.Collections.Threadsafe;
 
 namespace Welremex.Networking
@@ -17,8 +16,6 @@ namespace Welremex.Networking
 	/// </summary>
 	public sealed class FramedConnection
 	{
-		const int MaxMessageLength = 64 << 20;
-
 		readonly TcpClient client;
 		readonly ThreadedQueue<Message> queueIn;
 		readonly ThreadedQueue<byte[]> queueOut = new ThreadedQueue<byte[]>(16);
@@ -69,14 +66,7 @@ namespace Welremex.Networking
 					byte[] packet;
 					while (queueOut.TryDequeue(out packet))
 					{
-						using (ByteBuilder builder = ByteBuilder.Get())
-						{
-							builder.Write(packet.Length);
-							builder.Write(packet, 0, packet.Length);
-							byte[] frame = builder.ToArray();
-							stream.Write(frame, 0, frame.Length);
-							NetworkStatistics.SendBytes(frame.Length);
-						}
+						MessageFrame.Write(stream, packet);
 					}
 					if (closing || ended != 0)
 					{
@@ -100,20 +90,13 @@ namespace Welremex.Networking
 				byte[] header = new byte[4];
 				while (true)
 				{
-					stream.ReadExactly(header, 0, 4);
+					byte[] packet;
 					int length;
-					using (ByteReader reader = ByteReader.Get(header, 0))
-					{
-						length = reader.ReadS32();
-					}
-					if (length < 2 || length > MaxMessageLength)
+					if (!MessageFrame.TryRead(stream, header, out packet, out length))
 					{
 						Log.WriteWarning("Dropping the connection to the server: message of {0} bytes", length);
 						break;
 					}
-					byte[] packet = new byte[length];
-					stream.ReadExactly(packet, 0, length);
-					NetworkStatistics.ReceiveBytes(length + 4);
 					queueIn.Enqueue(new Message(packet, NetworkID.Server, NetworkMessageReliability.Reliable));
 				}
 			}

@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using General.Networking;
-using General.Networking.Statistics;
 using Server.Networking;
 using Steamworks;
 using Welremex;
@@ -20,8 +19,6 @@ using Welremex.Collections.Threadsafe;
 /// </summary>
 public class NetworkLocal : INetwork, IDisposable
 {
-	const int MaxMessageLength = 64 << 20;
-
 	protected ThreadedQueue<Message> queueIn;
 	readonly Dictionary<NetworkID, TcpClient> connections = new Dictionary<NetworkID, TcpClient>();
 	TcpListener listener;
@@ -56,20 +53,13 @@ public class NetworkLocal : INetwork, IDisposable
 				return;
 			}
 		}
-		using (ByteBuilder builder = ByteBuilder.Get())
+		try
 		{
-			builder.Write(message.Packet.Length);
-			builder.Write(message.Packet, 0, message.Packet.Length);
-			byte[] frame = builder.ToArray();
-			try
-			{
-				client.GetStream().Write(frame, 0, frame.Length);
-				NetworkStatistics.SendBytes(frame.Length);
-			}
-			catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException)
-			{
-				client.Close(); // its receiver tells the lost connection
-			}
+			MessageFrame.Write(client.GetStream(), message.Packet);
+		}
+		catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException)
+		{
+			client.Close(); // its receiver tells the lost connection
 		}
 	}
 
@@ -138,20 +128,13 @@ public class NetworkLocal : INetwork, IDisposable
 			byte[] header = new byte[4];
 			while (true)
 			{
-				stream.ReadExactly(header, 0, 4);
+				byte[] packet;
 				int length;
-				using (ByteReader reader = ByteReader.Get(header, 0))
-				{
-					length = reader.ReadS32();
-				}
-				if (length < 2 || length > MaxMessageLength)
+				if (!MessageFrame.TryRead(stream, header, out packet, out length))
 				{
 					Log.WriteWarning("Dropping LAN connection {0}: message of {1} bytes", id, length);
 					break;
 				}
-				byte[] packet = new byte[length];
-				stream.ReadExactly(packet, 0, length);
-				NetworkStatistics.ReceiveBytes(length + 4);
 				queueIn.Enqueue(new Message(packet, id, NetworkMessageReliability.Reliable));
 			}
 		}
