@@ -67,14 +67,24 @@ public sealed class ClientFixture : IDisposable
 		RunUntil(() => waited.Elapsed.TotalSeconds >= seconds, seconds + 1);
 	}
 
-	// The user's key for an action, pressed for a frame.
-	public void Press(InputManager.KeyEntries action)
+	// The user's key for an action, pressed for a frame (a mouse button's action: held for a few, 0.1 s).
+	public void Press(InputManager.KeyEntries action, double held = 0.05)
 	{
 		KeyCode key = InputManager.GetKeyMapped(action);
 		Input.SetKey(key, true);
-		RunFor(0.05);
+		RunFor(held);
 		Input.SetKey(key, false);
-		RunFor(0.05);
+		RunFor(held);
+	}
+
+	// The mouse moves down until the player looks at the ground a few steps ahead (once the world there has come).
+	public void LookDown()
+	{
+		Input.SetAxis("Mouse Y", -1f);
+		RunUntil(() => PlayerBody.Forward.y < -0.5f);
+		Input.SetAxis("Mouse Y", 0f);
+		Shared.VoxelRayCastHit hit;
+		RunUntil(() => PlayerBody.TryRaycast(VoxelPhysics.RayCastType.Complete, out hit) && hit.rayHitType == Shared.RayHitType.Block);
 	}
 
 	// A click on a widget, as the event system sends it.

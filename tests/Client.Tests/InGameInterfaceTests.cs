@@ -132,26 +132,6 @@ public class InGameInterfaceTests
 		return row;
 	}
 
-	// The mouse moves down until the player looks at the ground a few steps ahead (once the world there has come).
-	void LookDown()
-	{
-		Input.SetAxis("Mouse Y", -1f);
-		client.RunUntil(() => PlayerBody.Forward.y < -0.5f);
-		Input.SetAxis("Mouse Y", 0f);
-		Shared.VoxelRayCastHit hit;
-		client.RunUntil(() => PlayerBody.TryRaycast(VoxelPhysics.RayCastType.Complete, out hit) && hit.rayHitType == Shared.RayHitType.Block);
-	}
-
-	// The mouse button of an action, held for a few frames.
-	void Click(InputManager.KeyEntries action)
-	{
-		KeyCode key = InputManager.GetKeyMapped(action);
-		Input.SetKey(key, true);
-		client.RunFor(0.1);
-		Input.SetKey(key, false);
-		client.RunFor(0.1);
-	}
-
 	// The type of the block the player looks at (0: none).
 	static ushort LookedAt()
 	{
@@ -328,22 +308,22 @@ public class InGameInterfaceTests
 			Hold("bed", 1);
 			Assert.Equal(BuiltinBlocks.Banner, Inventory.GetTypeAt(0));
 
-			LookDown();
+			client.LookDown();
 			client.Press(InputManager.KeyEntries.Inventory3);
 			Assert.Equal(0, Inventory.GetSelectionIndex());
 			Assert.Equal(Welremex.UI.Localization.Locale.GetTypeTranslation(BuiltinBlocks.Banner), Shown("descriptionText"));
-			Click(InputManager.KeyEntries.SecondaryAction);
+			client.Press(InputManager.KeyEntries.SecondaryAction, 0.1);
 			client.RunUntil(() => Client.Rendering.BannerRenderer.HasBanner, 20);
 			Assert.Equal(0, Inventory.GetTypeAt(0));
 			Input.SetAxis("Mouse X", 1f); // turning until the player looks at the ground beside the banner
 			client.RunUntil(() => LookedAt() != BuiltinBlocks.Banner);
 			Input.SetAxis("Mouse X", 0f);
 			client.Press(InputManager.KeyEntries.Inventory4);
-			Click(InputManager.KeyEntries.SecondaryAction);
+			client.Press(InputManager.KeyEntries.SecondaryAction, 0.1);
 			client.RunUntil(() => Shown("bedCountDynamic") == "1", 20);
 
 			client.Press(InputManager.KeyEntries.Inventory2);
-			Click(InputManager.KeyEntries.SecondaryAction);
+			client.Press(InputManager.KeyEntries.SecondaryAction, 0.1);
 			Assert.True(InGameMenu.Instance.IsActivePopup("Banner"));
 			InGameMenu.Instance.GetPopup<PopupBanner>().RecruitColonist();
 			client.RunUntil(() => Shown("colonistCountDynamic") == "1", 20);
@@ -467,10 +447,10 @@ public class InGameInterfaceTests
 		{
 			JoinLocalServer();
 			Hold("workbench", 1);
-			LookDown();
-			Click(InputManager.KeyEntries.SecondaryAction); // placed
+			client.LookDown();
+			client.Press(InputManager.KeyEntries.SecondaryAction, 0.1); // placed
 			client.RunUntil(() => LookedAt() == ItemTypes.IndexLookup.GetIndex("workbench"), 10);
-			Click(InputManager.KeyEntries.SecondaryAction); // opened
+			client.Press(InputManager.KeyEntries.SecondaryAction, 0.1); // opened
 			PopupCraftingLimitItem[] rows = LimitRows();
 			Assert.Equal(2, rows.Length); // crate and science bags; the bed is optional, not unlocked
 			string[] limits = rows.Select(row => row.GetComponentInChildren<InputField>(true).text).ToArray();
@@ -481,7 +461,7 @@ public class InGameInterfaceTests
 			Assert.False(InGameMenu.Instance.IsActivePopup("CraftingLimits"));
 
 			client.RunFor(0.5);
-			Click(InputManager.KeyEntries.SecondaryAction);
+			client.Press(InputManager.KeyEntries.SecondaryAction, 0.1);
 			rows = LimitRows();
 			Assert.Equal(new[] { "25", limits[1] }, rows.Select(row => row.GetComponentInChildren<InputField>(true).text));
 		}
@@ -523,8 +503,8 @@ public class InGameInterfaceTests
 			JoinLocalServer();
 			client.Press(InputManager.KeyEntries.Inventory1);
 			Assert.Equal(BuiltinBlocks.CommandTool, Inventory.GetSelectedType());
-			LookDown();
-			Click(InputManager.KeyEntries.PrimaryAction);
+			client.LookDown();
+			client.Press(InputManager.KeyEntries.PrimaryAction, 0.1);
 			Assert.True(InGameMenu.Instance.IsActivePopup("ToolJob"));
 			PopupToolJobHover button = InGameMenu.Instance.GetPopup<PopupToolJob>().GetComponentInChildren<PopupToolJobHover>();
 			client.RunFor(0.1);
@@ -537,13 +517,13 @@ public class InGameInterfaceTests
 			Assert.False(InGameMenu.Instance.IsActivePopup("ToolJob"));
 
 			Welremex.Vector3Int first = Looked();
-			Click(InputManager.KeyEntries.SecondaryAction);
+			client.Press(InputManager.KeyEntries.SecondaryAction, 0.1);
 			Input.SetAxis("Mouse X", 1f); // turning to the other corner
 			client.RunUntil(() => (Looked() - first).MaxPartAbs >= 2);
 			Input.SetAxis("Mouse X", 0f);
 			Assert.NotNull(UnityEngine.Object.FindObjectOfType<SelectionSizeOverlay>()); // the size of the area being made
 			Welremex.Vector3Int second = Looked();
-			Click(InputManager.KeyEntries.SecondaryAction);
+			client.Press(InputManager.KeyEntries.SecondaryAction, 0.1);
 			Welremex.AI.Areas.Area area = default(Welremex.AI.Areas.Area);
 			client.RunUntil(() => Welremex.AI.Areas.AreaTracker.TryGetAreaAt(first.Add(0, 1, 0), out area), 20);
 			Assert.Equal(2, (int)area.AreaType);
@@ -551,7 +531,7 @@ public class InGameInterfaceTests
 			Assert.Null(UnityEngine.Object.FindObjectOfType<SelectionSizeOverlay>());
 			Assert.NotNull(UnityEngine.Object.FindObjectOfType<Welremex.Selecting.Selection>()); // its frame shows
 
-			Click(InputManager.KeyEntries.PrimaryAction);
+			client.Press(InputManager.KeyEntries.PrimaryAction, 0.1);
 			Assert.True(InGameMenu.Instance.IsActivePopup("AreaSelection"));
 			typeof(PopupAreaSelection).GetMethod("RemoveArea", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(InGameMenu.Instance.GetPopup<PopupAreaSelection>(), null);
 			client.RunUntil(() => !Welremex.AI.Areas.AreaTracker.TryGetAreaAt(first.Add(0, 1, 0), out area), 20);

@@ -33,16 +33,6 @@ public class InGameSightsTests
 		});
 	}
 
-	// The mouse button of an action, held for a few frames.
-	void Click(InputManager.KeyEntries action)
-	{
-		KeyCode key = InputManager.GetKeyMapped(action);
-		Input.SetKey(key, true);
-		client.RunFor(0.1);
-		Input.SetKey(key, false);
-		client.RunFor(0.1);
-	}
-
 	static void Click(IPointerClickHandler target, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
 	{
 		ClientFixture.Click(target, button);
@@ -72,16 +62,6 @@ public class InGameSightsTests
 		client.Press(InputManager.KeyEntries.ToggleInventory);
 		client.Press(InputManager.KeyEntries.Inventory3 + slot);
 		Assert.Equal(index, Inventory.GetSelectedType());
-	}
-
-	// The mouse moves down until the player looks at the ground a few steps ahead.
-	void LookDown()
-	{
-		Input.SetAxis("Mouse Y", -1f);
-		client.RunUntil(() => PlayerBody.Forward.y < -0.5f);
-		Input.SetAxis("Mouse Y", 0f);
-		Shared.VoxelRayCastHit hit;
-		client.RunUntil(() => PlayerBody.TryRaycast(VoxelPhysics.RayCastType.Complete, out hit) && hit.rayHitType == Shared.RayHitType.Block);
 	}
 
 	// Whether a torch's looping sound plays at a position (the audio manager's sources hang under "TorchParent").
@@ -115,11 +95,11 @@ public class InGameSightsTests
 		InWorld(() =>
 		{
 			Hold("torch", 1, 1);
-			LookDown();
+			client.LookDown();
 			Shared.VoxelRayCastHit hit;
 			Assert.True(PlayerBody.TryRaycast(VoxelPhysics.RayCastType.Complete, out hit));
 			Welremex.Vector3Int at = hit.voxelHit.Add(0, 1, 0);
-			Click(InputManager.KeyEntries.SecondaryAction);
+			client.Press(InputManager.KeyEntries.SecondaryAction, 0.1);
 			ushort type = 0;
 			client.RunUntil(() => Data.World.TryGetTypeAt(at, out type) && ItemTypes.GetType(type).Name.StartsWith("torch"), 20);
 			client.RunUntil(() => TorchHeardAt(at.Vector), 10);
@@ -153,15 +133,15 @@ public class InGameSightsTests
 		InWorld(() =>
 		{
 			Hold("bed", 1, 1);
-			LookDown();
+			client.LookDown();
 			client.Press(InputManager.KeyEntries.Inventory3);
-			Click(InputManager.KeyEntries.SecondaryAction);
+			client.Press(InputManager.KeyEntries.SecondaryAction, 0.1);
 			client.RunUntil(() => Client.Rendering.BannerRenderer.HasBanner, 20);
 			Input.SetAxis("Mouse X", 1f); // turning until the player looks at the ground beside the banner
 			client.RunUntil(() => LookedAtType() != BlockTypes.Builtin.BuiltinBlocks.Banner);
 			Input.SetAxis("Mouse X", 0f);
 			client.Press(InputManager.KeyEntries.Inventory4);
-			Click(InputManager.KeyEntries.SecondaryAction);
+			client.Press(InputManager.KeyEntries.SecondaryAction, 0.1);
 			client.RunFor(0.5);
 			InGameMenu.Instance.GetPopup<PopupBanner>().RecruitColonist();
 			Transform colonist = null;
@@ -171,7 +151,7 @@ public class InGameSightsTests
 			Hold("sling", 1, 1);
 			AimAt(() => colonist.position);
 			int bullets = Inventory.GetAmountAt(2);
-			Click(InputManager.KeyEntries.PrimaryAction);
+			client.Press(InputManager.KeyEntries.PrimaryAction, 0.1);
 			Assert.Equal(bullets - 1, Inventory.GetAmountAt(2));
 			NPCIndicator indicator = null;
 			client.RunUntil(() => (indicator = UnityEngine.Object.FindObjectOfType<NPCIndicator>()) != null, 10);

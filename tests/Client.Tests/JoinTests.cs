@@ -77,9 +77,7 @@ public class JoinTests
 	// Looking down at the ground a few steps ahead (the mouse moves down), the left button removes the block looked at.
 	internal static Welremex.Vector3Int RemoveBlockAhead(ClientFixture client, out ushort original)
 	{
-		Input.SetAxis("Mouse Y", -1f);
-		client.RunUntil(() => PlayerBody.Forward.y < -0.5f);
-		Input.SetAxis("Mouse Y", 0f);
+		client.LookDown();
 		client.RunFor(0.2);
 		Shared.VoxelRayCastHit hit;
 		Assert.True(PlayerBody.TryRaycast(VoxelPhysics.RayCastType.Complete, out hit));

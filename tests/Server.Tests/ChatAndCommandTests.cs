@@ -39,7 +39,7 @@ public class ChatAndCommandTests
 		int port = ServerStartTests.FreePort();
 		try
 		{
-			ServerStartTests.RunUntilListening(string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1}", world, port), server =>
+			ServerStartTests.RunUntilListening(ServerStartTests.LanArgs(world, port), server =>
 			{
 				using (LanClient host = new LanClient(port))
 				using (LanClient bob = new LanClient(port))

@@ -17,29 +17,18 @@ using Vector3Int = Welremex.Vector3Int;
 [Collection("server")]
 public class ColonyTests
 {
-	static string Args(string world, int port)
-	{
-		return string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1}", world, port);
-	}
-
 	static void WithServer(Action<ColonyClient, Vector3Int> play, int drawDistance = 64)
 	{
-		string world = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
-		int port = ServerStartTests.FreePort();
-		try
+		ServerStartTests.WithWorld((world, port) =>
 		{
-			ServerStartTests.RunUntilListening(Args(world, port), server =>
+			ServerStartTests.RunUntilListening(ServerStartTests.LanArgs(world, port), server =>
 			{
 				using (ColonyClient host = new ColonyClient(port))
 				{
 					play(host, host.JoinWorld(drawDistance));
 				}
 			});
-		}
-		finally
-		{
-			ServerStartTests.DeleteWorld(world);
-		}
+		});
 	}
 
 	// A banner founds the colony (the client is told its banners, and got the meshed object table on joining); a colonist
@@ -224,14 +213,12 @@ public class ColonyTests
 	[Fact]
 	public void ColonyComesBackAfterRestart()
 	{
-		string world = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
-		int port = ServerStartTests.FreePort();
-		Vector3Int banner = default(Vector3Int);
-		Vector3Int build = default(Vector3Int);
-		NPCUpdate builder = default(NPCUpdate);
-		try
+		ServerStartTests.WithWorld((world, port) =>
 		{
-			ServerStartTests.RunUntilListening(Args(world, port), server =>
+			Vector3Int banner = default(Vector3Int);
+			Vector3Int build = default(Vector3Int);
+			NPCUpdate builder = default(NPCUpdate);
+			ServerStartTests.RunUntilListening(ServerStartTests.LanArgs(world, port), server =>
 			{
 				using (ColonyClient host = new ColonyClient(port))
 				{
@@ -251,7 +238,7 @@ public class ColonyTests
 				}
 			});
 
-			string log = ServerStartTests.RunUntilListening(Args(world, port), server =>
+			string log = ServerStartTests.RunUntilListening(ServerStartTests.LanArgs(world, port), server =>
 			{
 				using (ColonyClient host = new ColonyClient(port))
 				{
@@ -274,11 +261,7 @@ public class ColonyTests
 			Assert.Contains("Loaded 1 bedblock blocks", log);
 			Assert.Contains("Loaded 1 NPC's", log);
 			Assert.Contains("Loaded 1 welremex.builderarea areas", log);
-		}
-		finally
-		{
-			ServerStartTests.DeleteWorld(world);
-		}
+		});
 	}
 }
 
@@ -467,15 +450,7 @@ sealed class ColonyClient : LanClient
 	public new void RequestChunk(Vector3Int position)
 	{
 		Vector3Int chunk = position.ToChunk();
-		Send(ServerMessageType.RequestChunks, b =>
-		{
-			using (ByteBuilder positions = ByteBuilder.Get())
-			{
-				positions.WriteVariable(1u);
-				positions.WriteChunkPosition(chunk);
-				b.WriteCompressed(positions);
-			}
-		});
+		SendChunkRequest(chunk);
 		Func<ByteReader, bool> isChunk = r => r.ReadChunkPosition() == chunk;
 		Func<ByteReader, bool> isCompressed = r =>
 		{

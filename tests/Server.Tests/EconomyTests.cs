@@ -14,22 +14,15 @@ using Xunit;
 [Collection("server")]
 public class EconomyTests
 {
-	static string Args(string world, int port)
-	{
-		return string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1}", world, port);
-	}
-
 	// A new player has the initial settings' inventory (a banner) and stockpile (100 bread); it drops the banner from its
 	// inventory into the stockpile, takes 30 bread out, drops 10 of them back while dragging the rest, and puts those in
 	// its inventory. After a restart both are as it left them, and a new player of the loaded world gets the initial settings too.
 	[Fact]
 	public void ItemsMoveBetweenInventoryAndStockpileAndStay()
 	{
-		string world = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
-		int port = ServerStartTests.FreePort();
-		try
+		ServerStartTests.WithWorld((world, port) =>
 		{
-			ServerStartTests.RunUntilListening(Args(world, port), server =>
+			ServerStartTests.RunUntilListening(ServerStartTests.LanArgs(world, port), server =>
 			{
 				using (EconomyClient host = new EconomyClient(port))
 				{
@@ -55,7 +48,7 @@ public class EconomyTests
 					Assert.Equal(1, host.StockpileAmount("banner"));
 				}
 			});
-			ServerStartTests.RunUntilListening(Args(world, port), server =>
+			ServerStartTests.RunUntilListening(ServerStartTests.LanArgs(world, port), server =>
 			{
 				using (EconomyClient host = new EconomyClient(port))
 				{
@@ -73,11 +66,7 @@ public class EconomyTests
 					}
 				}
 			});
-		}
-		finally
-		{
-			ServerStartTests.DeleteWorld(world);
-		}
+		});
 	}
 
 	// The workbench's crafter makes crates until the limit the player set (2; science bags 0) and takes no more planks
@@ -86,11 +75,9 @@ public class EconomyTests
 	[Fact]
 	public void CrafterHonoursTheCraftingLimits()
 	{
-		string world = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
-		int port = ServerStartTests.FreePort();
-		try
+		ServerStartTests.WithWorld((world, port) =>
 		{
-			ServerStartTests.RunUntilListening(Args(world, port), server =>
+			ServerStartTests.RunUntilListening(ServerStartTests.LanArgs(world, port), server =>
 			{
 				using (EconomyClient host = new EconomyClient(port))
 				{
@@ -104,7 +91,7 @@ public class EconomyTests
 					Assert.Equal(12, host.StockpileAmount("planks"));
 				}
 			});
-			ServerStartTests.RunUntilListening(Args(world, port), server =>
+			ServerStartTests.RunUntilListening(ServerStartTests.LanArgs(world, port), server =>
 			{
 				using (EconomyClient host = new EconomyClient(port))
 				{
@@ -120,7 +107,7 @@ public class EconomyTests
 					Assert.Equal((2000000000, 0), host.RequestLimits("workbench")["workbench.crate"]);
 				}
 			});
-			ServerStartTests.RunUntilListening(Args(world, port), server =>
+			ServerStartTests.RunUntilListening(ServerStartTests.LanArgs(world, port), server =>
 			{
 				using (EconomyClient host = new EconomyClient(port))
 				{
@@ -130,11 +117,7 @@ public class EconomyTests
 					Assert.Equal((0, 5), limits["workbench.sciencebagbasic"]);
 				}
 			});
-		}
-		finally
-		{
-			ServerStartTests.DeleteWorld(world);
-		}
+		});
 	}
 
 	// The player selects a research; its scientist uses a science bag from the stockpile for each iteration at the
@@ -144,11 +127,9 @@ public class EconomyTests
 	[Fact]
 	public void ResearchCompletesAndUnlocksItsRecipe()
 	{
-		string world = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
-		int port = ServerStartTests.FreePort();
-		try
+		ServerStartTests.WithWorld((world, port) =>
 		{
-			ServerStartTests.RunUntilListening(Args(world, port), server =>
+			ServerStartTests.RunUntilListening(ServerStartTests.LanArgs(world, port), server =>
 			{
 				using (EconomyClient host = new EconomyClient(port))
 				{
@@ -169,7 +150,7 @@ public class EconomyTests
 					}
 				}
 			});
-			ServerStartTests.RunUntilListening(Args(world, port), server =>
+			ServerStartTests.RunUntilListening(ServerStartTests.LanArgs(world, port), server =>
 			{
 				using (EconomyClient host = new EconomyClient(port))
 				{
@@ -184,11 +165,7 @@ public class EconomyTests
 					host.WaitFor(ClientMessageType.SendPlayerCraftables, r => host.ReadCraftables(r).Contains(host.Type("torch")), 90);
 				}
 			});
-		}
-		finally
-		{
-			ServerStartTests.DeleteWorld(world);
-		}
+		});
 	}
 
 	// A client gets the file table (the icons and textures the server registered, each with the hash of its bytes and
@@ -197,11 +174,9 @@ public class EconomyTests
 	[Fact]
 	public void ClientGetsFileTableFileLocaleAndNPCTypes()
 	{
-		string world = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
-		int port = ServerStartTests.FreePort();
-		try
+		ServerStartTests.WithWorld((world, port) =>
 		{
-			ServerStartTests.RunUntilListening(Args(world, port), server =>
+			ServerStartTests.RunUntilListening(ServerStartTests.LanArgs(world, port), server =>
 			{
 				using (EconomyClient host = new EconomyClient(port))
 				{
@@ -269,11 +244,7 @@ public class EconomyTests
 					});
 				}
 			});
-		}
-		finally
-		{
-			ServerStartTests.DeleteWorld(world);
-		}
+		});
 	}
 }
 
@@ -540,15 +511,7 @@ sealed class EconomyClient : LanClient
 	ushort BlockAt(Vector3Int position)
 	{
 		Vector3Int chunk = position.ToChunk();
-		Send(ServerMessageType.RequestChunks, b =>
-		{
-			using (ByteBuilder positions = ByteBuilder.Get())
-			{
-				positions.WriteVariable(1u);
-				positions.WriteChunkPosition(chunk);
-				b.WriteCompressed(positions);
-			}
-		});
+		SendChunkRequest(chunk);
 		int index = position.ToChunkLocal().Index;
 		ushort block = 0;
 		Assert.True(Pump((type, data) =>

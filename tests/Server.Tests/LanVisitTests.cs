@@ -25,7 +25,7 @@ public class LanVisitTests
 		{
 			Directory.CreateDirectory(SaveGames);
 			File.WriteAllText(Path.Combine(SaveGames, "blacklist.txt"), "1\n");
-			string args = string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1} +server.password secret +server.maxplayers 1", world, port);
+			string args = ServerStartTests.LanArgs(world, port) + " +server.password secret +server.maxplayers 1";
 			ServerStartTests.RunUntilListening(args, server =>
 			{
 				using (LanClient wrong = new LanClient(port))
@@ -74,14 +74,12 @@ public class LanVisitTests
 	[Fact]
 	public void PlayerBuildsLeavesAndComesBack()
 	{
-		string world = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
-		int port = ServerStartTests.FreePort();
-		string args = string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1}", world, port);
-		Vector3Int spawn = default(Vector3Int);
-		Vector3Int moved = default(Vector3Int);
-		ushort dropped = 0;
-		try
+		ServerStartTests.WithWorld((world, port) =>
 		{
+			string args = ServerStartTests.LanArgs(world, port);
+			Vector3Int spawn = default(Vector3Int);
+			Vector3Int moved = default(Vector3Int);
+			ushort dropped = 0;
 			ServerStartTests.RunUntilListening(args, server =>
 			{
 				using (LanClient host = new LanClient(port))
@@ -155,11 +153,7 @@ public class LanVisitTests
 					Assert.Equal(0, host.RequestChunk(spawn.Add(0, -1, 0))[spawn.Add(0, -1, 0).ToChunkLocal().Index]);
 				}
 			});
-		}
-		finally
-		{
-			ServerStartTests.DeleteWorld(world);
-		}
+		});
 	}
 
 	// A singleplayer server connects to the client that launched it; it saves and quits on QuitServer, and when the
@@ -319,10 +313,9 @@ class LanClient : IDisposable
 		}
 	}
 
-	// The blocks of the chunk holding the position, by their index in it.
-	public ushort[] RequestChunk(Vector3Int position)
+	// Asks for one chunk, as the client asks for those it shows.
+	protected void SendChunkRequest(Vector3Int chunk)
 	{
-		Vector3Int chunk = position.ToChunk();
 		Send(ServerMessageType.RequestChunks, b =>
 		{
 			using (ByteBuilder positions = ByteBuilder.Get())
@@ -332,6 +325,13 @@ class LanClient : IDisposable
 				b.WriteCompressed(positions);
 			}
 		});
+	}
+
+	// The blocks of the chunk holding the position, by their index in it.
+	public ushort[] RequestChunk(Vector3Int position)
+	{
+		Vector3Int chunk = position.ToChunk();
+		SendChunkRequest(chunk);
 		ushort[] blocks = new ushort[4096];
 		using (ByteReader message = ByteReader.Get(ReadMessage(ClientMessageType.ReceiveChunkAir, ClientMessageType.ReceiveChunkUniform, ClientMessageType.ReceiveChunkCompressed), 0))
 		{

@@ -72,6 +72,26 @@ public class ServerStartTests
 		}
 	}
 
+	// The README's LAN server on this machine, on the world and port.
+	internal static string LanArgs(string world, int port)
+	{
+		return string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1}", world, port);
+	}
+
+	// Runs the test on a new world and a free port, and deletes the world afterwards.
+	internal static void WithWorld(Action<string, int> test)
+	{
+		string world = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
+		try
+		{
+			test(world, FreePort());
+		}
+		finally
+		{
+			DeleteWorld(world);
+		}
+	}
+
 	internal static void DeleteWorld(string world)
 	{
 		string save = Path.Combine(Output, "gamedata", "savegames", world);
@@ -86,11 +106,9 @@ public class ServerStartTests
 	[Fact]
 	public void LanPlayerMessagesAreAnswered()
 	{
-		string world = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
-		int port = FreePort();
-		try
+		WithWorld((world, port) =>
 		{
-			RunUntilListening(string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1}", world, port), server =>
+			RunUntilListening(LanArgs(world, port), server =>
 			{
 				using (TcpClient client = new TcpClient())
 				{
@@ -150,22 +168,16 @@ public class ServerStartTests
 					Assert.Equal(0, readUntil(General.Networking.ClientMessageType.SetStockpile)[2]);
 				}
 			});
-		}
-		finally
-		{
-			DeleteWorld(world);
-		}
+		});
 	}
 
 	[Fact]
 	public void NewWorldIsGeneratedListensAndSavesThenLoadsAgain()
 	{
-		string world = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
-		string save = Path.Combine(Output, "gamedata", "savegames", world);
-		int port = FreePort();
-		string args = string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1}", world, port);
-		try
+		WithWorld((world, port) =>
 		{
+			string save = Path.Combine(Output, "gamedata", "savegames", world);
+			string args = LanArgs(world, port);
 			string first = RunUntilListening(args + " +server.seed 4242");
 			Assert.Contains("Listening for LAN players on 127.0.0.1:" + port, first);
 			// the quit hooks by priority: players off, the world saved, and the lock let go last
@@ -177,10 +189,6 @@ public class ServerStartTests
 			string second = RunUntilListening(args);
 			Assert.Contains("Loaded 0 crate blocks", second);
 			Assert.Equal(4242, JSON.Deserialize(Path.Combine(save, "settings.json")).GetAs<int>("SeedA"));
-		}
-		finally
-		{
-			DeleteWorld(world);
-		}
+		});
 	}
 }
