@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using ColonySurvival.Client.Scenes;
 using UnityEngine;
@@ -77,14 +78,19 @@ public sealed class ClientFixture : IDisposable
 		RunFor(held);
 	}
 
-	// The mouse moves down until the player looks at the ground a few steps ahead (once the world there has come).
+	// The mouse moves down until the player looks at the ground a few steps ahead, once the world around has come; on a
+	// tree top (where a spawn may be) or at a drop, it goes on down to the nearest block.
 	public void LookDown()
 	{
 		Input.SetAxis("Mouse Y", -1f);
 		RunUntil(() => PlayerBody.Forward.y < -0.5f);
 		Input.SetAxis("Mouse Y", 0f);
+		Welremex.Vector3Int around = new Welremex.Vector3Int(PlayerBody.PositionRealCamera).ToChunk();
+		RunUntil(() => Enumerable.Range(0, 27).All(i => Data.World.GetChunk(around.Add(i % 3 * 16 - 16, i / 3 % 3 * 16 - 16, i / 9 * 16 - 16))?.chunkType >= ChunkType.Data));
 		Shared.VoxelRayCastHit hit;
+		Input.SetAxis("Mouse Y", -1f);
 		RunUntil(() => PlayerBody.TryRaycast(VoxelPhysics.RayCastType.Complete, out hit) && hit.rayHitType == Shared.RayHitType.Block);
+		Input.SetAxis("Mouse Y", 0f);
 	}
 
 	// A click on a widget, as the event system sends it.

@@ -108,6 +108,7 @@ public class NetworkLocal : INetwork, IDisposable
 				lock (connections)
 				{
 					id = fromThisMachine && !connections.ContainsKey(NetworkID.LocalHost) ? NetworkID.LocalHost : new NetworkID(new CSteamID((ulong)Interlocked.Increment(ref connectionCount)));
+					connections[id] = client; // before the server hears of it, so that its first answer (RequestPassword) is sent
 				}
 				Log.Write("LAN connection {0} from {1}", id, client.Client.RemoteEndPoint);
 				queueIn.Enqueue(new Message(new byte[0], id, NetworkMessageReliability.Reliable));
