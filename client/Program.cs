@@ -51,11 +51,12 @@ public static class Program
 		SceneManager.SceneTable["Scenes/MainMenu/Info"] = new[] { typeof(InfoMenuManager), typeof(SubMenuUnloader) };
 		SceneManager.SceneTable["Scenes/ConnectingScreen"] = new[] { typeof(ConnectionScreenManager), typeof(Timer) };
 		SceneManager.SceneTable["Scenes/EscapeMenu"] = new[] { typeof(EscapeMenu.ManagementObject) };
-		// (the player's camera, whose mouse look locks the cursor as it starts, before the menu, which may open a window)
-		SceneManager.SceneTable["Scenes/Ingame/FirstPerson"] = new[] { typeof(FirstPerson.ManagementObject), typeof(PlayerController), typeof(Ingame.InGameMenu), typeof(TimeCycle), typeof(TOD_Sky), typeof(Ingame.FirstPersonData), typeof(Ingame.HealthBar), typeof(AnimationManager) };
-		// what the scene's objects hold beside their script: the player's camera, its light, the menu's popups
+		// (the player's body with its camera, whose mouse look locks the cursor as it starts, before the menu, which may open a window)
+		SceneManager.SceneTable["Scenes/Ingame/FirstPerson"] = new[] { typeof(FirstPerson.ManagementObject), typeof(PlayerBody), typeof(Ingame.InGameMenu), typeof(TimeCycle), typeof(TOD_Sky), typeof(Ingame.FirstPersonData), typeof(Ingame.HealthBar), typeof(AnimationManager) };
+		// what the scene's objects hold beside their script: the player's body and its camera, its light, the menu's popups
 		SceneManager.Components[typeof(PlayerController)] = new[] { typeof(Camera), typeof(UnityEngine.PostProcessing.PostProcessingBehaviour), typeof(SmoothMouseLook), typeof(CustomLightRenderer) };
 		SceneManager.Components[typeof(PlayerBody)] = new[] { typeof(Light) };
+		SceneManager.Children[typeof(PlayerBody)] = new[] { typeof(PlayerController) };
 		SceneManager.Children[typeof(Ingame.InGameMenu)] = new[] { typeof(Ingame.InventoryMenu), typeof(Ingame.InventoryBar), typeof(Ingame.InventoryHover), typeof(Ingame.ChatBox), typeof(Ingame.PopupBanner), typeof(Ingame.PopupDeath), typeof(Ingame.PopupCraftingLimit), typeof(Ingame.PopupToolJob), typeof(Ingame.PopupQuickStart), typeof(Ingame.PopupAreaSelection) };
 		// the in-game windows: the inventory's tabs (the stockpile and inventory, with the hand crafting; the science), the
 		// death and quick start windows saved closed (they refuse to be closed otherwise), the items their lists copy
@@ -77,6 +78,9 @@ public static class Program
 		SceneManager.Children[typeof(Ingame.PopupQuickStart)] = new[] { typeof(Widgets.Toggle) };
 		SceneManager.Children[typeof(Ingame.PopupToolJob)] = new[] { typeof(Ingame.PopupToolJobHover) };
 		SceneManager.Components[typeof(Ingame.PopupToolJobHover)] = new[] { typeof(Widgets.Button) };
+		SceneManager.ListObjects[(typeof(Ingame.InventoryStockpileMenu), "inventorySlots")] = Array.ConvertAll(new int[Inventory.SIZE], slot => typeof(Ingame.StockpileItem));
+		SceneManager.ListObjects[(typeof(Ingame.InventoryBar), "itemSlots")] = Array.ConvertAll(new int[Inventory.SIZE], slot => typeof(Widgets.RawImage));
+		SceneManager.ListObjects[(typeof(Ingame.InventoryBar), "itemAmounts")] = Array.ConvertAll(new int[Inventory.SIZE], slot => typeof(Widgets.Text));
 		SceneManager.Prototypes[(typeof(Ingame.InventoryStockpileMenu), "stockpilePrototype")] = typeof(Ingame.StockpileItem);
 		SceneManager.FieldValues[(typeof(Ingame.InventoryStockpileMenu), "stockpilePrototype", "Type")] = Ingame.StockpileItem.StockPileItemType.Stockpile;
 		SceneManager.Prototypes[(typeof(Ingame.PopupToolJob), "ItemSelectorPrototype")] = typeof(Ingame.StockpileItem);

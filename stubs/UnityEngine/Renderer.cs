@@ -17,9 +17,14 @@ namespace UnityEngine
 		public ReflectionProbeUsage reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
 		public MotionVectorGenerationMode motionVectorGenerationMode = MotionVectorGenerationMode.Object;
 
-		/// <summary>Keeps a copy of the block's values.</summary>
+		/// <summary>Keeps a copy of the block's values; null clears them, as in Unity.</summary>
 		public void SetPropertyBlock(MaterialPropertyBlock properties)
 		{
+			if (properties == null)
+			{
+				block.Clear();
+				return;
+			}
 			block.properties.CopyFrom(properties.properties);
 		}
 

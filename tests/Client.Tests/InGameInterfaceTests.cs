@@ -176,7 +176,7 @@ public class InGameInterfaceTests
 	}
 
 	// Stockpile and inventory: the inventory window (its key) shows the stockpile the server sent; a stack of bread taken
-	// from it goes into an inventory slot (the bar shows it), half of it back; after leaving and joining again the server
+	// from it goes into the seventh of the eight inventory slots (the bar shows it), half of it back; after leaving and joining again the server
 	// gives back both as they were left.
 	[Fact]
 	public void ItemsMovedBetweenStockpileAndInventoryAreKeptByTheServer()
@@ -194,25 +194,25 @@ public class InGameInterfaceTests
 			row.OnPointerExit(null);
 			Click(row);
 			client.RunUntil(() => Stockpile.DraggedItems.Type == bread, 10);
-			StockpileItem slot = Field("inventorySlots1").GetComponent<StockpileItem>();
+			StockpileItem slot = Field("inventorySlots6").GetComponent<StockpileItem>();
 			Click(slot);
-			Assert.Equal(new InventoryItem(bread, stack), Inventory.GetAt(1));
+			Assert.Equal(new InventoryItem(bread, stack), Inventory.GetAt(6));
 			StockpileRow(bread, 100 - stack);
 			client.RunFor(0.1);
-			Assert.Equal(stack.ToString(), Field("itemAmounts1").GetComponent<Text>().text); // the bar
+			Assert.Equal(stack.ToString(), Field("itemAmounts6").GetComponent<Text>().text); // the bar
 
 			Click(slot, PointerEventData.InputButton.Right); // half of it picked up
 			Click(StockpileRow(bread, 100 - stack)); // and dropped into the stockpile
 			int kept = stack - (stack + 1) / 2;
 			StockpileRow(bread, 100 - kept);
-			Assert.Equal(new InventoryItem(bread, kept), Inventory.GetAt(1));
+			Assert.Equal(new InventoryItem(bread, kept), Inventory.GetAt(6));
 			client.Press(InputManager.KeyEntries.ToggleInventory);
 			Assert.False(InGameMenu.Instance.IsActivePopup("Inventory"));
 
 			Leave(server);
 			JoinLocalServer();
-			client.RunUntil(() => Inventory.GetAt(1).Type == bread, 10);
-			Assert.Equal(kept, Inventory.GetAt(1).Amount);
+			client.RunUntil(() => Inventory.GetAt(6).Type == bread, 10);
+			Assert.Equal(kept, Inventory.GetAt(6).Amount);
 			client.Press(InputManager.KeyEntries.ToggleInventory);
 			StockpileRow(bread, 100 - kept);
 		}
@@ -298,11 +298,12 @@ public class InGameInterfaceTests
 	// The banner: the inventory bar's items, selected by their keys, are what a right click places: the banner a new
 	// player holds, then a bed looted through the chat and taken from the stockpile; the banner tool's right click then
 	// opens the banner window, whose recruit button gets a colonist that the server counts; the interface shows the beds,
-	// colonists, laborers, the food stored and used; its reset starts the colony over as a new player's.
+	// colonists, laborers, the food stored and used, and again after leaving and joining; its reset starts the colony over
+	// as a new player's.
 	[Fact]
 	public void PlacedBannerOpensItsWindowWhichRecruitsAColonist()
 	{
-		using (new Server(client))
+		using (Server server = new Server(client))
 		{
 			JoinLocalServer();
 			Hold("bed", 1);
@@ -332,6 +333,9 @@ public class InGameInterfaceTests
 			client.RunUntil(() => Stockpile.GetAmount(bread) < 100 && ColonyStatusMessages.FoodUse > 0f, 20); // the colonist's price, its food
 			Assert.Equal((Stockpile.GetAmount(bread) * ItemTypes.GetType(bread).NutritionalValue).ToString("N1"), Shown("foodCountDynamic"));
 			Assert.Equal(ColonyStatusMessages.FoodUse.ToString("N1"), Shown("foodUsageDynamic"));
+			Leave(server); // joined again, the interface asks for the counts
+			JoinLocalServer();
+			client.RunUntil(() => Shown("bedCountDynamic") == "1" && Shown("colonistCountDynamic") == "1" && Shown("laborerCountDynamic") == "1", 20);
 
 			InGameMenu.Instance.GetPopup<PopupBanner>().ResetColony();
 			client.RunUntil(() => !Client.Rendering.BannerRenderer.HasBanner && Shown("colonistCountDynamic") == "0", 20);

@@ -126,7 +126,8 @@ public class InGameSightsTests
 
 	// A colonist recruited at the placed banner (a bed looted through the chat and placed beside it) is hit by a sling
 	// bullet that the player shoots at it (a sling and bullets looted and put in the inventory, the primary action): the
-	// bullet flies, the server takes the hit off the colonist's health and the indicator over it shows the health left.
+	// bullet flies, the server takes the hit off the colonist's health and the indicator over it shows the health left; at
+	// night a zombie's body comes and walks, and a bullet from where it came from hits it as well.
 	[Fact]
 	public void ASlingBulletHitsAColonistWhoseIndicatorShowsItsHealth()
 	{
@@ -156,6 +157,18 @@ public class InGameSightsTests
 			NPCIndicator indicator = null;
 			client.RunUntil(() => (indicator = UnityEngine.Object.FindObjectOfType<NPCIndicator>()) != null, 10);
 			Assert.Equal(0.5f, indicator.Health);
+			Transform indicators = indicator.transform.parent;
+
+			Say("/time add 15"); // 22:00: a zombie comes for the colony; the client shows its body walking
+			Transform zombie = null;
+			client.RunUntil(() => (zombie = GameObject.Find("NPCBody Parent")?.GetComponentsInChildren<Transform>(false).FirstOrDefault(t => t.name.StartsWith("NPCID:-"))) != null, 60);
+			Vector3 seen = FloatingOrigin.FakeToReal(zombie.position);
+			client.RunUntil(() => (FloatingOrigin.FakeToReal(zombie.position) - seen).magnitude > 5f, 60);
+			Say(string.Format("/teleport {0} {1} {2}", (int)seen.x, (int)seen.y + 1, (int)seen.z)); // a few steps behind it
+			client.RunUntil(() => Vector3.Scale(PlayerBody.PositionReal - seen, new Vector3(1f, 0f, 1f)).magnitude < 2f, 10);
+			AimAt(() => zombie.position + Vector3.up * 0.5f);
+			client.Press(InputManager.KeyEntries.PrimaryAction, 0.1);
+			client.RunUntil(() => indicators.GetComponentsInChildren<NPCIndicator>(false).Any(shown => shown.Health == 0.5f && (shown.transform.position - zombie.position).magnitude < 2f), 10);
 		});
 	}
 

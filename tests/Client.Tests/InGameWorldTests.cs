@@ -124,7 +124,7 @@ public class InGameWorldTests
 	}
 
 	// The player walks ahead (W) on the ground: it moves and stays on its feet, its steps are heard (a footstep clip of the
-	// audio table plays), and a second player near it gets its position.
+	// audio table plays), and a second player near it gets its position; the focus key (F9) fixes the view on a point.
 	[Fact]
 	public void ThePlayerWalksIsHeardAndSeen()
 	{
@@ -158,6 +158,26 @@ public class InGameWorldTests
 					return new NetworkID(update).Equals(NetworkID.LocalHost) && (position - Feet).magnitude < 0.2f;
 				}), 5);
 			}
+
+			client.LookDown(); // the focus key fixes the view on the point looked at: W and S move nearer and farther
+			Shared.VoxelRayCastHit hit;
+			Assert.True(PlayerBody.TryRaycast(VoxelPhysics.RayCastType.Complete, out hit));
+			Vector3 point = PlayerBody.PositionRealCamera + PlayerBody.Forward * hit.distanceToHit;
+			Func<float> distance = () => (point - PlayerBody.PositionRealCamera).magnitude;
+			client.Press(InputManager.KeyEntries.ToggleFocusPoint);
+			float focused = distance();
+			client.Press(InputManager.KeyEntries.MoveForward, 0.3);
+			Assert.True(distance() < focused - 0.5f, "not nearer: " + focused + " to " + distance());
+			Assert.True(Vector3.Dot(PlayerBody.Forward, (point - PlayerBody.PositionRealCamera).normalized) > 0.99f, "the view left the point");
+			focused = distance();
+			client.Press(InputManager.KeyEntries.MoveBack, 0.3);
+			Assert.True(distance() > focused + 0.5f, "not farther: " + focused + " to " + distance());
+			client.Press(InputManager.KeyEntries.ToggleFocusPoint); // freed, the mouse turns the view again
+			Vector3 forward = PlayerBody.Forward;
+			Input.SetAxis("Mouse Y", 1f);
+			client.RunFor(0.5);
+			Input.SetAxis("Mouse Y", 0f);
+			Assert.True(PlayerBody.Forward.y > forward.y + 0.2f, "not turned: " + forward + " to " + PlayerBody.Forward);
 		});
 	}
 

@@ -1,4 +1,5 @@
 using ColonySurvival.Client.Scenes.Ingame.FirstPerson;
+using General.Networking;
 using Welremex;
 
 namespace ColonySurvival.Client.UI.Ingame
@@ -25,6 +26,22 @@ namespace ColonySurvival.Client.UI.Ingame
 			get
 			{
 				return ManagementObject.GetInventoryBar() != null;
+			}
+		}
+
+		/// <summary>
+		/// Asks the server for the colony's counts (NetworkWrapper answers each request), as the interface comes up.
+		/// </summary>
+		public static void RequestServer()
+		{
+			using (ByteBuilder builder = ByteBuilder.Get())
+			{
+				foreach (ServerMessageType type in new[] { ServerMessageType.RequestBedCount, ServerMessageType.RequestLaborerCount, ServerMessageType.RequestColonistCount, ServerMessageType.RequestFoodUsage })
+				{
+					builder.Reset();
+					builder.Write(type);
+					ClientWrapper.Send(builder.ToArray(), NetworkMessageReliability.ReliableWithBuffering);
+				}
 			}
 		}
 

@@ -70,7 +70,8 @@ namespace UnityEngine.SceneManagement
 
 		/// <summary>
 		/// (Script type, name of its list field) -> the scripts whose objects the scene lists in that field, one each (the
-		/// object's component of the list's type: for a Transform, its transform), as the program gives them.
+		/// object's component of the list's type: for a Transform, its transform), as the program gives them; a script
+		/// listed several times gets a new object each time, named after the field and its place in the list.
 		/// </summary>
 		public static readonly Dictionary<(Type, string), Type[]> ListObjects = new Dictionary<(Type, string), Type[]>();
 

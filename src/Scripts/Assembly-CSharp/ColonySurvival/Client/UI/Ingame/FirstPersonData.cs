@@ -25,6 +25,7 @@ namespace ColonySurvival.Client.UI.Ingame
     private void Start()
     {
       Instance = this;
+      ColonyStatusMessages.RequestServer();
     }
 
     [SerializeField]
