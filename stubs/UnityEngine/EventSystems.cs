@@ -60,11 +60,9 @@ namespace UnityEngine.EventSystems
 	{
 		public static EventSystem current { get; private set; }
 
-		public GameObject currentSelectedGameObject { get; private set; }
-
+		/// <summary>Nothing has the selection: nothing is drawn.</summary>
 		public void SetSelectedGameObject(GameObject selected)
 		{
-			currentSelectedGameObject = selected;
 		}
 
 		void OnEnable()

@@ -1,11 +1,10 @@
 // Stand-in for UnityEngine.Input, KeyCode, Cursor and CursorLockMode (the Unity engine is not available here): no
-// keyboard, mouse or window is attached, so no key is down, every axis is 0 and the mouse stays at (0, 0), unless a
+// keyboard, mouse or window is attached, so the mouse stays at (0, 0), and no key is down and every axis is 0, unless a
 // test sets them with these setters (they are not part of Unity's Input):
 //   Input.SetKey(KeyCode key, bool down)   holds a key (mouse buttons are KeyCode.Mouse0 ...) down or lets it go;
 //                                          GetKeyDown answers true from the press to the end of the next frame the loop runs
 //   Input.SetAxis(string axisName, float value)   what GetAxis and GetAxisRaw answer for the axis ("Mouse X" ...)
-//   Input.SetMousePosition(Vector3 position)      where the mouse pointer is, in pixels
-//   Input.Reset()                          lets every key go and sets the axes and the mouse back to 0
+//   Input.Reset()                          lets every key go and sets the axes back to 0
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -58,7 +57,10 @@ namespace UnityEngine
 			return GetAxis(axisName);
 		}
 
-		public static Vector3 mousePosition { get; private set; }
+		public static Vector3 mousePosition
+		{
+			get { return Vector3.zero; }
+		}
 
 		/// <summary>Test setter: holds key down (true) or lets it go (false).</summary>
 		public static void SetKey(KeyCode key, bool down)
@@ -86,13 +88,7 @@ namespace UnityEngine
 			}
 		}
 
-		/// <summary>Test setter: where the mouse pointer is.</summary>
-		public static void SetMousePosition(Vector3 position)
-		{
-			mousePosition = position;
-		}
-
-		/// <summary>Test setter: no key down, every axis 0, the mouse at (0, 0).</summary>
+		/// <summary>Test setter: no key down, every axis 0.</summary>
 		public static void Reset()
 		{
 			lock (held)
@@ -101,7 +97,6 @@ namespace UnityEngine
 				pressed.Clear();
 				axes.Clear();
 			}
-			mousePosition = Vector3.zero;
 		}
 
 		/// <summary>The end of a frame: keys pressed before it are no longer "down", only held.</summary>

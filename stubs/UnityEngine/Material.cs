@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.Shader, Material and MaterialPropertyBlock (the Unity renderer is not available here):
 // shaders are known by name only (the game's shaders are not part of this repo, so Find gives a shader of that name),
-// and the global shader keywords are kept; a material and a property block keep the values set on them by name or by
+// and keywords change nothing that is drawn; a material and a property block keep the values set on them by name or by
 // property id, and give them back.
 using System.Collections.Generic;
 
@@ -9,7 +9,6 @@ namespace UnityEngine
 	public class Shader : Object
 	{
 		static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
-		static readonly HashSet<string> globalKeywords = new HashSet<string>();
 
 		Shader()
 		{
@@ -21,29 +20,12 @@ namespace UnityEngine
 			return new Shader { name = name };
 		}
 
-		/// <summary>Turns a keyword on for every shader.</summary>
 		public static void EnableKeyword(string keyword)
 		{
-			lock (globalKeywords)
-			{
-				globalKeywords.Add(keyword);
-			}
 		}
 
 		public static void DisableKeyword(string keyword)
 		{
-			lock (globalKeywords)
-			{
-				globalKeywords.Remove(keyword);
-			}
-		}
-
-		public static bool IsKeywordEnabled(string keyword)
-		{
-			lock (globalKeywords)
-			{
-				return globalKeywords.Contains(keyword);
-			}
 		}
 
 		/// <summary>The id of a property name: the same for the same name, different for different names.</summary>
@@ -96,7 +78,6 @@ namespace UnityEngine
 	public class Material : Object
 	{
 		readonly MaterialProperties properties = new MaterialProperties();
-		readonly HashSet<string> keywords = new HashSet<string>();
 
 		public Shader shader;
 		public bool enableInstancing;
@@ -111,12 +92,11 @@ namespace UnityEngine
 			this.shader = shader;
 		}
 
-		/// <summary>A copy (Instantiate) has its own values and keywords.</summary>
+		/// <summary>A copy (Instantiate) has its own values.</summary>
 		internal override Object CloneObject()
 		{
 			Material copy = new Material(shader) { enableInstancing = enableInstancing };
 			copy.properties.CopyFrom(properties);
-			copy.keywords.UnionWith(keywords);
 			return copy;
 		}
 
@@ -127,12 +107,6 @@ namespace UnityEngine
 
 		public void EnableKeyword(string keyword)
 		{
-			keywords.Add(keyword);
-		}
-
-		public bool IsKeywordEnabled(string keyword)
-		{
-			return keywords.Contains(keyword);
 		}
 	}
 

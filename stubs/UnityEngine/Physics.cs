@@ -1,8 +1,8 @@
 // Stand-in for Unity's physics (UnityEngine.Physics, Rigidbody, Collider, BoxCollider, Collision, LayerMask; the
-// physics engine is not available here): bodies and colliders keep their settings and nothing is simulated, so bodies
-// do not move by themselves and no collision happens. Physics.Raycast is computed for real against the box colliders
-// of the live active objects on the layers of the mask. A physics step (Simulate) moves the rigidbodies by their
-// velocity under gravity; one whose way meets another object's box collider stops there, and both get OnCollisionEnter.
+// physics engine is not available here): bodies and colliders keep their settings. Physics.Raycast is computed for real
+// against the box colliders of the live active objects on the layers of the mask. A physics step (Simulate, each frame)
+// moves the rigidbodies by their velocity under gravity, without rotation or bounce; one whose way meets another
+// object's box collider stops there, and both get OnCollisionEnter.
 // The project's layer names are not part of this repo: Unity's built-in layers keep their numbers; of the game's own
 // layers, StaticClose is 13 (the code puts close chunk meshes on 13), and the others the code names get free layers.
 using System;

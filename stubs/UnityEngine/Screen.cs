@@ -14,7 +14,7 @@ namespace UnityEngine
 		/// <summary>The sizes the display offers: its own.</summary>
 		public static Resolution[] resolutions
 		{
-			get { return new[] { new Resolution { width = Display.main.systemWidth, height = Display.main.systemHeight, refreshRate = 60 } }; }
+			get { return new[] { new Resolution { width = Display.main.systemWidth, height = Display.main.systemHeight } }; }
 		}
 
 		public static void SetResolution(int width, int height, bool fullscreen, int preferredRefreshRate)
@@ -27,7 +27,7 @@ namespace UnityEngine
 
 	public struct Resolution
 	{
-		public int width, height, refreshRate;
+		public int width, height;
 	}
 
 	public class Display

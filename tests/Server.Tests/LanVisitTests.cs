@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using General.Networking;
@@ -15,7 +16,8 @@ public class LanVisitTests
 	static string SaveGames => Path.Combine(ServerStartTests.Output, "gamedata", "savegames");
 
 	// A connection from this machine is refused with a wrong password, then taken with the right one as LocalHost; the
-	// next ones get ids of their own (1, 2, 3): blacklisted, over MaxPlayerCount, not on the whitelist that /whitelist starts.
+	// next ones get ids of their own (1, 2, 3): blacklisted, over MaxPlayerCount, not on the whitelist that /whitelist starts;
+	// only LocalHost is saved.
 	[Fact]
 	public void ConnectionsAreCheckedAndRefused()
 	{
@@ -58,6 +60,7 @@ public class LanVisitTests
 					}
 				}
 			});
+			Assert.Equal(new[] { "Player.json" }, Directory.GetFiles(Path.Combine(SaveGames, world, "players")).Select(Path.GetFileName)); // none of the refused
 		}
 		finally
 		{

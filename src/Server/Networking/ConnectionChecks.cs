@@ -8,7 +8,8 @@ namespace Server.Networking
 	/// A new connection becomes a connected player (Players.Connect) unless BlackAndWhitelisting (by the number of its
 	/// NetworkID: 0 for LocalHost) or MaxPlayerCount refuses it; on a server with a password it is first asked for it
 	/// (ClientMessageType.RequestPassword) and taken (Authorized) on the right PasswordClient answer. A refused connection
-	/// gets its ConnectionRefusalReason and is closed. Until a connection is taken, its messages but the password are dropped.
+	/// gets its ConnectionRefusalReason and is closed, and leaves no player file. Until a connection is taken, its messages
+	/// but the password are dropped.
 	/// </summary>
 	public static class ConnectionChecks
 	{
@@ -58,7 +59,9 @@ namespace Server.Networking
 			{
 				return;
 			}
-			if (data.ReadString(false) != ServerManager.ServerVariables.ServerPassword)
+			// NetworkWrapper made the player for this message: it is saved only once the password is right
+			player.ShouldSave = data.ReadString(false) == ServerManager.ServerVariables.ServerPassword;
+			if (!player.ShouldSave)
 			{
 				Refuse(player.ID, ConnectionRefusalReason.InvalidPassword);
 				return;
@@ -83,7 +86,12 @@ namespace Server.Networking
 				{
 					builder.Write(value.Value);
 				}
-				NetworkWrapper.SendDisconnect(builder.ToArray(), Players.GetPlayer(id), NetworkMessageReliability.Reliable);
+				Players.Player player;
+				if (!Players.TryGetPlayer(id, out player))
+				{
+					player = new Players.Player(id); // not taken in (GetPlayer would), so that no file is saved for it
+				}
+				NetworkWrapper.SendDisconnect(builder.ToArray(), player, NetworkMessageReliability.Reliable);
 			}
 		}
 	}

@@ -128,24 +128,16 @@ namespace UnityEngine.Audio
 		}
 	}
 
-	/// <summary>A mixer keeps its exposed parameters by name.</summary>
+	/// <summary>A mixer: nothing is heard, so its exposed parameters change nothing.</summary>
 	public class AudioMixer : Object
 	{
-		readonly Dictionary<string, float> parameters = new Dictionary<string, float>();
-
 		AudioMixer()
 		{
 		}
 
 		public bool SetFloat(string name, float value)
 		{
-			parameters[name] = value;
 			return true;
-		}
-
-		public bool GetFloat(string name, out float value)
-		{
-			return parameters.TryGetValue(name, out value);
 		}
 	}
 }

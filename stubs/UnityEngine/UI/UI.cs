@@ -1,8 +1,7 @@
 // Stand-in for UnityEngine.UI (the Unity UI plug-in is not available here): widgets hold their values; nothing is drawn.
-// Setting a value changes it as Unity's widgets do (a slider clamps it, a dropdown keeps it within its options) and,
-// when it changed, fires the widget's onValueChanged with the new value; a button's onClick fires on a left click
-// (OnPointerClick, as the event system sends it). A widget's events start without listeners: scenes are not written,
-// so what a scene wires to them is called by the tests.
+// Setting a value changes it as Unity's widgets do (a slider clamps it, a dropdown keeps it within its options); a
+// button's onClick fires on a left click (OnPointerClick, as the event system sends it). A widget's events start without
+// listeners: scenes are not written, so what a scene wires to them is called by the tests.
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
@@ -65,37 +64,11 @@ namespace UnityEngine.UI
 
 	public class Toggle : Selectable
 	{
-		public class ToggleEvent : UnityEvent<bool>
-		{
-		}
-
-		public ToggleEvent onValueChanged = new ToggleEvent();
-
-		bool on = true;
-
-		public bool isOn
-		{
-			get { return on; }
-			set
-			{
-				if (on == value)
-				{
-					return;
-				}
-				on = value;
-				onValueChanged.Invoke(on);
-			}
-		}
+		public bool isOn { get; set; } = true;
 	}
 
 	public class Slider : Selectable
 	{
-		public class SliderEvent : UnityEvent<float>
-		{
-		}
-
-		public SliderEvent onValueChanged = new SliderEvent();
-
 		float current;
 		float max = 1f;
 
@@ -113,43 +86,19 @@ namespace UnityEngine.UI
 		public float value
 		{
 			get { return current; }
-			set
-			{
-				float v = Mathf.Clamp(value, 0f, max);
-				if (current == v)
-				{
-					return;
-				}
-				current = v;
-				onValueChanged.Invoke(v);
-			}
+			set { current = Mathf.Clamp(value, 0f, max); }
 		}
 	}
 
 	public class Scrollbar : Selectable
 	{
-		public class ScrollEvent : UnityEvent<float>
-		{
-		}
-
-		public ScrollEvent onValueChanged = new ScrollEvent();
-
 		float current;
 
 		/// <summary>The scroll position, clamped to 0..1.</summary>
 		public float value
 		{
 			get { return current; }
-			set
-			{
-				float v = Mathf.Clamp01(value);
-				if (current == v)
-				{
-					return;
-				}
-				current = v;
-				onValueChanged.Invoke(v);
-			}
+			set { current = Mathf.Clamp01(value); }
 		}
 	}
 
@@ -164,12 +113,6 @@ namespace UnityEngine.UI
 
 			public string text;
 		}
-
-		public class DropdownEvent : UnityEvent<int>
-		{
-		}
-
-		public DropdownEvent onValueChanged = new DropdownEvent();
 
 		List<OptionData> optionList = new List<OptionData>();
 		int current;
@@ -201,27 +144,20 @@ namespace UnityEngine.UI
 			get { return current; }
 			set
 			{
-				if (value == current || optionList.Count == 0)
+				if (optionList.Count > 0)
 				{
-					return;
+					current = Mathf.Clamp(value, 0, optionList.Count - 1);
 				}
-				current = Mathf.Clamp(value, 0, optionList.Count - 1);
-				onValueChanged.Invoke(current);
 			}
 		}
 	}
 
 	public class InputField : Selectable
 	{
-		public class OnChangeEvent : UnityEvent<string>
-		{
-		}
-
 		public class SubmitEvent : UnityEvent<string>
 		{
 		}
 
-		public OnChangeEvent onValueChanged = new OnChangeEvent();
 		public SubmitEvent onEndEdit = new SubmitEvent();
 
 		string current = "";
@@ -247,16 +183,7 @@ namespace UnityEngine.UI
 		public string text
 		{
 			get { return current; }
-			set
-			{
-				string v = value ?? "";
-				if (current == v)
-				{
-					return;
-				}
-				current = v;
-				onValueChanged.Invoke(v);
-			}
+			set { current = value ?? ""; }
 		}
 	}
 }
