@@ -194,12 +194,10 @@ namespace Steamworks
 		public delegate void ServerResponded(gameserveritem_t server);
 		public delegate void ServerFailedToRespond();
 
-		internal readonly ServerResponded responded;
 		internal readonly ServerFailedToRespond failed;
 
 		public ISteamMatchmakingPingResponse(ServerResponded onServerResponded, ServerFailedToRespond onServerFailedToRespond)
 		{
-			responded = onServerResponded;
 			failed = onServerFailedToRespond;
 		}
 	}
@@ -210,15 +208,11 @@ namespace Steamworks
 		public delegate void PlayersFailedToRespond();
 		public delegate void PlayersRefreshComplete();
 
-		internal readonly AddPlayerToList added;
 		internal readonly PlayersFailedToRespond failed;
-		internal readonly PlayersRefreshComplete complete;
 
 		public ISteamMatchmakingPlayersResponse(AddPlayerToList onAddPlayerToList, PlayersFailedToRespond onPlayersFailedToRespond, PlayersRefreshComplete onPlayersRefreshComplete)
 		{
-			added = onAddPlayerToList;
 			failed = onPlayersFailedToRespond;
-			complete = onPlayersRefreshComplete;
 		}
 	}
 
@@ -228,15 +222,11 @@ namespace Steamworks
 		public delegate void RulesFailedToRespond();
 		public delegate void RulesRefreshComplete();
 
-		internal readonly RulesResponded responded;
 		internal readonly RulesFailedToRespond failed;
-		internal readonly RulesRefreshComplete complete;
 
 		public ISteamMatchmakingRulesResponse(RulesResponded onRulesResponded, RulesFailedToRespond onRulesFailedToRespond, RulesRefreshComplete onRulesRefreshComplete)
 		{
-			responded = onRulesResponded;
 			failed = onRulesFailedToRespond;
-			complete = onRulesRefreshComplete;
 		}
 	}
 
@@ -246,14 +236,10 @@ namespace Steamworks
 		public delegate void ServerFailedToRespond(HServerListRequest hRequest, int iServer);
 		public delegate void RefreshComplete(HServerListRequest hRequest, EMatchMakingServerResponse response);
 
-		internal readonly ServerResponded responded;
-		internal readonly ServerFailedToRespond failed;
 		internal readonly RefreshComplete complete;
 
 		public ISteamMatchmakingServerListResponse(ServerResponded onServerResponded, ServerFailedToRespond onServerFailedToRespond, RefreshComplete onRefreshComplete)
 		{
-			responded = onServerResponded;
-			failed = onServerFailedToRespond;
 			complete = onRefreshComplete;
 		}
 	}
