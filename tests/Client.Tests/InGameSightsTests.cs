@@ -107,8 +107,9 @@ public class InGameSightsTests
 		});
 	}
 
-	// The view turns (the mouse moves) until the player looks at a point (in the engine's space).
-	void AimAt(Func<Vector3> target)
+	// The view turns (the mouse moves) until the player looks at a point (in the engine's space), within degrees; for a
+	// moving point, it follows it until also holds.
+	void AimAt(Func<Vector3> target, double within = 1.0, Func<bool> also = null)
 	{
 		client.RunUntil(() =>
 		{
@@ -118,8 +119,8 @@ public class InGameSightsTests
 			double pitch = (Math.Asin(want.y) - Math.Asin(forward.y)) * 180.0 / Math.PI;
 			Input.SetAxis("Mouse X", (float)Math.Clamp(yaw * 0.05, -1.0, 1.0));
 			Input.SetAxis("Mouse Y", (float)Math.Clamp(pitch * 0.05, -1.0, 1.0));
-			return Math.Abs(yaw) < 1.0 && Math.Abs(pitch) < 1.0;
-		}, 10);
+			return Math.Abs(yaw) < within && Math.Abs(pitch) < within && (also == null || also());
+		}, 30);
 		Input.SetAxis("Mouse X", 0f);
 		Input.SetAxis("Mouse Y", 0f);
 	}
@@ -127,7 +128,7 @@ public class InGameSightsTests
 	// A colonist recruited at the placed banner (a bed looted through the chat and placed beside it) is hit by a sling
 	// bullet that the player shoots at it (a sling and bullets looted and put in the inventory, the primary action): the
 	// bullet flies, the server takes the hit off the colonist's health and the indicator over it shows the health left; at
-	// night a zombie's body comes and walks, and a bullet from where it came from hits it as well.
+	// night a zombie's body comes and walks, turns to the player sent to where it came from, and a bullet hits it as well.
 	[Fact]
 	public void ASlingBulletHitsAColonistWhoseIndicatorShowsItsHealth()
 	{
@@ -163,10 +164,11 @@ public class InGameSightsTests
 			Transform zombie = null;
 			client.RunUntil(() => (zombie = GameObject.Find("NPCBody Parent")?.GetComponentsInChildren<Transform>(false).FirstOrDefault(t => t.name.StartsWith("NPCID:-"))) != null, 60);
 			Vector3 seen = FloatingOrigin.FakeToReal(zombie.position);
-			client.RunUntil(() => (FloatingOrigin.FakeToReal(zombie.position) - seen).magnitude > 5f, 60);
-			Say(string.Format("/teleport {0} {1} {2}", (int)seen.x, (int)seen.y + 1, (int)seen.z)); // a few steps behind it
+			client.RunUntil(() => (FloatingOrigin.FakeToReal(zombie.position) - seen).magnitude > 8f, 60);
+			Say(string.Format("/teleport {0} {1} {2}", (int)seen.x, (int)seen.y + 1, (int)seen.z)); // where it came from
 			client.RunUntil(() => Vector3.Scale(PlayerBody.PositionReal - seen, new Vector3(1f, 0f, 1f)).magnitude < 2f, 10);
-			AimAt(() => zombie.position + Vector3.up * 0.5f);
+			// it turns to the player within its chase range and comes: the view follows it until it is a few steps away
+			AimAt(() => zombie.position + Vector3.up * 0.5f, 3.0, () => (zombie.position - PlayerBody.PositionFakeCamera).magnitude < 5f);
 			client.Press(InputManager.KeyEntries.PrimaryAction, 0.1);
 			client.RunUntil(() => indicators.GetComponentsInChildren<NPCIndicator>(false).Any(shown => shown.Health == 0.5f && (shown.transform.position - zombie.position).magnitude < 2f), 10);
 		});
