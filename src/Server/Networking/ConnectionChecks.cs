@@ -59,9 +59,9 @@ namespace Server.Networking
 			{
 				return;
 			}
-			// NetworkWrapper made the player for this message: it is saved only once the password is right
-			player.ShouldSave = data.ReadString(false) == ServerManager.ServerVariables.ServerPassword;
-			if (!player.ShouldSave)
+			bool right = data.ReadString(false) == ServerManager.ServerVariables.ServerPassword;
+			player.ShouldSave = right; // NetworkWrapper made the player for this message: it is saved only if taken
+			if (!right)
 			{
 				Refuse(player.ID, ConnectionRefusalReason.InvalidPassword);
 				return;
