@@ -113,16 +113,17 @@ namespace Server.AI
         }
 		public Vector3Int GetAvg()
 		{
-			this.Data.LockReader();
+			DataList.INodesAndConnections data = this.Data;
+			data.LockReader();
 			Vector3Int vector3Int;
 			try
 			{
-				DataList.DataListNode nodeAt = this.Data.GetNodeAt(0);
+				DataList.DataListNode nodeAt = data.GetNodeAt(0);
 				vector3Int = nodeAt.position.ToWorld(this.chunkPosition);
 			}
 			finally
 			{
-				this.Data.UnlockReader();
+				data.UnlockReader();
 			}
 			return vector3Int;
 		}
@@ -235,12 +236,13 @@ namespace Server.AI
 		}
 		public void GetNeighbourConnections(DataList neighbour, List<DataListConnectionLocal> possibleConnections)
 		{
-			this.Data.LockReader();
+			DataList.INodesAndConnections data = this.Data;
+			data.LockReader();
 			try
 			{
-				for (int i = 0; i < this.Data.ConnectionCount; i++)
+				for (int i = 0; i < data.ConnectionCount; i++)
 				{
-					DataListConnectionLocal connectionAt = this.Data.GetConnectionAt(i);
+					DataListConnectionLocal connectionAt = data.GetConnectionAt(i);
 					Vector3Int vector3Int = connectionAt.end.ToWorld(this.chunkPosition);
 					if (neighbour.chunkPosition == vector3Int.ToChunk() && neighbour.Contains(vector3Int))
 					{
@@ -250,7 +252,7 @@ namespace Server.AI
 			}
 			finally
 			{
-				this.Data.UnlockReader();
+				data.UnlockReader();
 			}
 		}
 		private static EDataListNodeConnection TryAddDirections(TraversabilityBuffer buffer, bool canGoUp, Vector3Byte pos, int offsetX, int offsetZ, Queue<Vector3Byte> toProcess)
@@ -302,14 +304,15 @@ namespace Server.AI
 			{
 				neighbours.Clear();
 			}
-			this.Data.LockReader();
+			DataList.INodesAndConnections data = this.Data;
+			data.LockReader();
 			bool flag;
 			try
 			{
-				for (int i = 0; i < this.Data.NeighbourCount; i++)
+				for (int i = 0; i < data.NeighbourCount; i++)
 				{
 					DataList dataList;
-					if (!this.Data.GetNeighbourAt(i).TryGetValue(out dataList) || !dataList.isAlive)
+					if (!data.GetNeighbourAt(i).TryGetValue(out dataList) || !dataList.isAlive)
 					{
 						AIManager.QueueUpdateNeighbours(this);
 						flag = false;
@@ -323,7 +326,7 @@ namespace Server.AI
 			}
 			finally
 			{
-				this.Data.UnlockReader();
+				data.UnlockReader();
 			}
 			return true;
 		}
