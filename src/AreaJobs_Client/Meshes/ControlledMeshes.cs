@@ -122,18 +122,24 @@ namespace Client.ControlledMeshes
 					{
 						MeshInstance newInstance = MeshInstance.ObjectPool.Get();
 						newInstance.Initialize(item);
+						int newID = item.meshID;
+						MeshUpdate.ObjectPool.Return(item);
+						queuedUpdates.TryExtractValueMin(out item);
+						while (item != null && item.meshID == newID)
+						{
+							newInstance.ApplyUpdate(item);
+							MeshUpdate.ObjectPool.Return(item);
+							queuedUpdates.TryExtractValueMin(out item);
+						}
 						if (newInstance.Update(ref usedMeshSettings))
 						{
-							instances.Add(item.meshID, newInstance);
+							instances.Add(newID, newInstance);
 							i++;
 						}
 						else
 						{
 							MeshInstance.ObjectPool.Return(newInstance);
 						}
-
-						MeshUpdate.ObjectPool.Return(item);
-						queuedUpdates.TryExtractValueMin(out item);
 					}
 					while (item != null && id == item.meshID)
 					{
@@ -156,13 +162,19 @@ namespace Client.ControlledMeshes
 				{
 					MeshInstance newInstance = MeshInstance.ObjectPool.Get();
 					newInstance.Initialize(item);
-					if (newInstance.Update(ref usedMeshSettings))
-					{
-						instances.Add(item.meshID, newInstance);
-					}
-
+					int newID = item.meshID;
 					MeshUpdate.ObjectPool.Return(item);
 					queuedUpdates.TryExtractValueMin(out item);
+					while (item != null && item.meshID == newID)
+					{
+						newInstance.ApplyUpdate(item);
+						MeshUpdate.ObjectPool.Return(item);
+						queuedUpdates.TryExtractValueMin(out item);
+					}
+					if (newInstance.Update(ref usedMeshSettings))
+					{
+						instances.Add(newID, newInstance);
+					}
 				}
 			}
 		}
