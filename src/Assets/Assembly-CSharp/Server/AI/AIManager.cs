@@ -50,9 +50,10 @@ namespace Server.AI
             jobsLock.Enter();
             try
             {
-                if (jobsLookup.Add(obj))
+                AIPrecalculationJob newJob = new AIPrecalculationJob(obj, type);
+                if (jobsLookup.Add(newJob))
                 {
-                    jobsQueue.Enqueue(new AIPrecalculationJob(obj, type));
+                    jobsQueue.Enqueue(newJob);
                     maxJobsCapacity = Welremex.Math.Max(jobsQueue.Count, maxJobsCapacity);
                 }
                 else
@@ -196,7 +197,7 @@ namespace Server.AI
                                 continue;
                             }
                             job = jobsQueue.Dequeue();
-                            jobsLookup.Remove(job.obj);
+                            jobsLookup.Remove(job);
                         }
                         finally
                         {
