@@ -48,7 +48,7 @@ namespace ColonySurvival.Client
 			}
 			RagdollItem ri = trackedTransforms[trackedTransforms.Count - 1];
 
-			return ragdollSorter.Compare(ri.startPosition, ri.creationTime, new Vector3Int(location), timeNow) <= 0;
+			return ragdollSorter.Compare(ri.startPosition, ri.creationTime, new Vector3Int(location), timeNow) > 0;
 		}
 
 		[ModLoader.ModCallback(ModLoader.EModCallbackType.OnUpdate, "welremex.client.ragdollupdate")]
