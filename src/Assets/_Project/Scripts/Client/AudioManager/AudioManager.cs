@@ -102,6 +102,8 @@ public class AudioManager : MonoBehaviour
 
         public ClipWrapper GetRandomClip()
         {
+            if (Some.Count == 0)
+                return default(ClipWrapper);
             return Some[UnityEngine.Random.Range(0, Some.Count)];
         }
     }
@@ -187,7 +189,9 @@ public class AudioManager : MonoBehaviour
         {
             foreach (var kv in biomeClipMapping)
             {
-                RegisterClip(kv.Key.Key, kv.Key.Value, clipCollections[kv.Value].GetRandomClip());
+                ClipWrapper clip = clipCollections[kv.Value].GetRandomClip();
+                if (clip.Clip != null)
+                    RegisterClip(kv.Key.Key, kv.Key.Value, clip);
             }
         }
 
@@ -544,7 +548,7 @@ public class AudioManager : MonoBehaviour
         source.spatialBlend = c.IsThreeD ? 1f : 0f;
         source.volume = c.Volume * volume;
         source.clip = c.Clip;
-        source.time = UnityEngine.Random.Range(0f, c.Clip.length);
+        source.time = c.Clip != null ? UnityEngine.Random.Range(0f, c.Clip.length) : 0f;
         source.Play();
         return source;
     }
