@@ -118,17 +118,27 @@ public class CustomLightRenderer : MonoBehaviour
                                 if (queuedUpdates.TryExtractKeyValueMin(out updateKey, out output) && output.renderState == CustomLight.RenderState.QueuedUpdate)
                                 {
                                     output.renderState = CustomLight.RenderState.ProcessingUpdate;
-                                    if (FindSolids(data, output.PositionVoxel, output.Radius))
+                                    try
                                     {
-                                        CustomLight.VoxelVolume volume = voxelVolumePool.Get();
-                                        TraceShadows(volume, data, output.Radius);
-                                        output.SetUpdateToApply(volume, data);
+                                        if (FindSolids(data, output.PositionVoxel, output.Radius))
+                                        {
+                                            CustomLight.VoxelVolume volume = voxelVolumePool.Get();
+                                            TraceShadows(volume, data, output.Radius);
+                                            output.SetUpdateToApply(volume, data);
+                                        }
+                                        else
+                                        {
+                                            volumeDataPool.Enqueue(data);
+                                            output.renderState = CustomLight.RenderState.QueuedUpdate;
+                                            queuedUpdates.Add(updateTimer.Elapsed.TotalSeconds + 0.5, output);
+                                        }
                                     }
-                                    else
+                                    catch
                                     {
                                         volumeDataPool.Enqueue(data);
                                         output.renderState = CustomLight.RenderState.QueuedUpdate;
                                         queuedUpdates.Add(updateTimer.Elapsed.TotalSeconds + 0.5, output);
+                                        throw;
                                     }
                                 }
                                 else
@@ -559,6 +569,7 @@ public class CustomLightRenderer : MonoBehaviour
     {
         if (thisCamera != null && thisBuffer != null)
             thisCamera.RemoveCommandBuffer(CameraEvent.AfterLighting, thisBuffer);
+        thisBuffer = null;
         instance = null;
         DestroyImmediate(lightMaterial);
     }
@@ -571,8 +582,10 @@ public class CustomLightRenderer : MonoBehaviour
         instance = this;
         lightMaterial = new Material(lightShader) { enableInstancing = true, hideFlags = HideFlags.HideAndDontSave };
         LightList.closepass_max = SavedVariables.Get.TorchClosePassOptimizationCount;
-        if (LightList.closepass_textures == null)
+        if (LightList.closepass_textures == null || LightList.closepass_matrices.Length != LightList.closepass_max)
         {
+            if (LightList.closepass_textures != null)
+                DestroyImmediate(LightList.closepass_textures);
             LightList.farpass_propblock = new MaterialPropertyBlock();
             LightList.farpass_matrices = new UnityEngine.Matrix4x4[PER_LIST_MAX];
             LightList.farpass_pipLightColors = new Vector4[PER_LIST_MAX];
