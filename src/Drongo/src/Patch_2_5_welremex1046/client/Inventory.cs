@@ -97,6 +97,7 @@ public static class Inventory {
 			return true;
 		}
 		int maxStack = ItemTypes.GetType(item.Type).MaxStackSize;
+		int original = item.Amount;
 		bool placed = false;
 		for (int i = 0; i < Inventory.SIZE; i++) {
 			InventoryItem storeStack = Inventory.storage[i];
@@ -128,6 +129,10 @@ public static class Inventory {
 			}
 		}
 		if (!placed) {
+			if (item.Amount != original) {
+				SendUpdate();
+				interfaceSynced = false;
+			}
 			return false;
 		}
 
