@@ -40,14 +40,14 @@ namespace General.Settings
             this.file = file;
             if (FileCache.TryGet(file, out rootSettingsNode))
             {
-                SelectSubNode(subfile);
+                SelectSubNode(subFile);
                 return;
             }
 
             if (JSON.Deserialize(file, out rootSettingsNode, errorIfNonExistent, true))
             {
                 FileCache.Add(file, rootSettingsNode);
-                SelectSubNode(subfile);
+                SelectSubNode(subFile);
             }
             else
             {
