@@ -180,6 +180,7 @@ namespace Welremex.Tools
 				{
 					GameObject obj = GameObject.CreatePrimitive(PrimitiveType.Cube);
 					mesh = obj.GetComponent<MeshFilter>().mesh;
+					material = new Material(Shader.Find("Custom/PBSSimple"));
 					GameObject.Destroy(obj);
 				}
 				Vector3Int min = Vector3Int.Min(position, savedPosition);
