@@ -25,7 +25,8 @@ namespace Welremex.JSON
             try
             {
                 // actual write
-                for (int i = 0; i < 7; i++)
+                bool written = false;
+                for (int i = 0; i < 7 && !written; i++)
                 {
                     try
                     {
@@ -42,6 +43,7 @@ namespace Welremex.JSON
                         {
                             SerializeToWriter(rootNode, stream, prettyprint);
                         }
+                        written = true;
                     }
                     catch (Exception exc)
                     {
@@ -51,6 +53,7 @@ namespace Welremex.JSON
                     // wait for the stream to flush. The flush within settings don't seem to work, we get corrupt JSON's if we don't wait.
                     Thread.Sleep(10);
                 }
+                if (!written) throw new IOException("Could not write json file: " + tempPath);
                 bool fileExists = File.Exists(filePath);
                 for(int i = 0; i < 7; i++)
                 {
