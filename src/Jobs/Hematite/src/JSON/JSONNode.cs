@@ -189,7 +189,9 @@ namespace Welremex.JSON
                             }
                             isFirst = false;
                             writer.Write('"');
-                            writer.Write(values.GetKeyAtIndex(i));
+                            string key = values.GetKeyAtIndex(i);
+                            if (ShouldEscapeString(key)) WriteEscapedString(key, writer);
+                            else writer.Write(key);
                             if (prettyprint > 0) writer.Write("\" : ");
                             else writer.Write("\":");
                             values.GetValueAtIndex(i).Serialize(writer, indentation + 1, prettyprint - 1);
@@ -220,6 +222,7 @@ namespace Welremex.JSON
                     writer.Write(']');
                     break;
                 case NodeType.Value:
+                    if (data == null) { writer.Write("null"); break; }
                     Type type = data.GetType();
                     if (type == typeof(string))
                     {
@@ -315,7 +318,7 @@ namespace Welremex.JSON
 
         public JSONNode DeepClone()
         {
-            if (data == null) return new JSONNode(this.type);
+            if (data == null) return this.type == NodeType.Value ? new JSONNode((object)null) : new JSONNode(this.type);
             switch (this.type)
             {
                 case NodeType.Array:
