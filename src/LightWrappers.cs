@@ -127,8 +127,9 @@ public static class LightWrappers
 
 	public static void UpdateLightsCovering(Bounds bounds)
 	{
-		Vector3Int start = new Vector3Int(bounds.min).ToQuarterRegion();
-		Vector3Int end = new Vector3Int(bounds.max).ToQuarterRegion();
+		int reach = MaxReach();
+		Vector3Int start = (new Vector3Int(bounds.min) - (Vector3Int.one * reach)).ToQuarterRegion();
+		Vector3Int end = (new Vector3Int(bounds.max) + (Vector3Int.one * reach)).ToQuarterRegion();
 		for (int x = start.x; x <= end.x; x++)
 			for (int y = start.y; y <= end.y; y++)
 				for (int z = start.z; z <= end.z; z++)
@@ -142,6 +143,18 @@ public static class LightWrappers
 							wrapper.CheckLightB(bounds);
 						}
 				}
+	}
+
+	private static int MaxReach()
+	{
+		int reach = 0;
+		if (TorchDatas != null)
+			foreach (TorchData data in TorchDatas.Values)
+			{
+				if (data.A != null) reach = Mathf.Max(reach, data.A.Radius + Mathf.CeilToInt(data.A.Offset.magnitude));
+				if (data.B != null) reach = Mathf.Max(reach, data.B.Radius + Mathf.CeilToInt(data.B.Offset.magnitude));
+			}
+		return reach;
 	}
 
 	public static void Remove(Vector3Int position, ushort type)
