@@ -168,7 +168,7 @@ public static class MeshImporter
                         var str = replacement.GetAs<string>();
                         ColorUtility.TryParseHtmlString(str.Substring(0, 7), out Color a);
                         ColorUtility.TryParseHtmlString(str.Substring(9, 7), out Color b);
-                        var toReplace = (Color32)a;
+                        var toReplace = ((Color32)a).Linear();
                         var replaceWith = ((Color32)b.linear);
                         for(int i = 0; i < colors.Length; i++)
                         {
