@@ -70,7 +70,7 @@ public class AnimationManager : MonoBehaviour
         harryAnimator.runtimeAnimatorController = controller;
         harryAnimator.Update(0f);
 
-        int frames = Mathf.Max(1, Mathf.RoundToInt(length * AnimationFPSMain));
+        int frames = Mathf.Max(1, Mathf.CeilToInt(length * AnimationFPSMain));
         results = new AnimationFrame[frames];
         AnimationFrame tempFrame = new AnimationFrame();
 
