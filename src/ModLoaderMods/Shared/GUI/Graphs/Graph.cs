@@ -66,7 +66,7 @@ public class Graph : MonoBehaviour
             Resize();
         }
 
-        if (changed)
+        if (changed && usedTexture != null)
         {
             usedTexture.LoadRawTextureData(usedPixels);
             usedTexture.Apply(false, false);
