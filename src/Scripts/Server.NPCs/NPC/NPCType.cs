@@ -47,7 +47,7 @@ namespace Server.NPCs
             if (NPCType.NPCTypes.TryGetValue(this, out found))
             {
                 settings = found as T;
-                return true;
+                return settings != null;
             }
             settings = default(T);
             return false;
