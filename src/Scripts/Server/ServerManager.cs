@@ -450,6 +450,7 @@ public static class ServerManager
 		catch (Exception exception5)
 		{
 			Log.WriteException("Failed loading world;", exception5);
+			return false;
 		}
 		World.Initialized = true;
 		ModLoader.TriggerCallbacks(ModLoader.EModCallbackType.AfterWorldLoad);
