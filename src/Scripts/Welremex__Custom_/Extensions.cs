@@ -24,7 +24,7 @@ namespace Welremex
 		{
 			if (arrayLength == -1)
 			{
-				arrayLength = array.Length;
+				arrayLength = array.Length - 1;
 			}
 			Array.Copy(array, index, array, index + 1, arrayLength - index);
 			array[index] = item;
@@ -34,7 +34,7 @@ namespace Welremex
 		{
 			if (arrayLength == -1)
 			{
-				arrayLength = array.Length;
+				arrayLength = array.Length - 2;
 			}
 			Array.Copy(array, index, array, index + 2, arrayLength - index);
 			array[index] = item1;
