@@ -51,7 +51,7 @@ namespace Server.Networking
 				{
 					ConnectionChecks.OnNewConnection(message.EndPoint);
 				}
-				else if ((Players.TryGetPlayer(message.EndPoint, out Players.Player sender) && sender.IsConnected) || ConnectionChecks.TakesMessage(message.EndPoint, (ServerMessageType)BitConverter.ToUInt16(message.Packet, 0)))
+				else if (message.Packet.Length >= sizeof(ushort) && ((Players.TryGetPlayer(message.EndPoint, out Players.Player sender) && sender.IsConnected) || ConnectionChecks.TakesMessage(message.EndPoint, (ServerMessageType)BitConverter.ToUInt16(message.Packet, 0))))
 				{
 					return true;
 				}
