@@ -52,6 +52,7 @@ namespace ChatCommands.Implementations
 		{
 			string[] splits = CommandManager.SplitCommand (chatItem, 3);
 
+			if (splits.Length < 2) { return; }
 			if (!PermissionsManager.CheckAndWarnPermission (player, "permissions.addpermission." + splits [1])) {
 				return;
 			}
@@ -66,6 +67,7 @@ namespace ChatCommands.Implementations
 		{
 			string[] splits = CommandManager.SplitCommand(chatItem, 3);
 
+			if (splits.Length < 2) { return; }
 			if (!PermissionsManager.CheckAndWarnPermission (player, "permissions.removepermission." + splits[1])) {
 				return;
 			}
@@ -80,6 +82,7 @@ namespace ChatCommands.Implementations
 		public void AddGroup (Players.Player player, string chatItem)
 		{
 			string[] splits = CommandManager.SplitCommand(chatItem, 3);
+			if (splits.Length < 2) { return; }
 			if (!PermissionsManager.CheckAndWarnPermission (player, "permissions.addgroup." + splits [1])) {
 				return;
 			}
@@ -94,6 +97,7 @@ namespace ChatCommands.Implementations
 		{
 			string[] splits = CommandManager.SplitCommand (chatItem, 3);
 
+			if (splits.Length < 2) { return; }
 			if (!PermissionsManager.CheckAndWarnPermission (player, "permissions.setgroup")) {
 				return;
 			}
@@ -108,6 +112,7 @@ namespace ChatCommands.Implementations
 		{
 			string[] splits = CommandManager.SplitCommand (chatItem, 3);
 
+			if (splits.Length < 2) { return; }
 			if (!PermissionsManager.CheckAndWarnPermission (player, "permissions.removegroup." + splits [1])) {
 				return;
 			}
