@@ -42,6 +42,7 @@ namespace Server.GuidedProjectiles
       {
         obj.SendMoveToInterpolatedAutoDirection(position, newPos, deltaTime);
       }
+      position = newPos;
       return true;
     }
 
