@@ -197,6 +197,37 @@ public class JoinTests
 		}
 	}
 
+	// A file the server sends whose size is a whole number of packets (32 KiB each) loads too, and the join goes on.
+	[Fact]
+	public void ServedFileOfWholePacketsLoads()
+	{
+		string world = "test" + Guid.NewGuid().ToString("N").Substring(0, 8);
+		string served = "gamedata/textures/materials/npc/base_npc_normal.png";
+		string texture = Path.Combine(ClientFixture.Output, served);
+		byte[] original = File.ReadAllBytes(texture);
+		byte[] padded = new byte[32768 - served.Length]; // the server sends a file with its path after it
+		original.CopyTo(padded, 0);
+		File.WriteAllBytes(texture, padded);
+		string cache = Path.Combine(ClientFixture.Output, "gamedata", "cache");
+		if (Directory.Exists(cache))
+		{
+			Directory.Delete(cache, true); // so that every file comes from the server
+		}
+		Process server = StartServer(string.Format("+server.world {0} +server.networktype LAN +server.ip 127.0.0.1 +server.gameport {1}", world, ClientFixture.FreePort()), new StringBuilder());
+		try
+		{
+			JoinLocalServer(client);
+		}
+		finally
+		{
+			GameManager.ReloadToMainMenu();
+			client.RunFor(0.2);
+			StopServer(server);
+			File.WriteAllBytes(texture, original);
+			Directory.Delete(Path.Combine(ClientFixture.Output, "gamedata", "savegames", world), true);
+		}
+	}
+
 	// A server with a password asks for it on the connection screen; a wrong one is refused with its reason shown, and
 	// the client goes back to the main menu.
 	[Fact]

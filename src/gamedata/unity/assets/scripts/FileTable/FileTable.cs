@@ -27,6 +27,7 @@ namespace Client.FileTable
 		static ThreadedDictionary<string, CachedFile> storedDataByPath = new ThreadedDictionary<string, CachedFile>(16);
 		static ThreadedQueue<Action> loadingActions = new ThreadedQueue<Action>(16);
 		static int completed = 0;
+		static int session = 0;
 
 		public static int Completed
 		{
@@ -65,6 +66,11 @@ namespace Client.FileTable
                     ECachedFileType type = (ECachedFileType)reader.ReadU8();
                     string hash = reader.ReadString();
                     string path = reader.ReadString();
+                    if (!IsSafeHash(hash))
+                    {
+                        Log.Write("Skipping file with invalid hash {0}", path);
+                        continue;
+                    }
                     CachedFile file = new CachedFile(hash, path, type);
 
                     // Load from cache if available
@@ -132,9 +138,15 @@ namespace Client.FileTable
             }
         }
 
+        static bool IsSafeHash(string hash)
+        {
+            return hash.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 && !hash.Contains("..");
+        }
+
         [ModLoader.ModCallback(ModLoader.EModCallbackType.OnMainMenuLoaded, "welremex.client.clearfiletable")]
         static void ClearTable()
         {
+            session++;
             completed = 0;
             storedDataByHash.ForeachValue(file => file.OnDestroy());
             storedDataByHash = new ThreadedDictionary<string, CachedFile>(16);
@@ -163,6 +175,7 @@ namespace Client.FileTable
             public byte[] data;
             public ECachedFileType type;
             public object obj;
+            int loadSession = session;
 
             const int MaxPacketSize = 32768;
 
@@ -258,7 +271,7 @@ namespace Client.FileTable
                 int available = Welremex.Math.Min(MaxPacketSize, data.Length - offset);
                 reader.ReadBytes(data, offset, available);
 
-                if (offset + MaxPacketSize > data.Length) // Last packet
+                if (offset + MaxPacketSize >= data.Length) // Last packet
                 {
                     ThreadManager.QueueUserWorkItem(LoadAsyncNetwork);
                 }
@@ -283,7 +296,8 @@ namespace Client.FileTable
                     }
                     finally
                     {
-                        completed++;
+                        if (loadSession == session)
+                            completed++;
                         www.Dispose();
                     }
                 });
@@ -295,6 +309,9 @@ namespace Client.FileTable
                 {
                     data = File.ReadAllBytes(CachePath);
                     ConnectionScreenManager.RestartTimeout();
+                }
+                catch (Exception) when (loadSession != session)
+                {
                 }
                 finally
                 {
@@ -310,13 +327,17 @@ namespace Client.FileTable
                     File.WriteAllBytes(CachePath, data);
                     ConnectionScreenManager.RestartTimeout();
                 }
+                catch (Exception) when (loadSession != session)
+                {
+                }
                 finally
                 {
                     if (type == ECachedFileType.Audio)
                     {
                         loadingActions.Enqueue(() =>
                         {
-                            GameManager.Instance.StartCoroutine(LoadAudio(false));
+                            if (loadSession == session)
+                                GameManager.Instance.StartCoroutine(LoadAudio(false));
                         });
                     }
                     else
@@ -355,7 +376,8 @@ namespace Client.FileTable
                 }
                 finally
                 {
-                    completed++;
+                    if (loadSession == session)
+                        completed++;
                 }
             }
 
