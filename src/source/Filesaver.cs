@@ -349,10 +349,13 @@ public class FileSaver
                     if (loadedRegion.Value.IsExpired)
                     {
                         //if its expired and dirty, save it :(
-                        ExpiredRegions.Enqueue(loadedRegion.Key);
                         if (loadedRegion.Value.IsDirty)
                         {
                             loadedRegion.Value.SaveToDisk();
+                        }
+                        if (!loadedRegion.Value.IsDirty)
+                        {
+                            ExpiredRegions.Enqueue(loadedRegion.Key);
                         }
                     }
                     else if (loadedRegion.Value.ShouldAutoSave)
@@ -504,6 +507,7 @@ public class FileSaver
 
             string newFilePath = string.Format("{0}.new.{1}", saveRegionFilePath, Welremex.Random.Next(0, 2000000000));
             string oldFilePath = string.Format("{0}.old.{1}", saveRegionFilePath, Welremex.Random.Next(0, 2000000000));
+            bool written = false;
 
             for (int i = 0; i < 7; i++)
             {
@@ -541,6 +545,7 @@ public class FileSaver
                         }
                         bw.Write(false); //signal end of file
                     }
+                    written = true;
                     break;
                 }
                 catch (Exception e)
@@ -550,9 +555,16 @@ public class FileSaver
                 Thread.Sleep(50);
             }
 
+            if (!written)
+            {
+                IsDirty = true;
+                return;
+            }
+
             //we delay replace after everything to make sure restarts do not corrupt data
 
             bool existsPrevious = File.Exists(saveRegionFilePath);
+            bool moved = false;
             for (int i = 0; i < 7; i++)
             {
                 try
@@ -565,6 +577,7 @@ public class FileSaver
                     {
                         File.Move(newFilePath, saveRegionFilePath);
                     }
+                    moved = true;
                     break;
                 }
                 catch (Exception e)
@@ -572,6 +585,10 @@ public class FileSaver
                     Log.WriteException("Exception replacing region file: ", e);
                 }
                 Thread.Sleep(50);
+            }
+            if (!moved)
+            {
+                IsDirty = true;
             }
             if (existsPrevious)
             {
