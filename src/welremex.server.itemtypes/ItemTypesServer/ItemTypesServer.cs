@@ -1311,6 +1311,8 @@ public static class ItemTypesServer
                         itemAction.InvokeOnAdd(position, typeNew, player);
                 }
             }
+            else if (typeNew != (ushort)0 && itemActions.TryGetValue(typeNew, out itemAction))
+                itemAction.InvokeOnAdd(position, typeNew, player);
         }
         else if (itemActions.TryGetValue(typeNew, out itemAction))
         {
