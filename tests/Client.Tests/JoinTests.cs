@@ -69,8 +69,10 @@ public class JoinTests
 		File.WriteAllText(Path.Combine(ClientFixture.Output, "gamedata", "savegames", "donotshowquickstart"), ""); // ticked once before
 		ManagementObject.LoadMainMenuSub(SceneStateMainMenu.Multiplayer);
 		client.RunFor(0.1);
+		int positions = client.Log.Split("Received player position").Length;
 		UnityEngine.Object.FindObjectOfType<MultiplayerMenu>().ConnectLocalServer();
-		client.RunUntil(() => SceneManagerWrapper.GetStateGeneral() == SceneManagerWrapper.SceneStateGeneral.Ingame && PlayerBody.Exists);
+		client.RunUntil(() => SceneManagerWrapper.GetStateGeneral() == SceneManagerWrapper.SceneStateGeneral.Ingame && PlayerBody.Exists
+			&& client.Log.Split("Received player position").Length > positions);
 		return new Welremex.Vector3Int(PlayerBody.PositionRealCamera).ToChunk();
 	}
 
