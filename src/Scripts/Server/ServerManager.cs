@@ -66,13 +66,13 @@ public static class ServerManager
 		public override void ReloadSettings()
 		{
 			LoadedSuccesfully = JSON.Deserialize(file, out rootSettingsNode, false, true);
-			bool flag = LoadAutoVariables(this, false);
+			bool needsSave = LoadAutoVariables(this, false);
 			if (ServerName == null)
 			{
 				ServerName = $"Server from {Environment.MachineName}";
-				flag = true;
+				needsSave = true;
 			}
-			if (flag)
+			if (needsSave)
 			{
 				AutoSerialize();
 			}
@@ -218,13 +218,13 @@ public static class ServerManager
 			onTryChangeBlockData.CallbackState = ModLoader.OnTryChangeBlockData.ECallbackState.Default;
 			onTryChangeBlockData.CallbackConsumedResult = false;
 			ushort typeNew = onTryChangeBlockData.TypeNew;
-			bool flag = World.TryGetTypeAt(onTryChangeBlockData.Position, out onTryChangeBlockData.TypeOld) && TryChangeBlockInternal(onTryChangeBlockData, SetBlockFlags.SendAudio);
+			bool changed = World.TryGetTypeAt(onTryChangeBlockData.Position, out onTryChangeBlockData.TypeOld) && TryChangeBlockInternal(onTryChangeBlockData, SetBlockFlags.SendAudio);
 			if (onTryChangeBlockData.CallbackOrigin == ModLoader.OnTryChangeBlockData.ECallbackOrigin.ClientPlayerManual)
 			{
 				using (ByteBuilder byteBuilder = ByteBuilder.Get())
 				{
 					byteBuilder.Write(ClientMessageType.TryBlockChangeResult);
-					byteBuilder.Write(flag);
+					byteBuilder.Write(changed);
 					byteBuilder.Write(onTryChangeBlockData.InventoryItemResults.Count);
 					for (int i = 0; i < onTryChangeBlockData.InventoryItemResults.Count; i++)
 					{
@@ -234,24 +234,24 @@ public static class ServerManager
 				}
 				if (onTryChangeBlockData.CallbackState == ModLoader.OnTryChangeBlockData.ECallbackState.Cancelled)
 				{
-					using (ByteBuilder byteBuilder2 = ByteBuilder.Get())
+					using (ByteBuilder byteBuilder = ByteBuilder.Get())
 					{
-						byteBuilder2.Write(ClientMessageType.SetBlock);
-						byteBuilder2.WriteVariable(onTryChangeBlockData.Position);
-						byteBuilder2.WriteVariable(onTryChangeBlockData.TypeOld);
-						NetworkWrapper.Send(byteBuilder2.ToArray(), onTryChangeBlockData.RequestedByPlayer, NetworkMessageReliability.ReliableWithBuffering);
+						byteBuilder.Write(ClientMessageType.SetBlock);
+						byteBuilder.WriteVariable(onTryChangeBlockData.Position);
+						byteBuilder.WriteVariable(onTryChangeBlockData.TypeOld);
+						NetworkWrapper.Send(byteBuilder.ToArray(), onTryChangeBlockData.RequestedByPlayer, NetworkMessageReliability.ReliableWithBuffering);
 					}
 				}
-				else if (flag && typeNew != onTryChangeBlockData.TypeNew)
+				else if (changed && typeNew != onTryChangeBlockData.TypeNew)
 				{
-					using ByteBuilder byteBuilder3 = ByteBuilder.Get();
-					byteBuilder3.Write(ClientMessageType.SetBlock);
-					byteBuilder3.WriteVariable(onTryChangeBlockData.Position);
-					byteBuilder3.WriteVariable(onTryChangeBlockData.TypeNew);
-					NetworkWrapper.Send(byteBuilder3.ToArray(), causedBy, NetworkMessageReliability.ReliableWithBuffering);
+					using ByteBuilder byteBuilder = ByteBuilder.Get();
+					byteBuilder.Write(ClientMessageType.SetBlock);
+					byteBuilder.WriteVariable(onTryChangeBlockData.Position);
+					byteBuilder.WriteVariable(onTryChangeBlockData.TypeNew);
+					NetworkWrapper.Send(byteBuilder.ToArray(), causedBy, NetworkMessageReliability.ReliableWithBuffering);
 				}
 			}
-			return flag;
+			return changed;
 		}
 		finally
 		{
@@ -328,24 +328,24 @@ public static class ServerManager
 			ItemTypesServer.OnChange(requestData.Position, requestData.TypeOld, requestData.TypeNew, requestData.RequestedByPlayer);
 			if ((flags & SetBlockFlags.SendAudio) != 0)
 			{
-				string text;
+				string audioName;
 				if (requestData.TypeNew == 0)
 				{
-					text = ItemTypes.GetType(requestData.TypeOld).OnRemoveAudio;
+					audioName = ItemTypes.GetType(requestData.TypeOld).OnRemoveAudio;
 				}
 				else
 				{
-					text = ItemTypes.GetType(requestData.TypeNew).OnPlaceAudio;
+					audioName = ItemTypes.GetType(requestData.TypeNew).OnPlaceAudio;
 				}
-				if (text != null)
+				if (audioName != null)
 				{
 					if (requestData.CallbackOrigin == ModLoader.OnTryChangeBlockData.ECallbackOrigin.Server)
 					{
-						SendAudio(requestData.Position.Vector, text);
+						SendAudio(requestData.Position.Vector, audioName);
 					}
 					else
 					{
-						SendAudioToAllBut(requestData.Position.Vector, text, requestData.RequestedByPlayer);
+						SendAudioToAllBut(requestData.Position.Vector, audioName, requestData.RequestedByPlayer);
 					}
 				}
 			}
@@ -380,10 +380,10 @@ public static class ServerManager
 			return false;
 		}
 		WorldName = options.worldName;
-		bool flag = !Directory.Exists($"gamedata/savegames/{options.worldName}");
+		bool isNewWorld = !Directory.Exists($"gamedata/savegames/{options.worldName}");
 		try
 		{
-			if (flag)
+			if (isNewWorld)
 			{
 				WorldSettings.ZombiesEnabled = options.monstersOn;
 				WorldSettings.SeedA = options.seedA;
@@ -408,48 +408,48 @@ public static class ServerManager
 		Log.Write("Mod: AfterSelectedWorld");
 		try
 		{
-			ItemTypesServer.ReadTypesServer(WorldName, flag);
+			ItemTypesServer.ReadTypesServer(WorldName, isNewWorld);
 		}
-		catch (Exception exception2)
+		catch (Exception exception)
 		{
-			Log.WriteException(exception2);
+			Log.WriteException(exception);
 		}
 		ModLoader.TriggerCallbacks(ModLoader.EModCallbackType.AfterItemTypesDefined);
 		Log.Write("Mod: AfterItemTypesDefined");
 		try
 		{
-			Inventory.LoadInitial(flag, options.initialSettingsType);
+			Inventory.LoadInitial(isNewWorld, options.initialSettingsType);
 		}
-		catch (Exception inventoryException)
+		catch (Exception exception)
 		{
-			Log.WriteException(inventoryException);
-		}
-		try
-		{
-			Stockpile.LoadInitial(flag, options.initialSettingsType);
-		}
-		catch (Exception exception3)
-		{
-			Log.WriteException(exception3);
+			Log.WriteException(exception);
 		}
 		try
 		{
-			if (flag)
+			Stockpile.LoadInitial(isNewWorld, options.initialSettingsType);
+		}
+		catch (Exception exception)
+		{
+			Log.WriteException(exception);
+		}
+		try
+		{
+			if (isNewWorld)
 			{
 				WorldSettings.AutoSerialize();
 			}
 		}
-		catch (Exception exception4)
+		catch (Exception exception)
 		{
-			Log.WriteException(exception4);
+			Log.WriteException(exception);
 		}
 		try
 		{
 			fileSaver = new FileSaver(ref options);
 		}
-		catch (Exception exception5)
+		catch (Exception exception)
 		{
-			Log.WriteException("Failed loading world;", exception5);
+			Log.WriteException("Failed loading world;", exception);
 			return false;
 		}
 		World.Initialized = true;
