@@ -60,39 +60,34 @@ namespace Server.AI
 		public DataList(Vector3Int position, TraversabilityBuffer buffer, Vector3Byte startPosition)
 		{
 			List<DataList.DataListNode> list = DataList.dataListPool.Get();
-			Queue<Vector3Byte> vector3ByteQueues = DataList.dataQueuePool.Get();
+			Queue<Vector3Byte> toProcess = DataList.dataQueuePool.Get();
 			this.chunkPosition = position;
-			vector3ByteQueues.Enqueue(startPosition);
-			TraversabilityBuffer.EFlags[] eFlagsArray = buffer.bufferMain;
-			Vector3Byte vector3Byte = startPosition;
-			TraversabilityBuffer.EFlags[] eFlagsArray1 = eFlagsArray;
-			int index = vector3Byte.Index;
-			int num = index;
-			eFlagsArray1[index] = (TraversabilityBuffer.EFlags)((byte)(eFlagsArray[num] | TraversabilityBuffer.EFlags.IsProcessed));
-			while (vector3ByteQueues.Count > 0)
+			toProcess.Enqueue(startPosition);
+			buffer.bufferMain[startPosition.Index] |= TraversabilityBuffer.EFlags.IsProcessed;
+			while (toProcess.Count > 0)
 			{
-				Vector3Byte vector3Byte2 = vector3ByteQueues.Dequeue();
-				DataList.DataListNode dataListNode = new DataList.DataListNode(vector3Byte2);
-				bool flag = (buffer[vector3Byte2.x, vector3Byte2.y + 1, vector3Byte2.z] & TraversabilityBuffer.EFlags.FitsPlayer) != TraversabilityBuffer.EFlags.None;
-				if (vector3Byte2.x > 0)
+				Vector3Byte node = toProcess.Dequeue();
+				DataList.DataListNode dataListNode = new DataList.DataListNode(node);
+				bool canGoUp = (buffer[node.x, node.y + 1, node.z] & TraversabilityBuffer.EFlags.FitsPlayer) != TraversabilityBuffer.EFlags.None;
+				if (node.x > 0)
 				{
-					dataListNode.connections = dataListNode.connections | (EDataListNodeConnection)(((byte)DataList.TryAddDirections(buffer, flag, vector3Byte2, -1, 0, vector3ByteQueues)) << 0);
+					dataListNode.connections = dataListNode.connections | (EDataListNodeConnection)(((byte)DataList.TryAddDirections(buffer, canGoUp, node, -1, 0, toProcess)) << 0);
 				}
-				if (vector3Byte2.x < 15)
+				if (node.x < 15)
 				{
-					dataListNode.connections = dataListNode.connections | (EDataListNodeConnection)(((byte)DataList.TryAddDirections(buffer, flag, vector3Byte2, 1, 0, vector3ByteQueues)) << 2);
+					dataListNode.connections = dataListNode.connections | (EDataListNodeConnection)(((byte)DataList.TryAddDirections(buffer, canGoUp, node, 1, 0, toProcess)) << 2);
 				}
-				if (vector3Byte2.z > 0)
+				if (node.z > 0)
 				{
-					dataListNode.connections = dataListNode.connections | (EDataListNodeConnection)(((byte)DataList.TryAddDirections(buffer, flag, vector3Byte2, 0, -1, vector3ByteQueues)) << 6);
+					dataListNode.connections = dataListNode.connections | (EDataListNodeConnection)(((byte)DataList.TryAddDirections(buffer, canGoUp, node, 0, -1, toProcess)) << 6);
 				}
-				if (vector3Byte2.z < 15)
+				if (node.z < 15)
 				{
-					dataListNode.connections = dataListNode.connections | (EDataListNodeConnection)(((byte)DataList.TryAddDirections(buffer, flag, vector3Byte2, 0, 1, vector3ByteQueues)) << 4);
+					dataListNode.connections = dataListNode.connections | (EDataListNodeConnection)(((byte)DataList.TryAddDirections(buffer, canGoUp, node, 0, 1, toProcess)) << 4);
 				}
 				list.Add(dataListNode);
 			}
-			DataList.dataQueuePool.Return(vector3ByteQueues);
+			DataList.dataQueuePool.Return(toProcess);
 			if (list.Count > 4)
 			{
 				this.Data = new DataList.LargeNodesAndConnections(list);
@@ -115,17 +110,15 @@ namespace Server.AI
 		{
 			DataList.INodesAndConnections data = this.Data;
 			data.LockReader();
-			Vector3Int vector3Int;
 			try
 			{
 				DataList.DataListNode nodeAt = data.GetNodeAt(0);
-				vector3Int = nodeAt.position.ToWorld(this.chunkPosition);
+				return nodeAt.position.ToWorld(this.chunkPosition);
 			}
 			finally
 			{
 				data.UnlockReader();
 			}
-			return vector3Int;
 		}
 		public void ResolveNeighbours(bool spread)
 		{
@@ -186,27 +179,27 @@ namespace Server.AI
 		}
 		private void TryMove(List<DataListConnectionLocal> resolvedConnections, ref TraversabilityBuffer buffer, Vector3Byte localNode, Vector3Byte goalNode)
 		{
-			bool flag;
+			bool blocks;
 			if (goalNode.y > localNode.y)
 			{
-				if (!buffer.TryBlocksPathing(localNode.x, localNode.y + 2, localNode.z, out flag) || flag)
+				if (!buffer.TryBlocksPathing(localNode.x, localNode.y + 2, localNode.z, out blocks) || blocks)
 				{
 					return;
 				}
 			}
-			else if (goalNode.y < localNode.y && (!buffer.TryBlocksPathing(goalNode.x, goalNode.y + 2, goalNode.z, out flag) || flag))
+			else if (goalNode.y < localNode.y && (!buffer.TryBlocksPathing(goalNode.x, goalNode.y + 2, goalNode.z, out blocks) || blocks))
 			{
 				return;
 			}
-			if (!buffer.TryBlocksPathing(goalNode.x, (int)(goalNode.y - 1), goalNode.z, out flag) || !flag)
+			if (!buffer.TryBlocksPathing(goalNode.x, goalNode.y - 1, goalNode.z, out blocks) || !blocks)
 			{
 				return;
 			}
-			if (!buffer.TryBlocksPathing(goalNode.x, goalNode.y, goalNode.z, out flag) || flag)
+			if (!buffer.TryBlocksPathing(goalNode.x, goalNode.y, goalNode.z, out blocks) || blocks)
 			{
 				return;
 			}
-			if (!buffer.TryBlocksPathing(goalNode.x, goalNode.y + 1, goalNode.z, out flag) || flag)
+			if (!buffer.TryBlocksPathing(goalNode.x, goalNode.y + 1, goalNode.z, out blocks) || blocks)
 			{
 				return;
 			}
@@ -217,8 +210,8 @@ namespace Server.AI
 			Traversability straight = buffer.GetTraversability(newNode);
 			if (straight == Traversability.Up)
 			{
-				bool flag;
-				if (!buffer.TryBlocksPathing(currentNode.x, currentNode.y + 2, currentNode.z, out flag) || flag)
+				bool blocks;
+				if (!buffer.TryBlocksPathing(currentNode.x, currentNode.y + 2, currentNode.z, out blocks) || blocks)
 				{
 					return;
 				}
@@ -243,8 +236,8 @@ namespace Server.AI
 				for (int i = 0; i < data.ConnectionCount; i++)
 				{
 					DataListConnectionLocal connectionAt = data.GetConnectionAt(i);
-					Vector3Int vector3Int = connectionAt.end.ToWorld(this.chunkPosition);
-					if (neighbour.chunkPosition == vector3Int.ToChunk() && neighbour.Contains(vector3Int))
+					Vector3Int end = connectionAt.end.ToWorld(this.chunkPosition);
+					if (neighbour.chunkPosition == end.ToChunk() && neighbour.Contains(end))
 					{
 						possibleConnections.Add(connectionAt);
 					}
@@ -270,28 +263,28 @@ namespace Server.AI
 			}
 			if ((eFlag & TraversabilityBuffer.EFlags.FitsPlayer) != TraversabilityBuffer.EFlags.None)
 			{
-				TraversabilityBuffer.EFlags eFlag1 = buffer[pos.x + offsetX, pos.y - 1, pos.z + offsetZ];
-				if ((eFlag1 & TraversabilityBuffer.EFlags.IsTraversable) != TraversabilityBuffer.EFlags.None)
+				TraversabilityBuffer.EFlags below = buffer[pos.x + offsetX, pos.y - 1, pos.z + offsetZ];
+				if ((below & TraversabilityBuffer.EFlags.IsTraversable) != TraversabilityBuffer.EFlags.None)
 				{
-					if ((eFlag1 & TraversabilityBuffer.EFlags.IsProcessed) == TraversabilityBuffer.EFlags.None)
+					if ((below & TraversabilityBuffer.EFlags.IsProcessed) == TraversabilityBuffer.EFlags.None)
 					{
-						Vector3Byte vector3Byte1 = pos.Add(offsetX, -1, offsetZ);
-						buffer.bufferMain[vector3Byte1.Index] = eFlag1 | TraversabilityBuffer.EFlags.IsProcessed;
-						toProcess.Enqueue(vector3Byte1);
+						Vector3Byte belowPos = pos.Add(offsetX, -1, offsetZ);
+						buffer.bufferMain[belowPos.Index] = below | TraversabilityBuffer.EFlags.IsProcessed;
+						toProcess.Enqueue(belowPos);
 					}
 					return EDataListNodeConnection.LeftDown;
 				}
 			}
 			if (canGoUp)
 			{
-				TraversabilityBuffer.EFlags eFlag2 = buffer[pos.x + offsetX, pos.y + 1, pos.z + offsetZ];
-				if ((eFlag2 & TraversabilityBuffer.EFlags.IsTraversable) != TraversabilityBuffer.EFlags.None)
+				TraversabilityBuffer.EFlags above = buffer[pos.x + offsetX, pos.y + 1, pos.z + offsetZ];
+				if ((above & TraversabilityBuffer.EFlags.IsTraversable) != TraversabilityBuffer.EFlags.None)
 				{
-					if ((eFlag2 & TraversabilityBuffer.EFlags.IsProcessed) == TraversabilityBuffer.EFlags.None)
+					if ((above & TraversabilityBuffer.EFlags.IsProcessed) == TraversabilityBuffer.EFlags.None)
 					{
-						Vector3Byte vector3Byte2 = pos.Add(offsetX, 1, offsetZ);
-						buffer.bufferMain[vector3Byte2.Index] = eFlag2 | TraversabilityBuffer.EFlags.IsProcessed;
-						toProcess.Enqueue(vector3Byte2);
+						Vector3Byte abovePos = pos.Add(offsetX, 1, offsetZ);
+						buffer.bufferMain[abovePos.Index] = above | TraversabilityBuffer.EFlags.IsProcessed;
+						toProcess.Enqueue(abovePos);
 					}
 					return EDataListNodeConnection.LeftUp;
 				}
@@ -306,7 +299,6 @@ namespace Server.AI
 			}
 			DataList.INodesAndConnections data = this.Data;
 			data.LockReader();
-			bool flag;
 			try
 			{
 				for (int i = 0; i < data.NeighbourCount; i++)
@@ -315,8 +307,7 @@ namespace Server.AI
 					if (!data.GetNeighbourAt(i).TryGetValue(out dataList) || !dataList.isAlive)
 					{
 						AIManager.QueueUpdateNeighbours(this);
-						flag = false;
-						return flag;
+						return false;
 					}
 					else
 					{
