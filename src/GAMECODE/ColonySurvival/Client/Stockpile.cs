@@ -87,20 +87,20 @@ public static class Stockpile
     {
         get
         {
-            float num = 0f;
+            float totalFood = 0f;
             for (int i = 0; i < Stockpile.spots.Count; i++)
             {
-                int valueAtIndex = Stockpile.spots.GetValueAtIndex(i);
-                if (valueAtIndex > 0)
+                int amount = Stockpile.spots.GetValueAtIndex(i);
+                if (amount > 0)
                 {
                     float nutritionalValue = ItemTypes.GetType(Stockpile.spots.GetKeyAtIndex(i)).NutritionalValue;
-                    if ((double)nutritionalValue > 0.0)
+                    if (nutritionalValue > 0f)
                     {
-                        num += nutritionalValue * (float)valueAtIndex;
+                        totalFood += nutritionalValue * amount;
                     }
                 }
             }
-            return num;
+            return totalFood;
         }
     }
 
@@ -132,8 +132,8 @@ public static class Stockpile
     public static void LoadFromBytes(Welremex.ByteReader data)
     {
         Stockpile.newSpots.Clear();
-        int num = (int)data.ReadVariableUInt();
-        for (int i = 0; i < num; i++)
+        int count = (int)data.ReadVariableUInt();
+        for (int i = 0; i < count; i++)
         {
             Stockpile.newSpots.Add(data.ReadVariableUShort(), (int)data.ReadVariableUInt());
         }
@@ -144,8 +144,7 @@ public static class Stockpile
         for (int k = 0; k < Stockpile.spots.Count; k++)
         {
             ushort keyAtIndex = Stockpile.spots.GetKeyAtIndex(k);
-            int num2 = Stockpile.spots.GetValueAtIndex(k);
-            if (!Stockpile.newSpots.TryGetValue(keyAtIndex, out num2))
+            if (!Stockpile.newSpots.TryGetValue(keyAtIndex, out _))
             {
                 Stockpile.spots.SetValueAtIndex(k, 0);
             }
@@ -159,9 +158,9 @@ public static class Stockpile
 
     private static void CheckStats()
     {
-        int num = 0;
-        int num2 = 0;
-        int num3 = 0;
+        int carpetCount = 0;
+        int lanternCount = 0;
+        int scienceBagCount = 0;
         for (int i = 0; i < Stockpile.spots.Count; i++)
         {
             InventoryItem at = Stockpile.GetAt(i);
@@ -196,11 +195,11 @@ public static class Stockpile
             }
             else if (type == BlockTypes.Builtin.BuiltinBlocks.CarpetBlue || type == BlockTypes.Builtin.BuiltinBlocks.CarpetRed || type == BlockTypes.Builtin.BuiltinBlocks.CarpetYellow || type == BlockTypes.Builtin.BuiltinBlocks.CarpetWhite)
             {
-                num += at.Amount;
+                carpetCount += at.Amount;
             }
             else if (type == BlockTypes.Builtin.BuiltinBlocks.ScienceBagBasic || type == BlockTypes.Builtin.BuiltinBlocks.ScienceBagLife)
             {
-                num3 += at.Amount;
+                scienceBagCount += at.Amount;
             }
             else if (type == BlockTypes.Builtin.BuiltinBlocks.BronzeArrow)
             {
@@ -216,15 +215,15 @@ public static class Stockpile
             }
             else if (type == BlockTypes.Builtin.BuiltinBlocks.LanternRed || type == BlockTypes.Builtin.BuiltinBlocks.LanternGreen || type == BlockTypes.Builtin.BuiltinBlocks.LanternBlue)
             {
-                num2++;
+                lanternCount++;
             }
         }
-        if (num2 == 3)
+        if (lanternCount == 3)
         {
-            SteamManager.StatsManager.SetStat("StockpileLanterns", num2);
+            SteamManager.StatsManager.SetStat("StockpileLanterns", lanternCount);
         }
-        SteamManager.StatsManager.SetStat("StockpileScienceBagTotal", num3);
-        SteamManager.StatsManager.SetStat("StockpileCarpetTotal", num);
+        SteamManager.StatsManager.SetStat("StockpileScienceBagTotal", scienceBagCount);
+        SteamManager.StatsManager.SetStat("StockpileCarpetTotal", carpetCount);
     }
 
     public static void RequestServer()
@@ -273,32 +272,32 @@ public static class Stockpile
         {
             return 0;
         }
-        ItemTypes.ItemType type = ItemTypes.GetType(a);
-        ItemTypes.ItemType type2 = ItemTypes.GetType(b);
-        int num = 0;
+        ItemTypes.ItemType typeA = ItemTypes.GetType(a);
+        ItemTypes.ItemType typeB = ItemTypes.GetType(b);
+        int depth = 0;
         while (true)
         {
-            string category = Stockpile.GetCategory(type, num);
-            string category2 = Stockpile.GetCategory(type2, num);
-            int num2 = Stockpile.GetPreferredIndex(category).CompareTo(Stockpile.GetPreferredIndex(category2));
-            if (num2 != 0)
+            string categoryA = Stockpile.GetCategory(typeA, depth);
+            string categoryB = Stockpile.GetCategory(typeB, depth);
+            int order = Stockpile.GetPreferredIndex(categoryA).CompareTo(Stockpile.GetPreferredIndex(categoryB));
+            if (order != 0)
             {
-                return num2;
+                return order;
             }
-            if (category == null)
+            if (categoryA == null)
             {
-                if (category2 == null)
+                if (categoryB == null)
                 {
                     return a.CompareTo(b);
                 }
                 return -1;
             }
-            num2 = category.CompareTo(category2);
-            if (num2 != 0)
+            order = categoryA.CompareTo(categoryB);
+            if (order != 0)
             {
-                return num2;
+                return order;
             }
-            num++;
+            depth++;
         }
     }
 
@@ -311,7 +310,7 @@ public static class Stockpile
                 return i;
             }
         }
-        return 2147483647;
+        return int.MaxValue;
     }
 
     private static string GetCategory(ItemTypes.ItemType type, int index)
