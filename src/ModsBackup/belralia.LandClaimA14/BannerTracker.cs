@@ -161,8 +161,8 @@ public static class BannerTracker
             {
                 if ((position - borrowedListByPosition.GetKeyAtIndex(i)).MaxPartAbs <= Banner.LoadedRadius)
                 {
-                    Banner valueAtIndex = borrowedListByPosition.GetValueAtIndex(i);
-                    Colony colony = Colony.Get(valueAtIndex.Owner);
+                    Banner banner = borrowedListByPosition.GetValueAtIndex(i);
+                    Colony colony = Colony.Get(banner.Owner);
                     if (colony.FollowerCount > 0)
                     {
                         return true;
@@ -248,18 +248,18 @@ public static class BannerTracker
             {
                 return null;
             }
-            Banner valueAtIndex = list.GetValueAtIndex(0);
-            int num = (list.GetKeyAtIndex(0) - position).SumAbs;
+            Banner closest = list.GetValueAtIndex(0);
+            int closestDistance = (list.GetKeyAtIndex(0) - position).SumAbs;
             for (int i = 1; i < list.Count; i++)
             {
-                int sumAbs = (list.GetKeyAtIndex(i) - position).SumAbs;
-                if (sumAbs < num)
+                int distance = (list.GetKeyAtIndex(i) - position).SumAbs;
+                if (distance < closestDistance)
                 {
-                    valueAtIndex = list.GetValueAtIndex(i);
-                    num = sumAbs;
+                    closest = list.GetValueAtIndex(i);
+                    closestDistance = distance;
                 }
             }
-            return valueAtIndex;
+            return closest;
         }
         finally
         {
@@ -297,18 +297,17 @@ public static class BannerTracker
             }
             for (int i = 0; i < list.Count; i++)
             {
-                Vector3Int keyAtIndex = list.GetKeyAtIndex(i);
-                Vector3Int vector3Int = keyAtIndex.ToChunk();
+                Vector3Int bannerChunk = list.GetKeyAtIndex(i).ToChunk();
                 //for each banner, queue loading of the chunks within the loaded radius
                 for (int j = -Banner.LoadedRadius; j <= Banner.LoadedRadius; j += 16)
                 {
-                    if (vector3Int.y + j >= 0) //continue if +y of the bannar is greater or equal 0
+                    if (bannerChunk.y + j >= 0) //continue if +y of the bannar is greater or equal 0
                     {
                         for (int k = -Banner.LoadedRadius; k <= Banner.LoadedRadius; k += 16)
                         {
                             for (int l = -Banner.LoadedRadius; l <= Banner.LoadedRadius; l += 16)
                             {
-                                ChunkQueue.QueueLoadBanner(vector3Int.Add(k, j, l)); //queue the loading
+                                ChunkQueue.QueueLoadBanner(bannerChunk.Add(k, j, l)); //queue the loading
                             }
                         }
                     }
