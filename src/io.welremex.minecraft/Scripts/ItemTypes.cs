@@ -137,9 +137,9 @@ public static class ItemTypes
 
             if (reader.ReadBool())
             {
-                int num = reader.ReadVariableInt();
-                Categories = new List<string>(num);
-                for (int i = 0; i < num; i++)
+                int count = reader.ReadVariableInt();
+                Categories = new List<string>(count);
+                for (int i = 0; i < count; i++)
                 {
                     Categories.Add(reader.ReadString());
                 }
@@ -169,9 +169,9 @@ public static class ItemTypes
 
             if (reader.ReadBool())
             {
-                int num = reader.ReadVariableInt();
-                BoxColliders = new List<BoundsPip>(num);
-                for (int i = 0; i < num; i++)
+                int count = reader.ReadVariableInt();
+                BoxColliders = new List<BoundsPip>(count);
+                for (int i = 0; i < count; i++)
                 {
                     BoxColliders.Add(new BoundsPip(reader.ReadVector3Single(), reader.ReadVector3Single()));
                 }
@@ -580,9 +580,9 @@ public static class ItemTypes
     {
         using (ByteReader byteReader = comp.ReadCompressed())
         {
-            int num = (int)byteReader.ReadVariableUInt();
-            _TypeByUShort = new Dictionary<ushort, ItemType>(num);
-            for (int i = 0; i < num; i++)
+            int typeCount = (int)byteReader.ReadVariableUInt();
+            _TypeByUShort = new Dictionary<ushort, ItemType>(typeCount);
+            for (int i = 0; i < typeCount; i++)
             {
                 RegisterType(new ItemType(byteReader));
             }
@@ -650,16 +650,16 @@ public static class ItemTypes
 
         public static JSONNode ToJSON()
         {
-            JSONNode jSONNode = new JSONNode(NodeType.Object);
+            JSONNode node = new JSONNode(NodeType.Object);
             using (Dictionary<string, ushort>.Enumerator enumerator = StringLookupTable.GetEnumerator())
             {
                 while (enumerator.MoveNext())
                 {
                     KeyValuePair<string, ushort> current = enumerator.Current;
-                    jSONNode.SetAs<ushort>(current.Key, current.Value);
+                    node.SetAs<ushort>(current.Key, current.Value);
                 }
             }
-            return jSONNode;
+            return node;
         }
 
         public static ushort GetIndex(string name)
@@ -707,19 +707,17 @@ public static class ItemTypes
 
         public static ushort GetOrGenerate(string name)
         {
-            ushort orGenerate;
-            if (!StringLookupTable.TryGetValue(name, out orGenerate))
+            ushort index;
+            if (!StringLookupTable.TryGetValue(name, out index))
             {
                 while (IndexLookupTable.ContainsKey(firstUnusedIndex))
                 {
                     firstUnusedIndex += 1;
                 }
-                ushort num = firstUnusedIndex;
-                firstUnusedIndex = (ushort)(num + 1);
-                orGenerate = num;
-                RegisterUnchecked(name, orGenerate);
+                index = firstUnusedIndex++;
+                RegisterUnchecked(name, index);
             }
-            return orGenerate;
+            return index;
         }
 
         public static void Register(string name, ushort index)
