@@ -52,10 +52,10 @@ namespace Welremex
 		public static T[] ToArray<T>(this HashSet<T> hashset)
 		{
 			T[] array = new T[hashset.Count];
-			int num = 0;
+			int index = 0;
 			foreach (T item in hashset)
 			{
-				array[num++] = item;
+				array[index++] = item;
 			}
 			return array;
 		}
@@ -78,35 +78,35 @@ namespace Welremex
 
 		public static T ChangeType<T>(this object value, CultureInfo cultureInfo)
 		{
-			Type typeFromHandle = typeof(T);
+			Type targetType = typeof(T);
 			if (value == null)
 			{
 				return default(T);
 			}
-			if (value.GetType() == typeFromHandle)
+			if (value.GetType() == targetType)
 			{
-				return (T)((object)value);
+				return (T)value;
 			}
 			if (value is string)
 			{
-				if (typeFromHandle.IsEnum)
+				if (targetType.IsEnum)
 				{
-					return (T)((object)Enum.Parse(typeFromHandle, (string)value));
+					return (T)Enum.Parse(targetType, (string)value);
 				}
-				if (typeFromHandle == typeof(Guid))
+				if (targetType == typeof(Guid))
 				{
 					return (T)((object)new Guid((string)value));
 				}
-				if (typeFromHandle == typeof(DateTime))
+				if (targetType == typeof(DateTime))
 				{
 					return (T)((object)DateTime.Parse((string)value, cultureInfo));
 				}
-				if (typeFromHandle != typeof(string) && (string)value == string.Empty)
+				if (targetType != typeof(string) && (string)value == string.Empty)
 				{
 					return default(T);
 				}
 			}
-			else if (typeFromHandle == typeof(string))
+			else if (targetType == typeof(string))
 			{
 				if (value is bool)
 				{
@@ -121,16 +121,15 @@ namespace Welremex
 					return (T)((object)Convert.ToString(value, cultureInfo));
 				}
 			}
-			if (typeFromHandle.IsGenericType && typeFromHandle.GetGenericTypeDefinition() == typeof(Nullable<>))
+			if (targetType.IsGenericType && targetType.GetGenericTypeDefinition() == typeof(Nullable<>))
 			{
-				typeFromHandle = Nullable.GetUnderlyingType(typeFromHandle);
+				targetType = Nullable.GetUnderlyingType(targetType);
 			}
-			bool flag = typeFromHandle is IConvertible || (typeFromHandle.IsValueType && typeFromHandle.IsEnum == false);
-			if (flag)
+			if (targetType is IConvertible || (targetType.IsValueType && targetType.IsEnum == false))
 			{
-				return (T)((object)Convert.ChangeType(value, typeFromHandle, cultureInfo));
+				return (T)Convert.ChangeType(value, targetType, cultureInfo);
 			}
-			return (T)((object)value);
+			return (T)value;
 		}
 
 		public static T ChangeType<T>(this object value)
