@@ -112,18 +112,18 @@ namespace Server.GrowableBlocks
         public static bool TryGetGrowableBlock<T>(Vector3Int location, out T block) where T : IGrowableBlock
         {
             IGrowableBlock result;
-            bool flag = blockTable.TryGetValue(location, out result);
-            block = (T)((object)result);
-            return flag;
+            bool found = blockTable.TryGetValue(location, out result);
+            block = (T)result;
+            return found;
         }
         public static bool TryGetGrowableBlockDefinitionInstance<T>(out T instance) where T : IGrowableBlockDefinition
         {
-            Type typeFromHandle = typeof(T);
+            Type targetType = typeof(T);
             foreach (IGrowableBlockDefinition current in blockDefinitions)
             {
-                if (current.GetType() == typeFromHandle)
+                if (current.GetType() == targetType)
                 {
-                    instance = (T)((object)current);
+                    instance = (T)current;
                     return true;
                 }
             }
@@ -143,10 +143,10 @@ namespace Server.GrowableBlocks
                     IGrowableBlockDefinition definition = growableBlock.Definition;
                     try
                     {
-                        double num;
-                        if (definition != null && definition.UpdateBlock(growableBlock, totalTime, out num))
+                        double nextUpdateHours;
+                        if (definition != null && definition.UpdateBlock(growableBlock, totalTime, out nextUpdateHours))
                         {
-                            blockQueue.Add(num, growableBlock);
+                            blockQueue.Add(nextUpdateHours, growableBlock);
                         }
                         else
                         {
