@@ -75,16 +75,16 @@ namespace Server.AI
 			{
 				return false;
 			}
-			int num = (int)index;
+			int step = (int)index;
 			bool movable;
-			if (!this.IsMovable(num, out movable) || !movable)
+			if (!this.IsMovable(step, out movable) || !movable)
 			{
 				return false;
 			}
-			num = num + 1;
-			if (num < this.pathPrecise.Count - 1)
+			step = step + 1;
+			if (step < this.pathPrecise.Count - 1)
 			{
-				if (!this.IsMovable(num, out movable) || !movable)
+				if (!this.IsMovable(step, out movable) || !movable)
 				{
 					return false;
 				}
@@ -123,13 +123,13 @@ namespace Server.AI
 			{
 				return UnityEngine.Vector3.zero;
 			}
-			int num = (int)index;
-			num = Math.Clamp(num, 0, this.pathPrecise.Count - 1);
-			if (num == this.pathPrecise.Count - 1)
+			int step = (int)index;
+			step = Math.Clamp(step, 0, this.pathPrecise.Count - 1);
+			if (step == this.pathPrecise.Count - 1)
 			{
-				return this.pathPrecise[num].Vector;
+				return this.pathPrecise[step].Vector;
 			}
-			return UnityEngine.Vector3.Lerp(this.pathPrecise[(int)index].Vector, this.pathPrecise[(int)index + 1].Vector, index - (float)((int)index));
+			return UnityEngine.Vector3.Lerp(this.pathPrecise[(int)index].Vector, this.pathPrecise[(int)index + 1].Vector, index - (int)index);
 		}
 
 		public Vector3Int GetAt(int index)
@@ -156,14 +156,14 @@ namespace Server.AI
 				result = false;
 				return true;
 			}
-			Vector3Int vector3Int = this.pathPrecise[index];
-			chunk = World.GetChunk(vector3Int.ToChunk());
+			Vector3Int position = this.pathPrecise[index];
+			chunk = World.GetChunk(position.ToChunk());
 			if (chunk == null || chunk.AIState < Chunk.ChunkAIState.Traversability)
 			{
 				result = false;
 				return false;
 			}
-			vector3Byte = vector3Int.ToChunkLocal();
+			vector3Byte = position.ToChunkLocal();
 			result = chunk.GetAssociatedList(vector3Byte, null) != null;
 			return true;
 		}
