@@ -35,12 +35,12 @@ namespace Welremex
 
 		public static long HashToSeed(string str)
 		{
-			long num = (long)((ulong)str[0]);
+			long hash = str[0];
 			for (int i = 1; i < str.Length; i++)
 			{
-				num ^= (long)(str[i] << Hashing.BitOffsets[i % Hashing.BitOffsets.Length]);
+				hash ^= (long)(str[i] << Hashing.BitOffsets[i % Hashing.BitOffsets.Length]);
 			}
-			return num;
+			return hash;
 		}
 	}
 }
