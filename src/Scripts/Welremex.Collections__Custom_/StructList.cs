@@ -89,10 +89,10 @@ namespace Welremex.Collections
 
 		public void RemoveAt(int index, int amount = 1)
 		{
-			int num = index + amount;
-			if (num < this.count)
+			int end = index + amount;
+			if (end < this.count)
 			{
-				this.items.Shift(num, this.count - num, -amount);
+				this.items.Shift(end, this.count - end, -amount);
 			}
 			while (amount-- > 0)
 			{
