@@ -35,8 +35,8 @@ public class ServerLog : MonoBehaviour
 		if (lastScreenHeight != Screen.height - 30)
 		{
 			lastScreenHeight = Screen.height - 30;
-			int num = lastScreenHeight / 14;
-			while (LogChildren.Count > num)
+			int lineCount = lastScreenHeight / 14;
+			while (LogChildren.Count > lineCount)
 			{
 				Object.Destroy(LogChildren[nextLogIndex].gameObject);
 				LogChildren.RemoveAt(nextLogIndex);
@@ -46,7 +46,7 @@ public class ServerLog : MonoBehaviour
 					nextLogIndex = LogChildren.Count - 1;
 				}
 			}
-			while (LogChildren.Count < num)
+			while (LogChildren.Count < lineCount)
 			{
 				GameObject gameObject = new GameObject();
 				gameObject.transform.SetParent(base.transform);
@@ -88,10 +88,10 @@ public class ServerLog : MonoBehaviour
 	{
 		if (multiline.Contains("\n"))
 		{
-			string[] array = multiline.Split(splits, System.StringSplitOptions.RemoveEmptyEntries);
-			for (int i = 0; i < array.Length; i++)
+			string[] lines = multiline.Split(splits, System.StringSplitOptions.RemoveEmptyEntries);
+			for (int i = 0; i < lines.Length; i++)
 			{
-				AddLine(array[i]);
+				AddLine(lines[i]);
 			}
 		}
 		else
@@ -104,8 +104,7 @@ public class ServerLog : MonoBehaviour
 	{
 		if (!string.IsNullOrEmpty(line))
 		{
-			Text text = LogChildren[nextLogIndex];
-			text.text = line;
+			LogChildren[nextLogIndex].text = line;
 			nextLogIndex++;
 			if (nextLogIndex == LogChildren.Count)
 			{
