@@ -87,31 +87,31 @@ public static class BedBlockTracker
 
 	public static void OnRemove(Vector3Int position, ushort type, Player player)
 	{
-		ushort type2;
+		ushort otherType;
 		if (type == BuiltinBlocks.BedXP)
 		{
-			if (World.TryGetTypeAt(position.Add(1, 0, 0), out type2) && type2 == BuiltinBlocks.BedEndXN)
+			if (World.TryGetTypeAt(position.Add(1, 0, 0), out otherType) && otherType == BuiltinBlocks.BedEndXN)
 			{
 				SetBlockHelper(position.Add(1, 0, 0), 0);
 			}
 		}
 		else if (type == BuiltinBlocks.BedXN)
 		{
-			if (World.TryGetTypeAt(position.Add(-1, 0, 0), out type2) && type2 == BuiltinBlocks.BedEndXP)
+			if (World.TryGetTypeAt(position.Add(-1, 0, 0), out otherType) && otherType == BuiltinBlocks.BedEndXP)
 			{
 				SetBlockHelper(position.Add(-1, 0, 0), 0);
 			}
 		}
 		else if (type == BuiltinBlocks.BedZP)
 		{
-			if (World.TryGetTypeAt(position.Add(0, 0, 1), out type2) && type2 == BuiltinBlocks.BedEndZN)
+			if (World.TryGetTypeAt(position.Add(0, 0, 1), out otherType) && otherType == BuiltinBlocks.BedEndZN)
 			{
 				SetBlockHelper(position.Add(0, 0, 1), 0);
 			}
 		}
 		else if (type == BuiltinBlocks.BedZN)
 		{
-			if (World.TryGetTypeAt(position.Add(0, 0, -1), out type2) && type2 == BuiltinBlocks.BedEndZP)
+			if (World.TryGetTypeAt(position.Add(0, 0, -1), out otherType) && otherType == BuiltinBlocks.BedEndZP)
 			{
 				SetBlockHelper(position.Add(0, 0, -1), 0);
 			}
@@ -119,7 +119,7 @@ public static class BedBlockTracker
 		else if (type == BuiltinBlocks.BedEndXP)
 		{
 			position = position.Add(1, 0, 0);
-			if (World.TryGetTypeAt(position, out type2) && type2 == BuiltinBlocks.BedXN)
+			if (World.TryGetTypeAt(position, out otherType) && otherType == BuiltinBlocks.BedXN)
 			{
 				SetBlockHelper(position, 0);
 			}
@@ -127,7 +127,7 @@ public static class BedBlockTracker
 		else if (type == BuiltinBlocks.BedEndXN)
 		{
 			position = position.Add(-1, 0, 0);
-			if (World.TryGetTypeAt(position, out type2) && type2 == BuiltinBlocks.BedXP)
+			if (World.TryGetTypeAt(position, out otherType) && otherType == BuiltinBlocks.BedXP)
 			{
 				SetBlockHelper(position, 0);
 			}
@@ -135,7 +135,7 @@ public static class BedBlockTracker
 		else if (type == BuiltinBlocks.BedEndZP)
 		{
 			position = position.Add(0, 0, 1);
-			if (World.TryGetTypeAt(position, out type2) && type2 == BuiltinBlocks.BedZN)
+			if (World.TryGetTypeAt(position, out otherType) && otherType == BuiltinBlocks.BedZN)
 			{
 				SetBlockHelper(position, 0);
 			}
@@ -147,7 +147,7 @@ public static class BedBlockTracker
 				return;
 			}
 			position = position.Add(0, 0, -1);
-			if (World.TryGetTypeAt(position, out type2) && type2 == BuiltinBlocks.BedZP)
+			if (World.TryGetTypeAt(position, out otherType) && otherType == BuiltinBlocks.BedZP)
 			{
 				SetBlockHelper(position, 0);
 			}
