@@ -758,11 +758,11 @@ public static partial class ModLoader
         {
             if (fileMatches != null && path.EndsWith(extension))
             {
-                string str2 = path.Substring(src.Length + 1, path.Length - src.Length - 1);
+                string relativePath = path.Substring(src.Length + 1, path.Length - src.Length - 1);
                 for (int j = 0; j < fileMatches.Count; j++)
                 {
                     string fileName = fileMatches[j];
-                    if (fileName == str2)
+                    if (fileName == relativePath)
                     {
                         result = tgt + '/' + fileName;
                         return true;
