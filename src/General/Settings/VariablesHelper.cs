@@ -175,11 +175,11 @@ namespace General.Settings
             foreach (FieldInfo info in obj.GetType().GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
             {
                 string fieldName = info.Name;
-                string defaultVale = null;
+                string defaultValue = null;
                 if (strict && Attribute.GetCustomAttribute(info, typeof(NonAutoVariable)) != null) { continue; }
 
                 AutoVariable attribute = (AutoVariable)Attribute.GetCustomAttribute(info, typeof(AutoVariable));
-                if (attribute != null && attribute.defaultValue != null) { defaultVale = attribute.defaultValue; }
+                if (attribute != null && attribute.defaultValue != null) { defaultValue = attribute.defaultValue; }
                 if (attribute == null && !strict) { continue; }
 
                 Type type = info.FieldType;
@@ -189,10 +189,10 @@ namespace General.Settings
                 {
                     info.SetValue(obj, getAs.MakeGenericMethod(type).Invoke(node, null));
                 }
-                else if (defaultVale != null)
+                else if (defaultValue != null)
                 {
                     atLeastOneLoadedFromDefaultValue = true;
-                    info.SetValue(obj, castObject.MakeGenericMethod(type).Invoke(null, new object[] { defaultVale }));
+                    info.SetValue(obj, castObject.MakeGenericMethod(type).Invoke(null, new object[] { defaultValue }));
                 }
                 else if(errorIfNonExistent)
                 {
