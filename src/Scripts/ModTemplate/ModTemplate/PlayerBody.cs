@@ -569,9 +569,9 @@ public class PlayerBody : UnityEngine.MonoBehaviour
 							{
 								for (int i = 0; i < blockType.BoxColliders.Count; i++)
 								{
-									Welremex.BoundsPip bolc = blockType.BoxColliders[i];
-									bolc.Shift(boundsCheck.Vector);
-									crouchCollisionBounds.Add(new UnityEngine.Bounds(bolc.Center, bolc.Size));
+									Welremex.BoundsPip box = blockType.BoxColliders[i];
+									box.Shift(boundsCheck.Vector);
+									crouchCollisionBounds.Add(new UnityEngine.Bounds(box.Center, box.Size));
 								}
 							}
 						}
