@@ -64,11 +64,11 @@ public static class InputProcessor {
 		data.onBuildCooldown = onCooldown;
 		data.typeSelected = Inventory.GetSelectedType ();
 		data.typeToBuild = data.typeSelected;
-		VoxelRayCastHit ray;
-		if (PlayerBody.TryRaycast (VoxelPhysics.RayCastType.Complete, out ray)) {
-			data.rayCastHit = ray;
+		VoxelRayCastHit hit;
+		if (PlayerBody.TryRaycast (VoxelPhysics.RayCastType.Complete, out hit)) {
+			data.rayCastHit = hit;
 			if (data.rayCastHit.rayHitType == RayHitType.Block) {
-				Data.World.TryGetTypeAt (ray.voxelHit, out data.typeHit);
+				Data.World.TryGetTypeAt (hit.voxelHit, out data.typeHit);
 			}
 		}
 		// do build
@@ -87,11 +87,11 @@ public static class InputProcessor {
 		data.PlayerAimDirection = PlayerBody.Forward;
 		data.typeSelected = Inventory.GetSelectedType ();
 		data.typeToBuild = data.typeSelected;
-		VoxelRayCastHit ray;
-		if (PlayerBody.TryRaycast (VoxelPhysics.RayCastType.Complete, out ray)) {
-			data.rayCastHit = ray;
+		VoxelRayCastHit hit;
+		if (PlayerBody.TryRaycast (VoxelPhysics.RayCastType.Complete, out hit)) {
+			data.rayCastHit = hit;
 			if (data.rayCastHit.rayHitType == RayHitType.Block) {
-				Data.World.TryGetTypeAt (ray.voxelHit, out data.typeHit);
+				Data.World.TryGetTypeAt (hit.voxelHit, out data.typeHit);
 			}
 		}
 		// do destroy
