@@ -164,7 +164,7 @@ namespace Welremex.JSON
 
         public static JSONNode DeserializeFromReader(StreamReader jsonText, bool stringInterning = true)
         {
-            using (JSONTextReader text = new JSONTextReader(jsonText)) { return ReadNode(text, stringInterning); }
+            using (JSONTextReader reader = new JSONTextReader(jsonText)) { return ReadNode(reader, stringInterning); }
         }
 
 
