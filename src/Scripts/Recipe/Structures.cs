@@ -17,15 +17,15 @@ public static class Structures
 		{
 			return null;
 		}
-		StructureBlock[] array = new StructureBlock[node.ChildCount];
+		StructureBlock[] blocks = new StructureBlock[node.ChildCount];
 		for (int i = 0; i < node.ChildCount; i++)
 		{
-			array[i] = new StructureBlock
+			blocks[i] = new StructureBlock
 			{
 				position = (Vector3Int)node[i],
 				type = ItemTypes.IndexLookup.GetIndex(node[i].GetAs<string>("t"))
 			};
 		}
-		return array;
+		return blocks;
 	}
 }
