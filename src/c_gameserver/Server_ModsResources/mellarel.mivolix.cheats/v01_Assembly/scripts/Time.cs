@@ -30,9 +30,9 @@ namespace ChatCommands.Implementations
 				if (splits.Length < 3) {
 					break;
 				}
-				float num;
-				if (float.TryParse (splits [2], out num)) {
-					TimeCycle.AddTime (num);
+				float hours;
+				if (float.TryParse (splits [2], out hours)) {
+					TimeCycle.AddTime (hours);
 				} else {
 					Chat.Send (player, string.Format ("Invalid command: Could not parse [{0}] as float.", splits [2]));
 					break;
