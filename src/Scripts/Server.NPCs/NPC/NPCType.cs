@@ -174,17 +174,17 @@ namespace Server.NPCs
             node.TryGetAsOrDefault<string>("keyName", out keyName, "MISSNG_NAME");
             node.TryGetAsOrDefault<string>("printName", out printName, "MISSING_PRINT_NAME");
             UnityEngine.Color color;
-            string text;
+            string colorHex;
             JSONNode data;
             if( node.TryGetChild("data", out data))
             {
                 data.TryGetAsOrDefault<float>("inventoryCapacity", out inventoryCapacity, .4f);
                 data.TryGetAsOrDefault<float>("movementSpeed", out movementSpeed, 2.3f);
-                data.TryGetAsOrDefault<string>("maskColor0", out text, "#000000");
-                UnityEngine.ColorUtility.TryParseHtmlString(text, out color);
+                data.TryGetAsOrDefault<string>("maskColor0", out colorHex, "#000000");
+                UnityEngine.ColorUtility.TryParseHtmlString(colorHex, out color);
                 maskColor0 = color;
-                data.TryGetAsOrDefault<string>("maskColor1", out text, "#000000");
-                UnityEngine.ColorUtility.TryParseHtmlString(text, out color);
+                data.TryGetAsOrDefault<string>("maskColor1", out colorHex, "#000000");
+                UnityEngine.ColorUtility.TryParseHtmlString(colorHex, out color);
                 maskColor1 = color;
             }
            
