@@ -462,7 +462,7 @@ namespace Server.AI
 			{
 				get
 				{
-					return (this.connections == null ? 0 : (int)this.connections.Length);
+					return (this.connections == null ? 0 : this.connections.Length);
 				}
 			}
 
@@ -470,7 +470,7 @@ namespace Server.AI
 			{
 				get
 				{
-					return (this.neighbours == null ? 0 : (int)this.neighbours.Length);
+					return (this.neighbours == null ? 0 : this.neighbours.Length);
 				}
 			}
 
@@ -517,7 +517,7 @@ namespace Server.AI
 				{
 					if (this.neighbours != null)
 					{
-						for (int i = 0; i < (int)this.neighbours.Length; i++)
+						for (int i = 0; i < this.neighbours.Length; i++)
 						{
 							DataList dataList;
 							if (this.neighbours[i].TryGetValue(out dataList) && dataList.IsAlive)
@@ -529,7 +529,7 @@ namespace Server.AI
 					if (this.ConnectionCount > 0)
 					{
 						Chunk chunk = null;
-						for (int j = 0; j < (int)this.connections.Length; j++)
+						for (int j = 0; j < this.connections.Length; j++)
 						{
 							Vector3Int world = this.connections[j].end.ToWorld(parentChunkPosition);
 							Vector3Int vector3Int = world.ToChunk();
@@ -568,7 +568,7 @@ namespace Server.AI
 				{
 					if (this.neighbours != null)
 					{
-						for (int l = 0; l < (int)this.neighbours.Length; l++)
+						for (int l = 0; l < this.neighbours.Length; l++)
 						{
 							this.neighbours[l].Dispose();
 						}
