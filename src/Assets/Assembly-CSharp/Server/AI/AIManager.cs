@@ -225,8 +225,7 @@ namespace Server.AI
                                     }
                                     break;
                                 case EAIPrecalculationJobType.MarkDataReady:
-                                    Chunk chunk1 = (Chunk)job.obj;
-                                    chunk1.MarkReadyToNeighbours(true);
+                                    ((Chunk)job.obj).MarkReadyToNeighbours(true);
                                     break;
                             }
                         }
