@@ -518,8 +518,7 @@ public class AudioManager : MonoBehaviour
             pooledParent = new GameObject("TorchParent").transform;
         }
         go.transform.SetParent(pooledParent);
-        AudioSource source = go.AddComponent<AudioSource>();
-        return source;
+        return go.AddComponent<AudioSource>();
     }
 
     private static AudioSource GetTorchSource(float volume)
