@@ -153,7 +153,7 @@ namespace Welremex.Tools
 					if(jsonNode.ChildCount > 0)
 					{
 						Welremex.JSON.JSON.Serialize(string.Format("gamedata/structures/{0}.json", System.DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss")), jsonNode, 2);
-						PrintText(string.Format("Saved structure with {0} blocks", (object)jsonNode.ChildCount));
+						PrintText(string.Format("Saved structure with {0} blocks", jsonNode.ChildCount));
 					}
 					else
 					{
