@@ -70,7 +70,7 @@ public class Chunk : IEquatable<Chunk>
             byte light = (ItemTypes.Solids[type]) ? (byte)1 : (byte)0;
             if (type == BuiltinBlocks.Water) { light = 1; } //reuse not-visible light for water
 
-            for (int i = 0; i < 4096; i++)
+            for (int i = 0; i < CHUNKSIZE_3; i++)
             {
                 buffer[i] = light;
             }
@@ -79,7 +79,7 @@ public class Chunk : IEquatable<Chunk>
         {
             if (type == -1) { throw new InvalidOperationException("ChunkDataSimplest not initialized yet"); }
             ChunkMesh.BufferData bufferData = GetBufferData((ushort)type);
-            for (int i = 0; i < 16 * 16; i++)
+            for (int i = 0; i < CHUNKSIZE_2; i++)
             {
                 buffer[i] = bufferData;
             }
@@ -103,7 +103,7 @@ public class Chunk : IEquatable<Chunk>
         {
             if (type == -1) { throw new InvalidOperationException("ChunkDataSimplest not initialized yet"); }
             ChunkMesh.BufferData bufferData = GetBufferData((ushort)type);
-            for (int i = 0; i < 16 * 16 * 16; i++)
+            for (int i = 0; i < CHUNKSIZE_3; i++)
             {
                 buffer[i] = bufferData;
             }
@@ -180,13 +180,13 @@ public class Chunk : IEquatable<Chunk>
         public ChunkDataCompressed()
         {
             storage = new StructList<ushort>(4);
-            storage.Add(0, 16 * 16 * 16);
+            storage.Add(0, CHUNKSIZE_3);
         }
 
         public ChunkDataCompressed(ChunkDataSimplest data)
         {
             storage = new StructList<ushort>(4);
-            storage.Add(data.GetAt(0), 16 * 16 * 16);
+            storage.Add(data.GetAt(0), CHUNKSIZE_3);
         }
 
         public void Clear()
