@@ -1298,11 +1298,11 @@ public static class ItemTypesServer
     public static void OnChange(Vector3Int position, ushort typeOld, ushort typeNew, Players.Player player)
     {
         ItemAction itemAction;
-        if (typeNew == (ushort)0 || typeOld != (ushort)0)
+        if (typeNew == 0 || typeOld != 0)
         {
             if (itemActions.TryGetValue(typeOld, out itemAction))
             {
-                if (typeNew == (ushort)0)
+                if (typeNew == 0)
                     itemAction.InvokeOnRemove(position, typeOld, player);
                 else if (!itemAction.InvokeOnChange(position, typeOld, typeNew, player))
                 {
@@ -1311,7 +1311,7 @@ public static class ItemTypesServer
                         itemAction.InvokeOnAdd(position, typeNew, player);
                 }
             }
-            else if (typeNew != (ushort)0 && itemActions.TryGetValue(typeNew, out itemAction))
+            else if (typeNew != 0 && itemActions.TryGetValue(typeNew, out itemAction))
                 itemAction.InvokeOnAdd(position, typeNew, player);
         }
         else if (itemActions.TryGetValue(typeNew, out itemAction))
