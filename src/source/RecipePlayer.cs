@@ -79,7 +79,7 @@ public static class RecipePlayer
             byteBuilder.Write(ClientMessageType.SendPlayerCraftables);
             using (ByteBuilder recipes = ByteBuilder.Get())
             {
-                recipes.WriteVariable((uint)((int)DefaultRecipes.Count + numOptionalUnlocked));
+                recipes.WriteVariable((uint)(DefaultRecipes.Count + numOptionalUnlocked));
                 for (int i = 0; i < DefaultRecipes.Count; i++)
                     DefaultRecipes[i].ToBytesPlayerCraftable(recipes);
                 if (numOptionalUnlocked > 0)
