@@ -211,26 +211,26 @@ namespace ColonySurvival.Client.UI.Ingame
 
         private static void SetObject(GameObject obj, InventoryItem spot)
         {
-            Texture2D texture2D = null;
-            string text = null;
+            Texture2D icon = null;
+            string amountText = null;
             if (spot.Type != 0)
             {
-                texture2D = ItemTypesClient.GetIconByType(spot.Type);
+                icon = ItemTypesClient.GetIconByType(spot.Type);
                 if (spot.Amount >= 100000)
                 {
-                    text = string.Format("{0}K", spot.Amount / 1000);
+                    amountText = string.Format("{0}K", spot.Amount / 1000);
                 }
                 else
                 {
                     if (spot.Amount >= 0)
                     {
-                        text = spot.Amount.ToString();
+                        amountText = spot.Amount.ToString();
                     }
                 }
             }
             obj.GetComponent<StockpileItem>().SetType(spot.Type);
-            obj.GetComponent<RawImage>().texture = texture2D;
-            obj.GetComponentInChildren<Text>().text = text;
+            obj.GetComponent<RawImage>().texture = icon;
+            obj.GetComponentInChildren<Text>().text = amountText;
         }
 
         private GameObject NewObject(int i)
