@@ -94,10 +94,10 @@ public class DebugStats : MonoBehaviour
         desiredHeight += numberCount * 13;
         for (int i = 0; i < numberCount; i++)
         {
-            GameObject go = new GameObject();
-            go.transform.SetParent(transform);
+            GameObject labelObject = new GameObject();
+            labelObject.transform.SetParent(transform);
 
-            Text textItem = go.AddComponent<Text>();
+            Text textItem = labelObject.AddComponent<Text>();
             textItem.supportRichText = false;
             textItem.text = string.Format("{0} = {1}", (NumberType)i, 0);
             textItem.font = textFont;
@@ -114,16 +114,16 @@ public class DebugStats : MonoBehaviour
                 graphWatches[i] = new Stopwatch();
             }
 
-            GameObject go = new GameObject();
-            go.transform.SetParent(transform);
+            GameObject labelObject = new GameObject();
+            labelObject.transform.SetParent(transform);
 
-            Text textItem = go.AddComponent<Text>();
+            Text textItem = labelObject.AddComponent<Text>();
             textItem.text = string.Format("Graph: {0}", (GraphType)i);
             textItem.font = textFont;
 
-            GameObject go2 = Instantiate(graphPrototype, transform);
-            go2.SetActive(true);
-            graphItems[i] = go2.GetComponent<Graph>();
+            GameObject graphObject = Instantiate(graphPrototype, transform);
+            graphObject.SetActive(true);
+            graphItems[i] = graphObject.GetComponent<Graph>();
         }
         Destroy(graphPrototype);
 
