@@ -143,8 +143,8 @@ public static class Stockpile
         }
         for (int k = 0; k < Stockpile.spots.Count; k++)
         {
-            ushort keyAtIndex = Stockpile.spots.GetKeyAtIndex(k);
-            if (!Stockpile.newSpots.TryGetValue(keyAtIndex, out _))
+            ushort type = Stockpile.spots.GetKeyAtIndex(k);
+            if (!Stockpile.newSpots.TryGetValue(type, out _))
             {
                 Stockpile.spots.SetValueAtIndex(k, 0);
             }
