@@ -532,10 +532,10 @@ namespace Server.AI
 						for (int j = 0; j < this.connections.Length; j++)
 						{
 							Vector3Int world = this.connections[j].end.ToWorld(parentChunkPosition);
-							Vector3Int vector3Int = world.ToChunk();
-							if (chunk == null || vector3Int != chunk.Position)
+							Vector3Int endChunk = world.ToChunk();
+							if (chunk == null || endChunk != chunk.Position)
 							{
-								chunk = World.GetChunk(vector3Int);
+								chunk = World.GetChunk(endChunk);
 							}
 							if (chunk != null)
 							{
@@ -585,16 +585,14 @@ namespace Server.AI
 			{
 				ushort index = (ushort)position.Index;
 				this.spinLock.EnterReader();
-				bool flag;
 				try
 				{
-					flag = this.nodes.Contains(index);
+					return this.nodes.Contains(index);
 				}
 				finally
 				{
 					this.spinLock.ExitReader();
 				}
-				return flag;
 			}
 
 			public DataListConnectionLocal GetConnectionAt(int index)
