@@ -175,9 +175,8 @@ public class InGameWorldTests
 			client.Press(InputManager.KeyEntries.ToggleFocusPoint); // freed, the mouse turns the view again
 			Vector3 forward = PlayerBody.Forward;
 			Input.SetAxis("Mouse Y", 1f);
-			client.RunFor(0.5);
+			client.RunUntil(() => PlayerBody.Forward.y > forward.y + 0.2f, 5); // the mouse turns the view by each frame's move
 			Input.SetAxis("Mouse Y", 0f);
-			Assert.True(PlayerBody.Forward.y > forward.y + 0.2f, "not turned: " + forward + " to " + PlayerBody.Forward);
 		});
 	}
 

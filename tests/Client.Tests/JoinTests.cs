@@ -40,8 +40,11 @@ public class JoinTests
 		Stopwatch waited = Stopwatch.StartNew();
 		while (!Contains(log, "Listening for LAN players"))
 		{
-			Assert.False(server.HasExited, "the server stopped:\n" + log);
-			Assert.True(waited.Elapsed.TotalSeconds < 60, "the server did not listen in time:\n" + log);
+			lock (log)
+			{
+				Assert.False(server.HasExited, "the server stopped:\n" + log);
+				Assert.True(waited.Elapsed.TotalSeconds < 60, "the server did not listen in time:\n" + log);
+			}
 			System.Threading.Thread.Sleep(50);
 		}
 		return server;
