@@ -109,6 +109,23 @@ namespace Client.ControlledMeshes
 				queuedUpdates.Add(update.meshID, update);
 			}
 
+			// A new instance from the update, with the queued updates for the same mesh after it; item moves on past them.
+			MeshInstance NewInstance(ref MeshUpdate item, out int newID)
+			{
+				MeshInstance newInstance = MeshInstance.ObjectPool.Get();
+				newInstance.Initialize(item);
+				newID = item.meshID;
+				MeshUpdate.ObjectPool.Return(item);
+				queuedUpdates.TryExtractValueMin(out item);
+				while (item != null && item.meshID == newID)
+				{
+					newInstance.ApplyUpdate(item);
+					MeshUpdate.ObjectPool.Return(item);
+					queuedUpdates.TryExtractValueMin(out item);
+				}
+				return newInstance;
+			}
+
 			public void Update()
 			{
 				MeshUpdate item = null;
@@ -120,17 +137,8 @@ namespace Client.ControlledMeshes
 					instances.GetAtIndex(i, out id, out instance);
 					while (item != null && id > item.meshID)
 					{
-						MeshInstance newInstance = MeshInstance.ObjectPool.Get();
-						newInstance.Initialize(item);
-						int newID = item.meshID;
-						MeshUpdate.ObjectPool.Return(item);
-						queuedUpdates.TryExtractValueMin(out item);
-						while (item != null && item.meshID == newID)
-						{
-							newInstance.ApplyUpdate(item);
-							MeshUpdate.ObjectPool.Return(item);
-							queuedUpdates.TryExtractValueMin(out item);
-						}
+						int newID;
+						MeshInstance newInstance = NewInstance(ref item, out newID);
 						if (newInstance.Update(ref usedMeshSettings))
 						{
 							instances.Add(newID, newInstance);
@@ -160,17 +168,8 @@ namespace Client.ControlledMeshes
 
 				while (item != null)
 				{
-					MeshInstance newInstance = MeshInstance.ObjectPool.Get();
-					newInstance.Initialize(item);
-					int newID = item.meshID;
-					MeshUpdate.ObjectPool.Return(item);
-					queuedUpdates.TryExtractValueMin(out item);
-					while (item != null && item.meshID == newID)
-					{
-						newInstance.ApplyUpdate(item);
-						MeshUpdate.ObjectPool.Return(item);
-						queuedUpdates.TryExtractValueMin(out item);
-					}
+					int newID;
+					MeshInstance newInstance = NewInstance(ref item, out newID);
 					if (newInstance.Update(ref usedMeshSettings))
 					{
 						instances.Add(newID, newInstance);
