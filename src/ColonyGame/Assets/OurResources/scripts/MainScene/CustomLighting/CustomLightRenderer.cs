@@ -118,6 +118,7 @@ public class CustomLightRenderer : MonoBehaviour
                                 if (queuedUpdates.TryExtractKeyValueMin(out updateKey, out output) && output.renderState == CustomLight.RenderState.QueuedUpdate)
                                 {
                                     output.renderState = CustomLight.RenderState.ProcessingUpdate;
+                                    bool applied = false;
                                     try
                                     {
                                         if (FindSolids(data, output.PositionVoxel, output.Radius))
@@ -125,20 +126,17 @@ public class CustomLightRenderer : MonoBehaviour
                                             CustomLight.VoxelVolume volume = voxelVolumePool.Get();
                                             TraceShadows(volume, data, output.Radius);
                                             output.SetUpdateToApply(volume, data);
+                                            applied = true;
                                         }
-                                        else
+                                    }
+                                    finally
+                                    {
+                                        if (!applied) // nothing to trace yet, or it failed: the data goes back and the light tries again
                                         {
                                             volumeDataPool.Enqueue(data);
                                             output.renderState = CustomLight.RenderState.QueuedUpdate;
                                             queuedUpdates.Add(updateTimer.Elapsed.TotalSeconds + 0.5, output);
                                         }
-                                    }
-                                    catch
-                                    {
-                                        volumeDataPool.Enqueue(data);
-                                        output.renderState = CustomLight.RenderState.QueuedUpdate;
-                                        queuedUpdates.Add(updateTimer.Elapsed.TotalSeconds + 0.5, output);
-                                        throw;
                                     }
                                 }
                                 else
