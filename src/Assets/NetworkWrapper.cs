@@ -230,7 +230,12 @@ public static class NetworkWrapper
                 AreaJobTracker.CreateNewAreaJob(data.ReadString(),  data.ReadJSON(), player, data.ReadVector3Int(), data.ReadVector3Int());
                 break;
             case SelectionType.AreaDeletion:
-                AreaJobTracker.RemoveJobAt(data.ReadVector3Int());
+                Vector3Int position = data.ReadVector3Int();
+                IAreaJob job;
+                if (!AreaJobTracker.ExistingAreaAt(position, out job) || job.Owner == player)
+                {
+                    AreaJobTracker.RemoveJobAt(position);
+                }
                 break;
         }
         AreaJobTracker.SendData(player);

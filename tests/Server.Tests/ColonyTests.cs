@@ -19,13 +19,18 @@ public class ColonyTests
 {
 	static void WithServer(Action<ColonyClient, Vector3Int> play, int drawDistance = 64)
 	{
+		WithServer((host, spawn, port) => play(host, spawn), drawDistance);
+	}
+
+	static void WithServer(Action<ColonyClient, Vector3Int, int> play, int drawDistance = 64)
+	{
 		ServerStartTests.WithWorld((world, port) =>
 		{
 			ServerStartTests.RunUntilListening(ServerStartTests.LanArgs(world, port), server =>
 			{
 				using (ColonyClient host = new ColonyClient(port))
 				{
-					play(host, host.JoinWorld(drawDistance));
+					play(host, host.JoinWorld(drawDistance), port);
 				}
 			});
 		});
@@ -85,11 +90,12 @@ public class ColonyTests
 
 	// A digger area waits for a laborer with the job's item (JobTracker says what is missing); with it the colonist digs
 	// the area's blocks, brings what they drop to the stockpile and becomes a laborer again, the finished area gone and
-	// the item given back. A builder area made with its block as sub-argument is deleted; an unknown kind is not made.
+	// the item given back. A builder area made with its block as sub-argument is deleted by its owner, not by another
+	// player; an unknown kind is not made.
 	[Fact]
 	public void AreaJobIsTakenWorkedAndDeleted()
 	{
-		WithServer((host, spawn) =>
+		WithServer((host, spawn, port) =>
 		{
 			NPCUpdate laborer = host.FoundColony(spawn);
 			Vector3Int dig = spawn.Add(7, -1, -2);
@@ -118,6 +124,18 @@ public class ColonyTests
 				b.Write(build.Add(1, 1, 0));
 			});
 			host.WaitFor(ClientMessageType.AreaJobs, r => r.ReadVariableUInt() == 1);
+			using (ColonyClient other = new ColonyClient(port))
+			{
+				other.JoinWorld();
+				other.Send(ServerMessageType.SelectionMade, b =>
+				{
+					b.Write((ushort)SelectionType.AreaDeletion);
+					b.Write(build);
+				});
+				other.WaitFor(ClientMessageType.AreaJobs, r => r.ReadVariableUInt() == 0);
+			}
+			host.MakeArea("welremex.99", build, build);
+			host.WaitFor(ClientMessageType.AreaJobs, r => { Assert.Equal(1u, r.ReadVariableUInt()); return true; });
 			host.Send(ServerMessageType.SelectionMade, b =>
 			{
 				b.Write((ushort)SelectionType.AreaDeletion);
