@@ -152,8 +152,10 @@ namespace Welremex.Tools
 					GetBlocks(savedPosition, position, jsonNode);
 					if(jsonNode.ChildCount > 0)
 					{
-						Welremex.JSON.JSON.Serialize(string.Format("gamedata/structures/{0}.json", System.DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss")), jsonNode, 2);
-						PrintText(string.Format("Saved structure with {0} blocks", jsonNode.ChildCount));
+						if (Welremex.JSON.JSON.Serialize(string.Format("gamedata/structures/{0}.json", System.DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss")), jsonNode, 2))
+						{
+							PrintText(string.Format("Saved structure with {0} blocks", jsonNode.ChildCount));
+						}
 					}
 					else
 					{

@@ -38,4 +38,17 @@ public class JSONTests
 		Assert.Throws<System.ArgumentException>(() => JSON.Deserialize(path, out node, true));
 		Assert.Throws<System.ArgumentException>(() => JSON.Serialize("settings.txt", new JSONNode()));
 	}
+
+	// A folder stands where the file is to go: saving says it failed, and leaves no temp file behind.
+	[Fact]
+	public void SerializeThatCannotPutTheFileInPlaceFailsAndLeavesNoTempFile()
+	{
+		string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+		string path = Path.Combine(folder, "world.json");
+		Directory.CreateDirectory(path);
+
+		Assert.False(JSON.Serialize(path, new JSONNode(NodeType.Object)));
+		Assert.Equal(new[] { path }, Directory.GetFileSystemEntries(folder));
+		Directory.Delete(folder, true);
+	}
 }

@@ -8,7 +8,10 @@ namespace Welremex.JSON
 {
     public static class JSON
     {
-        public static void Serialize(string filePath, JSONNode rootNode, int prettyprint = 2)
+        /// <summary>
+        /// Writes the json to the file; false (after logging why, with no temp file left) when it could not.
+        /// </summary>
+        public static bool Serialize(string filePath, JSONNode rootNode, int prettyprint = 2)
         {
             if (rootNode == null) throw new ArgumentNullException("rootNode", "is null");
 
@@ -55,6 +58,7 @@ namespace Welremex.JSON
                 }
                 if (!written) throw new IOException("Could not write json file: " + tempPath);
                 bool fileExists = File.Exists(filePath);
+                bool replaced = false;
                 for(int i = 0; i < 7; i++)
                 {
                     try
@@ -63,6 +67,7 @@ namespace Welremex.JSON
                             File.Replace(tempPath, filePath, deletePath);
                         else
                             File.Move(tempPath, filePath);
+                        replaced = true;
                         break;
                     }
                     catch (Exception exc)
@@ -71,6 +76,7 @@ namespace Welremex.JSON
                     }
                     Thread.Sleep(50);
                 }
+                if (!replaced) throw new IOException("Could not replace json file: " + filePath);
                 if (fileExists)
                 {
                     // cleanup attempts to delete the old file
@@ -92,8 +98,10 @@ namespace Welremex.JSON
             catch (Exception ex)
             {
                 Log.WriteException("Error serializing json (@{0}): ", ex, filePath);
+                if (File.Exists(tempPath)) File.Delete(tempPath);
+                return false;
             }
-            
+            return true;
         }
 
         public static void SerializeToWriter(JSONNode rootNode, TextWriter writer, int prettyprint = 2)
